@@ -1,0 +1,664 @@
+using Microsoft.Win32;
+using QRCoder;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Media;
+
+namespace alvatix
+{
+    public partial class FormDesignerWindow : Window
+    {
+        private sealed partial class bga
+        {
+            /// <summary>
+            /// Adds a read-only note to the properties panel about the report's query. The text
+            /// depends only on whether a query exists; the query itself is not shown.
+            /// </summary>
+            internal void AddQueryInfo(bool hasQuery)
+            {
+                var box = new Border
+                {
+                    Background = new SolidColorBrush(Color.FromRgb(28, 34, 48)),
+                    BorderBrush = new SolidColorBrush(Color.FromRgb(46, 56, 74)),
+                    BorderThickness = new Thickness(1),
+                    CornerRadius = new CornerRadius(4),
+                    Padding = new Thickness(8, 6, 8, 6),
+                    Margin = new Thickness(0, 0, 0, 6)
+                };
+                var stack = new StackPanel();
+                stack.Children.Add(new TextBlock
+                {
+                    Text = hasQuery ? "🔒 Sistem sorgusu (gizli)" : "🔒 Sorgu tanımlı değil",
+                    FontSize = 11,
+                    FontWeight = FontWeights.SemiBold,
+                    Foreground = new SolidColorBrush(Color.FromRgb(0, 210, 255))
+                });
+                stack.Children.Add(new TextBlock
+                {
+                    Text = "Bu raporun SQL sorgusu üretici tarafından yönetilir. Kolonları aşağıdan ekleyip çıkarabilirsiniz.",
+                    FontSize = GRID,
+                    TextWrapping = TextWrapping.Wrap,
+                    Margin = new Thickness(0, 3, 0, 0),
+                    Foreground = new SolidColorBrush(Color.FromRgb(136, 146, 164))
+                });
+                box.Child = stack;
+                snj.PropertiesPanel.Children.Add(box);
+            }
+
+            internal void SetX(string v)
+            {
+                if (double.TryParse(v, out var x))
+                {
+                    // Snaps the typed value before moving, so an X entered off the grid lands on
+                    // the nearest grid position the designer uses. An unparsable entry leaves the
+                    // element where it is.
+                    el.X = snj.Snap(x);
+                    snj.MoveElement(el);
+                }
+            }
+
+            internal void SetY(string v)
+            {
+                if (double.TryParse(v, out var y))
+                {
+                    el.Y = snj.Snap(y);
+                    snj.MoveElement(el);
+                }
+            }
+
+            internal void SetWidth(string v)
+            {
+                if (double.TryParse(v, out var w))
+                {
+                    // Width is never set below 40, whatever is typed. Zero, negative or tiny
+                    // values become 40, so the element stays visible and selectable.
+                    el.W = Math.Max(40, w);
+                    snj.RenderElement(el);
+                }
+            }
+
+            internal void SetHeight(string v)
+            {
+                if (double.TryParse(v, out var h))
+                {
+                    // Height is never set below 16, whatever is typed. For example, an entry of 5
+                    // is stored as 16.
+                    el.H = Math.Max(16, h);
+                    snj.RenderElement(el);
+                }
+            }
+
+            internal Button CreateAlignButton(string content, string mode, string tip)
+            {
+                var btn = new Button
+                {
+                    Content = content,
+                    Width = 30,
+                    Height = 26,
+                    Margin = new Thickness(0, 0, 4, 4),
+                    ToolTip = tip,
+                    Style = (Style)snj.FindResource("TbBtn")
+                };
+                btn.Click += (_, _) => snj.AlignSelected(mode);
+                return btn;
+            }
+
+            internal bool IsCurrentBand((string, string) band)
+            {
+                // An element with no band counts as "body", so an empty band matches the body
+                // entry in the band list.
+                return band.Item1 == (string.IsNullOrEmpty(el.Band) ? "body" : el.Band);
+            }
+
+            internal void OnBandChanged(object sender, SelectionChangedEventArgs e)
+            {
+                // A band item without a tag falls back to "body", the same default IsCurrentBand
+                // assumes.
+                if (cmbBand.SelectedItem is ComboBoxItem item)
+                    el.Band = item.Tag?.ToString() ?? "body";
+            }
+
+            internal void SetLabel(string v)
+            {
+                el.Label = v;
+                snj.RenderElement(el);
+            }
+
+            internal void SetFontSize(string v)
+            {
+                if (double.TryParse(v, out var size))
+                {
+                    el.FontSize = size;
+                    snj.RenderElement(el);
+                }
+            }
+
+            internal void SetTableColumns(string v)
+            {
+                el.TableColumns = v;
+                snj.RenderElement(el);
+            }
+
+            internal ToggleButton CreateStyleToggle(string content, bool val, Action<bool> set, FontStyle fs)
+            {
+                var toggle = new ToggleButton
+                {
+                    Content = content,
+                    IsChecked = val,
+                    Width = 30,
+                    Height = 26,
+                    Margin = new Thickness(0, 0, 4, 4),
+                    FontWeight = FontWeights.Bold,
+                    FontStyle = fs,
+                    Foreground = new SolidColorBrush(Color.FromRgb(226, 232, 240)),
+                    Background = new SolidColorBrush(Color.FromRgb(37, 40, 54)),
+                    BorderBrush = new SolidColorBrush(Color.FromRgb(42, 45, 62))
+                };
+                // Undo is pushed before the setter runs, so the snapshot holds the state before
+                // the toggle. Checked and Unchecked each push their own entry.
+                toggle.Checked += (_, _) =>
+                {
+                    snj.PushUndo();
+                    set(true);
+                    snj.RenderElement(el);
+                };
+                toggle.Unchecked += (_, _) =>
+                {
+                    snj.PushUndo();
+                    set(false);
+                    snj.RenderElement(el);
+                };
+                return toggle;
+            }
+
+            internal void SetBold(bool v)
+            {
+                el.Bold = v;
+            }
+
+            internal void SetItalic(bool v)
+            {
+                el.Italic = v;
+            }
+
+            internal void SetUnderline(bool v)
+            {
+                el.Underline = v;
+            }
+
+            internal Button CreateTextAlignButton(string content, string mode, string tip)
+            {
+                var btn = new Button
+                {
+                    Content = content,
+                    Width = 30,
+                    Height = 26,
+                    Margin = new Thickness(0, 0, 4, 4),
+                    ToolTip = tip,
+                    Style = (Style)snj.FindResource("TbBtn")
+                };
+                btn.Click += (_, _) =>
+                {
+                    // The snapshot is taken before the alignment changes, so undo restores the
+                    // previous alignment.
+                    snj.PushUndo();
+                    el.TextAlign = mode;
+                    snj.RenderElement(el);
+                };
+                return btn;
+            }
+
+            internal void SetForeColor(string v)
+            {
+                if (TryParseColor(v, out var color))
+                {
+                    el.ForeColor = color;
+                    snj.RenderElement(el);
+                }
+            }
+
+            internal bool IsCurrentFormat((string, string) format)
+            {
+                // A missing format matches the entry whose key is empty, so null and empty are
+                // treated alike.
+                return format.Item1 == (el.Format ?? "");
+            }
+
+            internal bool IsCurrentAggregate((string, string) aggregate)
+            {
+                // A missing aggregate is shown as "sum", the same fallback OnAggregateChanged
+                // stores when an item has no tag.
+                return aggregate.Item1 == (el.Aggregate ?? "sum");
+            }
+
+            internal void SetBinding(string v)
+            {
+                // Blank or whitespace-only input is stored as null, not as an empty string, so
+                // that "unbound" has only one form.
+                el.Binding = string.IsNullOrWhiteSpace(v) ? null : v;
+            }
+
+            internal void SetDataSource(string v)
+            {
+                el.DataSource = string.IsNullOrWhiteSpace(v) ? null : v;
+            }
+
+            internal void SetRowCount(string v)
+            {
+                if (int.TryParse(v, out var rows))
+                {
+                    // The row count is clamped to the range 1 to 200. For example, 0 becomes 1 and
+                    // 500 becomes 200. Non-numeric input is ignored and the old count is kept.
+                    el.RowCount = Math.Max(1, Math.Min(200, rows));
+                    snj.RenderElement(el);
+                }
+            }
+
+            internal void SetGroupBy(string v)
+            {
+                el.GroupBy = string.IsNullOrWhiteSpace(v) ? null : v;
+                snj.RenderElement(el);
+            }
+
+            internal void SetSubReport(string v)
+            {
+                el.SubReport = string.IsNullOrWhiteSpace(v) ? null : v;
+                snj.RenderElement(el);
+            }
+
+            internal void OnPickImage(object sender, RoutedEventArgs e)
+            {
+                var dlg = new OpenFileDialog
+                {
+                    Filter = "Resim Dosyaları|*.png;*.jpg;*.jpeg;*.bmp;*.gif"
+                };
+                if (dlg.ShowDialog() == true)
+                {
+                    try
+                    {
+                        // The undo snapshot is taken only after the user confirms the dialog, so
+                        // cancelling adds nothing to the undo history.
+                        snj.PushUndo();
+                        // The whole file is stored inline as Base64 in the element. It grows to
+                        // about 4/3 of the file size, so a 300 KB image becomes about 400 KB of
+                        // text.
+                        el.ImageData = Convert.ToBase64String(File.ReadAllBytes(dlg.FileName));
+                        snj.RenderElement(el);
+                        // The properties panel is rebuilt because the image controls shown depend
+                        // on whether ImageData is set.
+                        snj.BuildPropertiesPanel(el);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show("Resim yüklenemedi: " + ex.Message);
+                    }
+                }
+            }
+
+            internal void OnClearImage(object sender, RoutedEventArgs e)
+            {
+                snj.PushUndo();
+                el.ImageData = null;
+                snj.RenderElement(el);
+                // The panel is rebuilt so that it reflects that no image is set.
+                snj.BuildPropertiesPanel(el);
+            }
+
+            internal bool IsCurrentBarcodeType((string, string) barcode)
+            {
+                // An element with no barcode type is treated as code128, the same fallback used
+                // when the type is changed.
+                return barcode.Item1 == (string.IsNullOrEmpty(el.BarcodeType) ? "code128" : el.BarcodeType);
+            }
+
+            internal void SetBarcodeBinding(string v)
+            {
+                // This writes the same Binding property as SetBinding, but also redraws so the
+                // barcode preview follows the new value.
+                el.Binding = string.IsNullOrWhiteSpace(v) ? null : v;
+                snj.RenderElement(el);
+            }
+
+            internal void SetVisibleWhen(string v)
+            {
+                el.VisibleWhen = string.IsNullOrWhiteSpace(v) ? null : v;
+            }
+
+            internal bool IsCurrentCondOp((string, string) op)
+            {
+                // A missing condition operator matches the entry whose key is empty.
+                return op.Item1 == (el.CondOp ?? "");
+            }
+
+            internal void SetCondValue(string v)
+            {
+                el.CondValue = v;
+                snj.RenderElement(el);
+            }
+
+            internal void SetCondColor(string v)
+            {
+                if (TryParseColor(v, out var color))
+                {
+                    el.CondColor = color;
+                    snj.RenderElement(el);
+                }
+            }
+
+            internal void OnRequiredChecked(object sender, RoutedEventArgs e)
+            {
+                el.Required = true;
+                snj.RenderElement(el);
+            }
+
+            internal void OnRequiredUnchecked(object sender, RoutedEventArgs e)
+            {
+                el.Required = false;
+                snj.RenderElement(el);
+            }
+
+            internal void OnUnbind(object sender, RoutedEventArgs e)
+            {
+                el.Binding = null;
+                el.BindTable = null;
+                // The panel is rebuilt before rendering, so the binding controls disappear as soon
+                // as both Binding and BindTable are cleared.
+                snj.BuildPropertiesPanel(el);
+                snj.RenderElement(el);
+            }
+
+            internal Button CreateActionButton(string content, string tip, Action action, double width)
+            {
+                var btn = new Button
+                {
+                    Content = content,
+                    ToolTip = tip,
+                    Style = (Style)snj.FindResource("TbBtn"),
+                    Margin = new Thickness(0, 0, 4, 4),
+                    Width = width,
+                    Height = 26,
+                    Padding = new Thickness(0)
+                };
+                btn.Click += (_, _) => action();
+                return btn;
+            }
+
+            internal void ToggleLock()
+            {
+                snj.PushUndo();
+                // The lock is flipped after the undo snapshot, so undo restores the previous lock
+                // state.
+                el.Locked = !el.Locked;
+                // The selection visuals are refreshed because the lock state changes how the
+                // selected element is drawn.
+                snj.UpdateSelectionVisuals();
+                snj.BuildPropertiesPanel(el);
+            }
+
+            internal void OnDelete(object sender, RoutedEventArgs e)
+            {
+                snj.DeleteElement(el);
+            }
+        }
+
+        private sealed class PageScope
+        {
+            public WrapPanel wpPreset;
+            public Slider sliO;
+            public TextBox tbWm;
+            public Slider sliWm;
+            public TextBox tbCp;
+            public bga scope;
+
+            internal void AddPresetButton(string name, double w, double h)
+            {
+                var btn = new Button
+                {
+                    Content = name,
+                    Style = (Style)scope.snj.FindResource("TbBtn"),
+                    Margin = new Thickness(0, 0, 4, 4),
+                    Padding = new Thickness(8, 4, 8, 4)
+                };
+                btn.Click += (_, _) =>
+                {
+                    // Width and height are both set before UpdatePageSize, so the page is resized
+                    // once with the new pair.
+                    scope.snj._pageWidth = w;
+                    scope.snj._pageHeight = h;
+                    scope.snj.UpdatePageSize();
+                    // Passing null rebuilds the page-level panel, with no element selected.
+                    scope.snj.BuildPropertiesPanel(null);
+                };
+                wpPreset.Children.Add(btn);
+            }
+
+            internal void OnBackgroundOpacityChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+            {
+                // The background is reapplied on every slider tick so the opacity shows at once.
+                // Watermark changes below only store the value.
+                scope.snj._bgOpacity = sliO.Value;
+                scope.snj.ApplyBackground();
+            }
+
+            internal void OnWatermarkChanged(object sender, TextChangedEventArgs e)
+            {
+                // Blank text is stored as null, meaning no watermark.
+                scope.snj._watermark = string.IsNullOrWhiteSpace(tbWm.Text) ? null : tbWm.Text;
+            }
+
+            internal void OnWatermarkOpacityChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+            {
+                scope.snj._watermarkOpacity = sliWm.Value;
+            }
+
+            internal void OnCopyLabelsChanged(object sender, TextChangedEventArgs e)
+            {
+                // Blank text is stored as null, meaning no copy labels.
+                scope.snj._copyLabels = string.IsNullOrWhiteSpace(tbCp.Text) ? null : tbCp.Text;
+            }
+        }
+
+        private sealed class FormatScope
+        {
+            public TextBlock fmtPreview;
+            public ComboBox cmbFmt;
+            public bga scope;
+
+            internal void UpdatePreview()
+            {
+                var sample = FormOutputRenderer.FormatSample(scope.el.Format ?? "");
+                // An empty sample clears the preview line instead of showing the label with
+                // nothing after it.
+                fmtPreview.Text = string.IsNullOrEmpty(sample) ? "" : "Örnek: " + sample;
+            }
+
+            internal void OnFormatChanged(object sender, SelectionChangedEventArgs e)
+            {
+                if (cmbFmt.SelectedItem is ComboBoxItem item)
+                {
+                    scope.snj.PushUndo();
+                    // Undo is pushed before the format is written, and the preview is refreshed
+                    // before the element is redrawn.
+                    scope.el.Format = item.Tag?.ToString() ?? "";
+                    UpdatePreview();
+                    scope.snj.RenderElement(scope.el);
+                }
+            }
+        }
+
+        private sealed class CurrencyScope
+        {
+            public ComboBox cmbCur;
+            public bga scope;
+
+            internal void OnCurrencyChanged(object sender, SelectionChangedEventArgs e)
+            {
+                if (cmbCur.SelectedItem is ComboBoxItem item)
+                {
+                    scope.snj.PushUndo();
+                    // An item without a tag falls back to "TL".
+                    scope.el.Currency = item.Tag?.ToString() ?? "TL";
+                    scope.snj.RenderElement(scope.el);
+                }
+            }
+        }
+
+        private sealed class AggregateScope
+        {
+            public ComboBox cmbAgg;
+            public bga scope;
+
+            internal void OnAggregateChanged(object sender, SelectionChangedEventArgs e)
+            {
+                if (cmbAgg.SelectedItem is ComboBoxItem item)
+                {
+                    scope.snj.PushUndo();
+                    scope.el.Aggregate = item.Tag?.ToString() ?? "sum";
+                    scope.snj.RenderElement(scope.el);
+                }
+            }
+        }
+
+        private sealed class ExpressionScope
+        {
+            public TextBlock exPrev;
+            public TextBox tbEx;
+            public bga scope;
+
+            internal void UpdatePreview()
+            {
+                // The expression is evaluated against the renderer's sample variables, so the
+                // preview shows an example result, not live data.
+                var result = FormExpr.Evaluate(scope.el.Expression, FormOutputRenderer.SampleVars);
+                exPrev.Text = "Örnek sonuç: " + FormExpr.ToStr(result);
+            }
+
+            internal void OnExpressionChanged(object sender, TextChangedEventArgs e)
+            {
+                // Expression edits push no undo entry, unlike the combo-box handlers, and redraw
+                // on every keystroke.
+                scope.el.Expression = tbEx.Text;
+                scope.snj.RenderElement(scope.el);
+                UpdatePreview();
+            }
+        }
+
+        private sealed class BarcodeScope
+        {
+            public ComboBox cmbBt;
+            public bga scope;
+
+            internal void OnBarcodeTypeChanged(object sender, SelectionChangedEventArgs e)
+            {
+                if (cmbBt.SelectedItem is ComboBoxItem item)
+                {
+                    scope.snj.PushUndo();
+                    scope.el.BarcodeType = item.Tag?.ToString() ?? "code128";
+                    scope.snj.RenderElement(scope.el);
+                }
+            }
+        }
+
+        private sealed class ConditionScope
+        {
+            public ComboBox cmbOp;
+            public bga scope;
+
+            internal void OnCondOpChanged(object sender, SelectionChangedEventArgs e)
+            {
+                if (cmbOp.SelectedItem is ComboBoxItem item)
+                {
+                    scope.snj.PushUndo();
+                    scope.el.CondOp = item.Tag?.ToString() ?? "";
+                    scope.snj.RenderElement(scope.el);
+                }
+            }
+        }
+
+        private sealed class HeaderQueryScope
+        {
+            public TextBox tbHq;
+            public PageScope page;
+
+            internal void OnHeaderQueryChanged(object sender, TextChangedEventArgs e)
+            {
+                // Blank text is stored as null, meaning no header query.
+                page.scope.snj._headerQuery = string.IsNullOrWhiteSpace(tbHq.Text) ? null : tbHq.Text;
+            }
+        }
+
+        private sealed class ParameterScope
+        {
+            public FormParam prm;
+            public PageScope page;
+
+            internal void OnRemove(object sender, RoutedEventArgs e)
+            {
+                // The parameter is removed from the list itself, and the page panel is rebuilt so
+                // its row disappears.
+                page.scope.snj._parameters.Remove(prm);
+                page.scope.snj.BuildPropertiesPanel(null);
+            }
+        }
+
+        private sealed class ParameterEditScope
+        {
+            public TextBox tbN;
+            public ComboBox cmbT;
+            public TextBox tbD;
+            public ParameterScope parameterScope;
+
+            internal void OnNameChanged(object sender, TextChangedEventArgs e)
+            {
+                // Name and default are written straight from the text box on each change, with no
+                // undo entry and no check for empty or duplicate names.
+                parameterScope.prm.Name = tbN.Text;
+            }
+
+            internal void OnTypeChanged(object sender, SelectionChangedEventArgs e)
+            {
+                if (cmbT.SelectedItem is ComboBoxItem item)
+                    parameterScope.prm.Type = item.Tag?.ToString() ?? "text";
+            }
+
+            internal void OnDefaultChanged(object sender, TextChangedEventArgs e)
+            {
+                parameterScope.prm.Default = tbD.Text;
+            }
+        }
+
+        private sealed class TextChangeScope
+        {
+            public Action<string> onChange;
+            public TextBox tb;
+
+            internal void OnTextChanged(object sender, TextChangedEventArgs e)
+            {
+                onChange(tb.Text);
+            }
+        }
+
+        private sealed class FontScope
+        {
+            public ComboBox cmbFont;
+            public bga scope;
+
+            internal void OnFontChanged(object sender, SelectionChangedEventArgs e)
+            {
+                if (cmbFont.SelectedItem is ComboBoxItem item)
+                {
+                    scope.snj.PushUndo();
+                    // An item without a tag leaves FontFamily null, with no fallback name.
+                    scope.el.FontFamily = item.Tag?.ToString();
+                    scope.snj.RenderElement(scope.el);
+                }
+            }
+        }
+    }
+}
