@@ -39,7 +39,7 @@ namespace alvatix
                 if (filters.TryGetProperty("assignees", out var assignees) && assignees.ValueKind == JsonValueKind.Array && assignees.GetArrayLength() > 0)
                 {
                     var ids = string.Join(",", Enumerable.Select(assignees.EnumerateArray(), x => x.GetInt32()));
-                    whereExtra += " AND g.id IN (select gorev_id from gorevler_calisan where k_id IN (" + ids + "))";
+                    whereExtra += " AND g.id IN (select gorev_id from CALDEVAN_gorevler_calisan where k_id IN (" + ids + "))";
                 }
                 // Durumlar
                 if (filters.TryGetProperty("durumlar", out var durumlar) && durumlar.ValueKind == JsonValueKind.Array && durumlar.GetArrayLength() > 0)
@@ -56,7 +56,7 @@ namespace alvatix
             }
 
             string query = $@"
-                SELECT g.*, d.durum_adi, d.bg_badge as durum_renk, u.tamad as olusturan_ad,
+                SELECT g.*, d.durum_adi, d.bgBadge as durum_renk, u.tamad as olusturan_ad,
                        c.cari_unvan1 + ' ' + ISNULL(c.cari_unvan2, '') as musteri_ad,
                        STUFF((SELECT ', ' + ku.tamad 
                               FROM CALDEVAN_gorevler_calisan gc 
@@ -226,10 +226,10 @@ namespace alvatix
                 bool isNew = id == 0;
 
                 // Label handlers
-                int l1 = await GetOrCreateLabelIdAsync("gorevler_label1", gorev.TryGetProperty("label1", out var p1) ? p1.GetString() : null, conn, trans);
-                int l2 = await GetOrCreateLabelIdAsync("gorevler_label2", gorev.TryGetProperty("label2", out var p2) ? p2.GetString() : null, conn, trans);
-                int l3 = await GetOrCreateLabelIdAsync("gorevler_label3", gorev.TryGetProperty("label3", out var p3) ? p3.GetString() : null, conn, trans);
-                int l4 = await GetOrCreateLabelIdAsync("gorevler_label4", gorev.TryGetProperty("label4", out var p4) ? p4.GetString() : null, conn, trans);
+                int l1 = await GetOrCreateLabelIdAsync("CALDEVAN_gorevler_label1", gorev.TryGetProperty("label1", out var p1) ? p1.GetString() : null, conn, trans);
+                int l2 = await GetOrCreateLabelIdAsync("CALDEVAN_gorevler_label2", gorev.TryGetProperty("label2", out var p2) ? p2.GetString() : null, conn, trans);
+                int l3 = await GetOrCreateLabelIdAsync("CALDEVAN_gorevler_label3", gorev.TryGetProperty("label3", out var p3) ? p3.GetString() : null, conn, trans);
+                int l4 = await GetOrCreateLabelIdAsync("CALDEVAN_gorevler_label4", gorev.TryGetProperty("label4", out var p4) ? p4.GetString() : null, conn, trans);
 
                 string sql = id == 0 ? @"
                         INSERT INTO CALDEVAN_gorevler (
@@ -380,7 +380,7 @@ namespace alvatix
         {
             using var conn = new SqlConnection(_connectionString);
             await conn.OpenAsync();
-            string sql = "SELECT id, durum_adi as name, bg_badge as color FROM CALDEVAN_gorev_durumlari ORDER BY order_id";
+            string sql = "SELECT id, durum_adi as name, bgBadge as color FROM CALDEVAN_gorev_durumlari ORDER BY sira";
             var list = new List<object>();
             using var cmd = new SqlCommand(sql, conn);
             using var reader = await cmd.ExecuteReaderAsync();
@@ -395,7 +395,7 @@ namespace alvatix
         {
             using var conn = new SqlConnection(_connectionString);
             await conn.OpenAsync();
-            string table = hangisi switch { "label1" => "gorevler_label1", "label2" => "gorevler_label2", "label3" => "gorevler_label3", "label4" => "gorevler_label4", _ => "gorevler_label1" };
+            string table = hangisi switch { "label1" => "CALDEVAN_gorevler_label1", "label2" => "CALDEVAN_gorevler_label2", "label3" => "CALDEVAN_gorevler_label3", "label4" => "CALDEVAN_gorevler_label4", _ => "CALDEVAN_gorevler_label1" };
             string sql = $"SELECT label FROM {table} WHERE label LIKE @s";
             var list = new List<string>();
             using var cmd = new SqlCommand(sql, conn);
@@ -430,7 +430,7 @@ namespace alvatix
                 var createdTasks = new List<object>();
                 int defaultStatus = 1;
 
-                using var cmdStatus = new SqlCommand("SELECT TOP 1 id FROM CALDEVAN_gorev_durumlari ORDER BY order_id", conn, trans);
+                using var cmdStatus = new SqlCommand("SELECT TOP 1 id FROM CALDEVAN_gorev_durumlari ORDER BY sira", conn, trans);
                 var sObj = await cmdStatus.ExecuteScalarAsync();
                 if (sObj != null) defaultStatus = Convert.ToInt32(sObj);
 

@@ -268,11 +268,8 @@ namespace alvatix
                         {
                             string code = node.Attributes["Kod"]?.Value;
                             string sellStr = node.SelectSingleNode("BanknoteSelling")?.InnerText;
-                            // The feed uses '.' as decimal separator; replacing it with ',' makes
-                            // double.TryParse succeed only under a culture with a comma decimal.
-                            // Under an invariant or English culture "32.5" would become "32,5" and
-                            // parse as 325.
-                            if (!string.IsNullOrEmpty(code) && !string.IsNullOrEmpty(sellStr) && double.TryParse(sellStr.Replace(".", ","), out double rate))
+                            // The feed uses '.' as decimal separator, so it is parsed invariantly.
+                            if (!string.IsNullOrEmpty(code) && !string.IsNullOrEmpty(sellStr) && double.TryParse(sellStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double rate))
                                 rates[code] = rate;
                         }
                     }

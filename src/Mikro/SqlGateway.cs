@@ -142,9 +142,9 @@ public sealed class SqlGateway : IMikroGateway
     /// Brackets the name and doubles any closing bracket, so "a]b" becomes "[a]]b]" and cannot end
     /// the identifier early.
     /// </summary>
-    private static string Kimlik(string ad) => "[" + ad.Replace("]", "]]") + "]";
+    internal static string Kimlik(string ad) => "[" + ad.Replace("]", "]]") + "]";
 
-    private static (string Sql, Dictionary<string, object?> Parametreler) EkleCumlesi(string tablo, IReadOnlyDictionary<string, object?> satir)
+    internal static (string Sql, Dictionary<string, object?> Parametreler) EkleCumlesi(string tablo, IReadOnlyDictionary<string, object?> satir)
     {
         var kolonlar = new System.Text.StringBuilder();
         var degerler = new System.Text.StringBuilder();
