@@ -247,22 +247,24 @@ public static class Sozlesmeler
         // together always agree.
         var kanonikOzet = KanonikOzet(lisansKey, makine, kullanici, surum, onaylar);
 
-        var komut = new apg<string, string, string, string, string, string, string,
-            bool, string, string, List<aph<string, string, string, string, string, string, long, double>>>(
-            "sozlesme_onay",
+        var komut = new
+        {
+            type = "sozlesme_onay",
             lisansKey,
             makine,
             kullanici,
             surum,
             kanonikMetin,
             kanonikOzet,
-            true,
-            DateTimeOffset.Now.ToString("o"),
-            DateTimeOffset.UtcNow.ToString("o"),
-            onaylar.Select(o => new aph<string, string, string, string, string, string, long, double>(
+            kabul = true,
+            gonderimZamani = DateTimeOffset.Now.ToString("o"),
+            gonderimZamaniUtc = DateTimeOffset.UtcNow.ToString("o"),
+            onaylar = onaylar.Select(o => new
+            {
                 o.Sozlesme, o.Baslik, o.OzetSha256, o.AcilisZamani,
-                o.OnayZamani, o.OnayZamaniUtc, o.OnayZamaniUnix, Math.Round(o.OkumaSaniye, 1))).ToList()
-        );
+                o.OnayZamani, o.OnayZamaniUtc, o.OnayZamaniUnix, OkumaSaniye = Math.Round(o.OkumaSaniye, 1)
+            }).ToList()
+        };
 
         try
         {
