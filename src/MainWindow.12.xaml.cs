@@ -8,10 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Data.SqlClient;
 using alvatix.Config;
-using alvatix.Database;
-using alvatix.Security;
-using alvatix.Services;
-using alvatix.Socket;
 
 namespace alvatix
 {

@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using alvatix.Auth;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Net.Mail;

@@ -129,7 +129,7 @@ public partial class MainWindow : Window, IComponentConnector
 							
 							_maxActiveUsers = ReadMaxActiveUsers(root);
 							NotifySocketOfUserRoutingAsync();
-							_ = Helpers.Sozlesmeler.BekleyenleriGonderAsync(this);
+							_ = alvatix.Sozlesmeler.BekleyenleriGonderAsync(this);
 
 							UpdateUpdateStatus("Güncellemeler Denetleniyor...");
 							await SendPingCheckUpdate(token).ConfigureAwait(false);

@@ -16,7 +16,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using alvatix.Utils;
 
 namespace alvatix;
 public partial class MainWindow : Window

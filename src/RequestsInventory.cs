@@ -428,6 +428,13 @@ public class WarehouseOrderSlipRequest
 }
 
 /// <summary>
+/// Depo sipariş fişinin başlık verisi; alanları henüz kullanılmıyor.
+/// </summary>
+public class WarehouseOrderOrderFormData
+{
+}
+
+/// <summary>
 /// Single-date wrapper following the same pattern as DateData.
 /// </summary>
 public class AsilTeslimTarihiData

@@ -4,9 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using TelvoTiaRapor.Data;
-using TelvoTiaRapor.Models;
-using TelvoTiaRapor.Utils;
 
 namespace alvatix
 {

@@ -1,4 +1,3 @@
-using alvatix.Services;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Data.SqlClient;

@@ -43,6 +43,44 @@ internal static class ConfigEnvelope
     }
 
     /// <summary>
+    /// Metni zarfa koyar: yeni bir içerik anahtarı ile AES-256-GCM şifreler, anahtarı
+    /// ProtectedData (LocalMachine) ile mühürleyip başlığa yazar. <see cref="Unprotect"/>'un tersidir.
+    /// </summary>
+    public static byte[] Protect(string name, string content, byte[] entropy)
+    {
+        var key = RandomNumberGenerator.GetBytes(32);
+        try
+        {
+            var header = new Header
+            {
+                Zaman = DateTime.UtcNow.ToString("o"),
+                Sarim = Convert.ToBase64String(ProtectedData.Protect(key, entropy, DataProtectionScope.LocalMachine)),
+            };
+            var headerJson = JsonSerializer.SerializeToUtf8Bytes(header, Json);
+            var plain = Encoding.UTF8.GetBytes(content);
+            var nonce = RandomNumberGenerator.GetBytes(NonceSize);
+            var cipher = new byte[plain.Length];
+            var tag = new byte[TagSize];
+            using (var aes = new AesGcm(key, TagSize))
+                aes.Encrypt(nonce, plain, cipher, tag, Aad(headerJson, name));
+
+            var blob = new byte[Magic.Length + 4 + headerJson.Length + NonceSize + cipher.Length + TagSize];
+            var at = 0;
+            Magic.CopyTo(blob, at); at += Magic.Length;
+            BinaryPrimitives.WriteInt32LittleEndian(blob.AsSpan(at, 4), headerJson.Length); at += 4;
+            headerJson.CopyTo(blob, at); at += headerJson.Length;
+            nonce.CopyTo(blob, at); at += NonceSize;
+            cipher.CopyTo(blob, at); at += cipher.Length;
+            tag.CopyTo(blob, at);
+            return blob;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(key);
+        }
+    }
+
+    /// <summary>
     /// Zarfı çözer ve gövdeyi UTF-8 metin olarak döndürür. Açılamıyorsa null
     /// döner ve sebebi <paramref name="problem"/> içine yazar.
     /// </summary>

@@ -192,6 +192,24 @@ public static class ConfigVault
     }
 
     /// <summary>
+    /// Ayar dosyasını siler. Doğrudan silinemezse istek servise devredilir.
+    /// </summary>
+    public static bool Delete(string name, string requestedBy)
+    {
+        if (DeleteDirect(name))
+        {
+            Audit.AuditLog.Security(requestedBy, "Ayar dosyası silindi", name);
+            return true;
+        }
+
+        if (ConfigVaultIpc.RequestDelete(name, out var error))
+            return true;
+
+        Log.Error("[Ayar] {Name} silinemedi: {Error}", name, error);
+        return false;
+    }
+
+    /// <summary>
     /// Yerel erişimle yazar; yetki yoksa <c>false</c> döner.
     /// </summary>
     internal static bool WriteDirect(string name, string content)
@@ -308,8 +326,8 @@ internal static class ConfigVaultIpc
                 // Servis yoksa net bir hata ver.
                 client.Connect((int)Timeout.TotalMilliseconds);
 
-                using var writer = new StreamWriter(client) { AutoFlush = true };
                 using var reader = new StreamReader(client);
+                using var writer = new StreamWriter(client) { AutoFlush = true };
 
                 writer.WriteLine(System.Text.Json.JsonSerializer.Serialize(request, Json));
 

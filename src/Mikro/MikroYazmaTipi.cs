@@ -1,0 +1,9 @@
+namespace alvatix.Mikro;
+
+/// <summary>Bir yazma isteğindeki satırların tabloya ne olacağı.</summary>
+public enum MikroYazmaTipi
+{
+    Ekle,
+    Guncelle,
+    Sil
+}
