@@ -17,8 +17,8 @@ public class DateTimeConverter : JsonConverter<DateTime>
                 var s = reader.GetString();
                 if (string.IsNullOrWhiteSpace(s)) return default;
                 if (reader.TryGetDateTime(out var iso)) return iso;
-                if (DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)) return d;
-                if (DateTime.TryParse(s, Tr, DateTimeStyles.None, out d)) return d;
+                if (DateTime.TryParse(s, Tr, DateTimeStyles.None, out var d)) return d;
+                if (DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) return d;
                 throw new JsonException($"Tarih okunamadı: {s}");
             case JsonTokenType.Null: return default;
             default: throw new JsonException($"Tarih beklenirken {reader.TokenType} geldi.");
