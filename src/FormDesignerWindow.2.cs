@@ -14,8 +14,267 @@ namespace alvatix
 {
     public partial class FormDesignerWindow : Window
     {
+        // =====================================================================
+        // PROPERTIES PANEL — null: sayfa ayarları; aksi halde seçili öğenin özellikleri.
+        // Düzenleyiciler bga ve *Scope sınıflarındadır. X/Y satırı ilk eklenir (UpdateXYProps).
+        // =====================================================================
+        private void BuildPropertiesPanel(FormElement? el)
+        {
+            PropertiesPanel.Children.Clear();
+            TxtNoSelection.Visibility = el == null ? Visibility.Visible : Visibility.Collapsed;
+            var scope = new bga { snj = this, el = el };
+            var gray = new SolidColorBrush(Color.FromRgb(136, 146, 164));
+
+            void Section(string t) => PropertiesPanel.Children.Add(new TextBlock
+            { Text = t, FontSize = 9, FontWeight = FontWeights.SemiBold, Foreground = gray, Margin = new Thickness(0, 10, 0, 4) });
+            void Row(string label, UIElement c)
+            {
+                var sp = new StackPanel { Margin = new Thickness(0, 0, 0, 4) };
+                sp.Children.Add(new TextBlock { Text = label, FontSize = 10, Foreground = gray, Margin = new Thickness(0, 0, 0, 2) });
+                sp.Children.Add(c);
+                PropertiesPanel.Children.Add(sp);
+            }
+            ComboBox Combo((string, string)[] items, Func<(string, string), bool> isCurrent)
+            {
+                var cmb = new ComboBox();
+                foreach (var it in items)
+                    cmb.Items.Add(new ComboBoxItem { Content = it.Item2, Tag = it.Item1, IsSelected = isCurrent(it) });
+                return cmb;
+            }
+            TextBox MultiLine(string value, Action<string> onChange)
+            {
+                var ts = new TextChangeScope
+                {
+                    onChange = onChange,
+                    tb = new TextBox { Text = value, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 54, Style = (Style)FindResource("DarkTb") }
+                };
+                ts.tb.TextChanged += ts.OnTextChanged;
+                return ts.tb;
+            }
+            string N(double v) => ((int)v).ToString();
+
+            if (el == null)
+            {
+                // ── Sayfa ──
+                var page = new PageScope { scope = scope, wpPreset = new WrapPanel() };
+                Section("📄 SAYFA");
+                AddPropRow2("Genişlik", MakePropTb(N(_pageWidth), v => { if (double.TryParse(v, out var w) && w >= 50) { _pageWidth = w; UpdatePageSize(); } }),
+                            "Yükseklik", MakePropTb(N(_pageHeight), v => { if (double.TryParse(v, out var h) && h >= 50) { _pageHeight = h; UpdatePageSize(); } }));
+                foreach (var (ad, w, h) in new[] { ("A4", 794d, 1123d), ("A4 Yatay", 1123d, 794d), ("A3", 1123d, 1587d), ("A5", 559d, 794d),
+                                                   ("A6", 397d, 559d), ("B5", 665d, 945d), ("Letter", 816d, 1056d), ("Legal", 816d, 1344d),
+                                                   ("80mm Termal", 302d, 600d), ("58mm Termal", 219d, 600d) })
+                    page.AddPresetButton(ad, w, h);
+                PropertiesPanel.Children.Add(page.wpPreset);
+                Row("Kenar boşluğu", MakePropTb(N(_pageMargin), v => { if (double.TryParse(v, out var m) && m >= 0) { _pageMargin = m; DrawGridLines(); } }));
+
+                Section("🖼 ARKA PLAN");
+                var bgRow = new WrapPanel();
+                bgRow.Children.Add(scope.CreateActionButton("Görsel Seç", "Arka plan görseli seç", () =>
+                {
+                    var dlg = new OpenFileDialog { Filter = "Resim Dosyaları|*.png;*.jpg;*.jpeg;*.bmp;*.gif" };
+                    if (dlg.ShowDialog() != true) return;
+                    try { _bgImageBase64 = Convert.ToBase64String(File.ReadAllBytes(dlg.FileName)); ApplyBackground(); }
+                    catch (Exception ex) { MessageBox.Show("Resim yüklenemedi: " + ex.Message); }
+                }, 90));
+                bgRow.Children.Add(scope.CreateActionButton("Kaldır", "Arka planı kaldır", () => { _bgImageBase64 = null; ApplyBackground(); }, 60));
+                PropertiesPanel.Children.Add(bgRow);
+                page.sliO = new Slider { Minimum = 0, Maximum = 1, Value = _bgOpacity };
+                page.sliO.ValueChanged += page.OnBackgroundOpacityChanged;
+                Row("Arka plan saydamlığı", page.sliO);
+
+                Section("💧 FİLİGRAN / NÜSHA");
+                page.tbWm = MakePropTb(_watermark ?? "", _ => { });
+                page.tbWm.TextChanged += page.OnWatermarkChanged;
+                Row("Filigran metni ({NUSHA} = nüsha adı)", page.tbWm);
+                page.sliWm = new Slider { Minimum = 0, Maximum = 1, Value = _watermarkOpacity };
+                page.sliWm.ValueChanged += page.OnWatermarkOpacityChanged;
+                Row("Filigran saydamlığı", page.sliWm);
+                page.tbCp = MakePropTb(_copyLabels ?? "", _ => { });
+                page.tbCp.TextChanged += page.OnCopyLabelsChanged;
+                Row("Nüsha etiketleri (virgülle: ASIL,SURET)", page.tbCp);
+
+                Section("🗄 BAŞLIK SORGUSU");
+                if (_queryLocked) scope.AddQueryInfo(!string.IsNullOrWhiteSpace(_headerQuery));
+                else
+                {
+                    var hq = new HeaderQueryScope { page = page, tbHq = MultiLine(_headerQuery ?? "", _ => { }) };
+                    hq.tbHq.TextChanged += hq.OnHeaderQueryChanged;
+                    Row("SELECT ... (@parametre kullanılabilir)", hq.tbHq);
+                }
+
+                Section("⚙ PARAMETRELER");
+                foreach (var prm in _parameters)
+                {
+                    var ps = new ParameterScope { prm = prm, page = page };
+                    var pe = new ParameterEditScope
+                    {
+                        parameterScope = ps,
+                        tbN = MakePropTb(prm.Name ?? "", _ => { }),
+                        cmbT = Combo(new[] { ("text", "Metin"), ("number", "Sayı"), ("date", "Tarih") }, t => t.Item1 == (prm.Type ?? "text")),
+                        tbD = MakePropTb(prm.Default ?? "", _ => { })
+                    };
+                    pe.tbN.TextChanged += pe.OnNameChanged;
+                    pe.cmbT.SelectionChanged += pe.OnTypeChanged;
+                    pe.tbD.TextChanged += pe.OnDefaultChanged;
+                    AddPropRow2("Ad", pe.tbN, "Varsayılan", pe.tbD);
+                    var prmRow = new WrapPanel();
+                    pe.cmbT.Width = 120; pe.cmbT.Margin = new Thickness(0, 0, 4, 4);
+                    prmRow.Children.Add(pe.cmbT);
+                    var rm = new Button { Content = "✕ Kaldır", Style = (Style)FindResource("TbBtnDanger") };
+                    rm.Click += ps.OnRemove;
+                    prmRow.Children.Add(rm);
+                    PropertiesPanel.Children.Add(prmRow);
+                }
+                PropertiesPanel.Children.Add(scope.CreateActionButton("+ Parametre", "Yeni parametre ekle", () =>
+                {
+                    _parameters.Add(new FormParam { Name = "p" + (_parameters.Count + 1) });
+                    BuildPropertiesPanel(null);
+                }, 100));
+                return;
+            }
+
+            // ── Öğe ──
+            PropertiesPanel.Children.Add(new TextBlock { Text = "◈ " + el.FieldType + "  ·  " + el.Id, FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromRgb(226, 232, 240)), Margin = new Thickness(0, 4, 0, 2) });
+            AddPropRow2("X", MakePropTb(N(el.X), scope.SetX), "Y", MakePropTb(N(el.Y), scope.SetY));
+            AddPropRow2("Genişlik", MakePropTb(N(el.W), scope.SetWidth), "Yükseklik", MakePropTb(N(el.H), scope.SetHeight));
+
+            Section("↔ SAYFAYA HİZALA");
+            var alignRow = new WrapPanel();
+            alignRow.Children.Add(scope.CreateAlignButton("⇤", "left", "Sola"));
+            alignRow.Children.Add(scope.CreateAlignButton("⇔", "hcenter", "Yatay ortala"));
+            alignRow.Children.Add(scope.CreateAlignButton("⇥", "right", "Sağa"));
+            alignRow.Children.Add(scope.CreateAlignButton("⤒", "top", "Üste"));
+            alignRow.Children.Add(scope.CreateAlignButton("↕", "vcenter", "Dikey ortala"));
+            alignRow.Children.Add(scope.CreateAlignButton("⤓", "bottom", "Alta"));
+            PropertiesPanel.Children.Add(alignRow);
+
+            scope.cmbBand = Combo(new[] { ("pageHeader", "Sayfa Üst Bandı (her sayfada)"), ("body", "Gövde"), ("pageFooter", "Sayfa Alt Bandı (her sayfada)") }, scope.IsCurrentBand);
+            scope.cmbBand.SelectionChanged += scope.OnBandChanged;
+            Row("Bant", scope.cmbBand);
+
+            Section("✎ METİN");
+            Row(el.FieldType == "barcode" || el.FieldType == "qr" ? "Değer (bağlı değilse)" : "Etiket", MakePropTb(el.Label ?? "", scope.SetLabel));
+            var font = new FontScope { scope = scope, cmbFont = new ComboBox() };
+            font.cmbFont.Items.Add(new ComboBoxItem { Content = "(varsayılan)", IsSelected = string.IsNullOrEmpty(el.FontFamily) });
+            foreach (var f in FormOutputRenderer.Fonts)
+                font.cmbFont.Items.Add(new ComboBoxItem { Content = f, Tag = f, IsSelected = f == el.FontFamily });
+            font.cmbFont.SelectionChanged += font.OnFontChanged;
+            AddPropRow2("Yazı tipi", font.cmbFont, "Boyut", MakePropTb(el.FontSize.ToString(), scope.SetFontSize));
+            var styleRow = new WrapPanel();
+            styleRow.Children.Add(scope.CreateStyleToggle("B", el.Bold, scope.SetBold, FontStyles.Normal));
+            styleRow.Children.Add(scope.CreateStyleToggle("I", el.Italic, scope.SetItalic, FontStyles.Italic));
+            styleRow.Children.Add(scope.CreateStyleToggle("U", el.Underline, scope.SetUnderline, FontStyles.Normal));
+            styleRow.Children.Add(scope.CreateTextAlignButton("⯇", "left", "Sola yasla"));
+            styleRow.Children.Add(scope.CreateTextAlignButton("≡", "center", "Ortala"));
+            styleRow.Children.Add(scope.CreateTextAlignButton("⯈", "right", "Sağa yasla"));
+            styleRow.Children.Add(scope.CreateTextAlignButton("☰", "justify", "İki yana yasla"));
+            PropertiesPanel.Children.Add(styleRow);
+            Row("Yazı rengi (#RRGGBB)", MakePropTb(ColorToHex(el.ForeColor), scope.SetForeColor));
+
+            Section("🔗 VERİ");
+            if (el.FieldType == "barcode")
+            {
+                var bc = new BarcodeScope { scope = scope, cmbBt = Combo(new[] { ("code128", "Code 128"), ("ean13", "EAN-13"), ("ean8", "EAN-8"), ("upca", "UPC-A"), ("code39", "Code 39"), ("itf", "ITF") }, scope.IsCurrentBarcodeType) };
+                bc.cmbBt.SelectionChanged += bc.OnBarcodeTypeChanged;
+                Row("Barkod tipi", bc.cmbBt);
+                Row("Bağlı alan", MakePropTb(el.Binding ?? "", scope.SetBarcodeBinding));
+            }
+            else if (el.FieldType != "table" && el.FieldType != "formula" && el.FieldType != "hr" && el.FieldType != "image"
+                     && el.FieldType != "subreport" && el.FieldType != "kdvsummary")
+                Row(el.FieldType == "summary" ? "Detay kolonu" : "Bağlı alan", MakePropTb(el.Binding ?? "", scope.SetBinding));
+            if (el.Binding != null || el.BindTable != null)
+            {
+                var unbind = new Button { Content = "✕ Bağlantıyı kaldır  (" + el.BindTable + "·" + el.Binding + ")", Style = (Style)FindResource("TbBtn") };
+                unbind.Click += scope.OnUnbind;
+                PropertiesPanel.Children.Add(unbind);
+            }
+            if (el.FieldType is "text" or "number" or "date" or "textarea" or "select")
+            {
+                var req = new CheckBox { Content = "Zorunlu", IsChecked = el.Required, Foreground = gray, Margin = new Thickness(0, 4, 0, 4) };
+                req.Checked += scope.OnRequiredChecked;
+                req.Unchecked += scope.OnRequiredUnchecked;
+                PropertiesPanel.Children.Add(req);
+            }
+            if (el.FieldType is "number" or "summary" or "formula" or "text" or "statictext")
+            {
+                var fmt = new FormatScope
+                {
+                    scope = scope, fmtPreview = new TextBlock { Foreground = gray, FontSize = 10 },
+                    cmbFmt = Combo(new[] { ("", "Yok"), ("money", "Para (₺)"), ("number2", "Ondalık (2)"), ("number0", "Tam sayı"), ("percent", "Yüzde"), ("date", "Tarih"), ("datetime", "Tarih + Saat") }, scope.IsCurrentFormat)
+                };
+                fmt.cmbFmt.SelectionChanged += fmt.OnFormatChanged;
+                Row("Biçim", fmt.cmbFmt);
+                fmt.UpdatePreview();
+                PropertiesPanel.Children.Add(fmt.fmtPreview);
+            }
+            if (el.FieldType == "summary")
+            {
+                var agg = new AggregateScope { scope = scope, cmbAgg = Combo(new[] { ("sum", "Toplam"), ("avg", "Ortalama"), ("count", "Adet") }, scope.IsCurrentAggregate) };
+                agg.cmbAgg.SelectionChanged += agg.OnAggregateChanged;
+                Row("Özet işlevi", agg.cmbAgg);
+            }
+            if (el.FieldType == "moneywords")
+            {
+                var cur = new CurrencyScope { scope = scope, cmbCur = Combo(new[] { ("TL", "TL"), ("USD", "USD"), ("EUR", "EUR") }, c => c.Item1 == (el.Currency ?? "TL")) };
+                cur.cmbCur.SelectionChanged += cur.OnCurrencyChanged;
+                Row("Para birimi", cur.cmbCur);
+            }
+            if (el.FieldType == "formula")
+            {
+                var ex = new ExpressionScope { scope = scope, exPrev = new TextBlock { Foreground = gray, FontSize = 10, TextWrapping = TextWrapping.Wrap }, tbEx = MultiLine(el.Expression ?? "", _ => { }) };
+                ex.tbEx.TextChanged += ex.OnExpressionChanged;
+                Row("İfade (ör. tutar * oran, IF(a>b,'x','y'), ROUND(x,2))", ex.tbEx);
+                ex.UpdatePreview();
+                PropertiesPanel.Children.Add(ex.exPrev);
+            }
+            if (el.FieldType == "table")
+            {
+                Row("Kolonlar (Başlık=alan, virgülle; * = otomatik)", MultiLine(el.TableColumns ?? "", scope.SetTableColumns));
+                Row("Veri kaynağı (tablo adı veya SELECT)", MultiLine(el.DataSource ?? "", scope.SetDataSource));
+                AddPropRow2("Örnek satır", MakePropTb(el.RowCount.ToString(), scope.SetRowCount), "Grupla", MakePropTb(el.GroupBy ?? "", scope.SetGroupBy));
+            }
+            if (el.FieldType == "subreport")
+                Row("Alt-rapor şablonu", MakePropTb(el.SubReport ?? "", scope.SetSubReport));
+            if (el.FieldType == "image")
+            {
+                var imgRow = new WrapPanel();
+                var pick = new Button { Content = "Resim Seç", Style = (Style)FindResource("TbBtn") };
+                pick.Click += scope.OnPickImage;
+                imgRow.Children.Add(pick);
+                if (!string.IsNullOrEmpty(el.ImageData))
+                {
+                    var clr = new Button { Content = "Kaldır", Style = (Style)FindResource("TbBtn") };
+                    clr.Click += scope.OnClearImage;
+                    imgRow.Children.Add(clr);
+                }
+                PropertiesPanel.Children.Add(imgRow);
+            }
+
+            Section("◐ KOŞUL");
+            Row("Görünürlük koşulu (boş = her zaman)", MakePropTb(el.VisibleWhen ?? "", scope.SetVisibleWhen));
+            var cond = new ConditionScope { scope = scope, cmbOp = Combo(new[] { ("", "Yok"), ("<", "<"), (">", ">"), ("<=", "<="), (">=", ">="), ("==", "=="), ("!=", "!=") }, scope.IsCurrentCondOp) };
+            cond.cmbOp.SelectionChanged += cond.OnCondOpChanged;
+            AddPropRow2("Renk koşulu", cond.cmbOp, "Değer", MakePropTb(el.CondValue ?? "", scope.SetCondValue));
+            Row("Koşul rengi", MakePropTb(ColorToHex(el.CondColor), scope.SetCondColor));
+
+            Section("⬍ KATMAN / KİLİT");
+            var layerRow = new WrapPanel();
+            layerRow.Children.Add(scope.CreateActionButton("Öne Al", "En öne getir", BringToFront, 66));
+            layerRow.Children.Add(scope.CreateActionButton("Arkaya", "En arkaya gönder", SendToBack, 66));
+            layerRow.Children.Add(scope.CreateActionButton(el.Locked ? "🔓 Aç" : "🔒 Kilitle", "Kilitle / kilidi aç", scope.ToggleLock, 86));
+            PropertiesPanel.Children.Add(layerRow);
+
+            var del = new Button { Content = "🗑 Sil", Style = (Style)FindResource("TbBtnDanger"), Margin = new Thickness(0, 12, 0, 0) };
+            del.Click += scope.OnDelete;
+            PropertiesPanel.Children.Add(del);
+        }
+
         private sealed partial class bga
         {
+            internal FormDesignerWindow snj;
+            internal FormElement el;
+            internal ComboBox cmbBand;
+
             /// <summary>
             /// Adds a read-only note to the properties panel about the report's query. The text
             /// depends only on whether a query exists; the query itself is not shown.

@@ -132,6 +132,12 @@ namespace alvatix
                 string fieldType = SqlTypeToFieldType(col.ColType);
                 AddElement(fieldType, Snap(pos.X), Snap(pos.Y), col.Column, col.Column, col.Table);
             }
+            // Bırakılan tablo/view: detay bandı olur; veri kaynağı tablo adı, kolonlar ilk satırdan (*).
+            else if (e.Data.GetData(typeof(DBTableDrag)) is DBTableDrag tbl)
+            {
+                AddElement("table", Snap(pos.X), Snap(pos.Y), tbl.Table, null, tbl.Table, 700, 120);
+                if (_selectedEl != null) { _selectedEl.DataSource = tbl.Table; _selectedEl.TableColumns = "*"; RenderElement(_selectedEl); }
+            }
         }
 
         // ── SQL Query Builder ─────────────────────────────────────

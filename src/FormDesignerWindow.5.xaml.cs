@@ -92,11 +92,10 @@ namespace alvatix
             bool hasProvider = EvrakVeriSaglayici.HasProvider(evrakTipi);
             string headerQuery = _headerQuery ?? "";
 
-            // Only the first grid, or the first button whose Options is "Sorgula", is used as the
-            // detail source.
+            // Only the first table element with a data source is used as the detail source (the same
+            // rule as FormTemplateStore.LoadDataAsync).
             FormElement control = _elements.FirstOrDefault(x =>
-                x.FieldType == "DataGridView" ||
-                (x.FieldType == "Button" && x.Options == "Sorgula"));
+                x.FieldType == "table" && !string.IsNullOrWhiteSpace(x.DataSource));
 
             // Tasarımda başlık SQL'i veya detay tablosu varsa canlı veri
             bool canliVeri = !string.IsNullOrWhiteSpace(headerQuery) || control != null;
@@ -162,13 +161,13 @@ namespace alvatix
                         return;
                     }
                     // Sağlayıcı sonuçlarını parametrelerlerle birleştir
-                    var merged = new Dictionary<string, object?>(result.Value.Master,
+                    var merged = new Dictionary<string, object?>(result.Value.baslik,
                         System.StringComparer.OrdinalIgnoreCase);
                     foreach (var kv in userParams)
                         if (!merged.ContainsKey(kv.Key)) merged[kv.Key] = kv.Value;
 
                     previewVars = merged;
-                    previewDetails = result.Value.Details;
+                    previewDetails = result.Value.satirlar;
                 }
                 catch (Exception ex)
                 { WpfMessageBox.Show("Sağlayıcı hatası: " + ex.Message); return; }
@@ -267,8 +266,8 @@ namespace alvatix
                     TxtTemplateName.Text.Trim(),
                     (CmbEvrakTipi.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "genel",
                     _version);
-                string html = FormRenderEngine.Build(schema, previewVars, previewDetails);
-                var win = new FormLivePreviewWindow(html) { Owner = this };
+                var doc = FormRenderEngine.Build(schema, previewVars, previewDetails);
+                var win = new FormLivePreviewWindow(doc) { Owner = this };
                 win.Show();
             }
             catch (Exception ex)

@@ -356,25 +356,25 @@ public partial class FormDesignerWindow : Window
 
         Section("↔ BİRBİRİNE HİZALA");
         var alignRow = new WrapPanel();
-        alignRow.Children.Add(skn("⇤", "Sola", () => AlignMulti("left"), 30));
-        alignRow.Children.Add(skn("⇔", "Yatay ortala", () => AlignMulti("hcenter"), 30));
-        alignRow.Children.Add(skn("⇥", "Sağa", () => AlignMulti("right"), 30));
-        alignRow.Children.Add(skn("⤒", "Üste", () => AlignMulti("top"), 30));
-        alignRow.Children.Add(skn("↕", "Dikey ortala", () => AlignMulti("vcenter"), 30));
-        alignRow.Children.Add(skn("⤓", "Alta", () => AlignMulti("bottom"), 30));
+        alignRow.Children.Add(CreateToolButton("⇤", "Sola", () => AlignMulti("left"), 30));
+        alignRow.Children.Add(CreateToolButton("⇔", "Yatay ortala", () => AlignMulti("hcenter"), 30));
+        alignRow.Children.Add(CreateToolButton("⇥", "Sağa", () => AlignMulti("right"), 30));
+        alignRow.Children.Add(CreateToolButton("⤒", "Üste", () => AlignMulti("top"), 30));
+        alignRow.Children.Add(CreateToolButton("↕", "Dikey ortala", () => AlignMulti("vcenter"), 30));
+        alignRow.Children.Add(CreateToolButton("⤓", "Alta", () => AlignMulti("bottom"), 30));
         PropertiesPanel.Children.Add(alignRow);
 
         Section("⇹ EŞİT DAĞIT (3+ öğe)");
         var distRow = new WrapPanel();
-        distRow.Children.Add(skn("↔ Yatay", "Yatay eşit dağıt", () => DistributeMulti(true), 78));
-        distRow.Children.Add(skn("↕ Dikey", "Dikey eşit dağıt", () => DistributeMulti(false), 78));
+        distRow.Children.Add(CreateToolButton("↔ Yatay", "Yatay eşit dağıt", () => DistributeMulti(true), 78));
+        distRow.Children.Add(CreateToolButton("↕ Dikey", "Dikey eşit dağıt", () => DistributeMulti(false), 78));
         PropertiesPanel.Children.Add(distRow);
 
         Section("⬍ KATMAN / KİLİT");
         var layerRow = new WrapPanel();
-        layerRow.Children.Add(skn("Öne Al", "En öne getir", BringToFront, 66));
-        layerRow.Children.Add(skn("Arkaya", "En arkaya gönder", SendToBack, 66));
-        layerRow.Children.Add(skn(_selection.Any(x => !x.Locked) ? "🔒 Kilitle" : "🔓 Aç", "Kilitle / kilidi aç", ToggleLockSelection, 86));
+        layerRow.Children.Add(CreateToolButton("Öne Al", "En öne getir", BringToFront, 66));
+        layerRow.Children.Add(CreateToolButton("Arkaya", "En arkaya gönder", SendToBack, 66));
+        layerRow.Children.Add(CreateToolButton(_selection.Any(x => !x.Locked) ? "🔒 Kilitle" : "🔓 Aç", "Kilitle / kilidi aç", ToggleLockSelection, 86));
         PropertiesPanel.Children.Add(layerRow);
 
         // Delete

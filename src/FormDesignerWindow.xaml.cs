@@ -132,7 +132,7 @@ namespace alvatix
             double x = Snap(p.X), y = Snap(p.Y);
 
             // Veritabani tablo/kolon surukleme durumu
-            if (e.Data.GetDataPresent(typeof(DBColDrag)))
+            if (e.Data.GetDataPresent(typeof(DBColDrag)) || e.Data.GetDataPresent(typeof(DBTableDrag)))
             {
                 DesignCanvas_Drop_DB(e, p);
                 return;
@@ -283,6 +283,23 @@ namespace alvatix
             DesignCanvas.Children.Add(elBorder);
         }
 
+        // Köşe tutamacı: Tag "_resizer_<yön>" — El_MouseDown yönü son '_' sonrasından okur,
+        // UpdateSelectionVisuals yalnız tek seçili öğede gösterir.
+        void AddResizeHandle(Grid wrapper, HorizontalAlignment h, VerticalAlignment v, Cursor cursor, string dir)
+        {
+            wrapper.Children.Add(new Border
+            {
+                Width = 8, Height = 8,
+                Background = new SolidColorBrush(Color.FromRgb(108,99,255)),
+                BorderBrush = Brushes.White, BorderThickness = new Thickness(1),
+                HorizontalAlignment = h, VerticalAlignment = v,
+                Margin = new Thickness(-4),
+                Cursor = cursor,
+                Tag = "_resizer_" + dir,
+                Visibility = Visibility.Collapsed,
+            });
+        }
+
         UIElement MakeInputField(FormElement el, string placeholder)
         {
             var sp = new StackPanel();
@@ -338,8 +355,8 @@ namespace alvatix
             var tb = new TextBlock { Text = el.Binding != null
                                               ? FormOutputRenderer.DesignBoundText(el)
                                               : el.Label, TextWrapping = TextWrapping.Wrap };
-            // boldDef: true makes bold the default styling for both headers and static text.
-            FormOutputRenderer.StyleText(tb, el, boldDef: true);
+            // Headers start with Bold set (AddElement), so the element's own style decides.
+            FormOutputRenderer.StyleText(tb, el);
             return tb;
         }
 
@@ -348,7 +365,7 @@ namespace alvatix
             var tb = new TextBlock { Text = el.Binding != null
                                               ? FormOutputRenderer.DesignBoundText(el)
                                               : el.Label, TextWrapping = TextWrapping.Wrap };
-            FormOutputRenderer.StyleText(tb, el, boldDef: true);
+            FormOutputRenderer.StyleText(tb, el);
             return tb;
         }
 

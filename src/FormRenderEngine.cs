@@ -690,8 +690,8 @@ namespace alvatix
                     // The key is the rate as text, so 18 and 18.0 would produce separate lines if
                     // they are stored differently.
                     string key = "%" + FormExpr.ToStr(kdv);
-                    double matrah = Num(Get(d, "matrah") ?? Get(d, "tutar"));
-                    double kdvTutar = Num(Get(d, "kdv_tutari") ?? Get(d, "vergi"));
+                    double matrah = Num(Get(d, "matrah") ?? Get(d, "net_tutar") ?? Get(d, "tutar"));
+                    double kdvTutar = Num(Get(d, "kdv_tutari") ?? Get(d, "kdv_tutar") ?? Get(d, "vergi"));
                     (double Matrah, double Kdv) cur = groups.TryGetValue(key, out var x) ? x : (0d, 0d);
                     groups[key] = (cur.Matrah + matrah, cur.Kdv + kdvTutar);
                 }
