@@ -39,14 +39,15 @@ namespace alvatix
 
         /// <summary>
         /// Tries invariant parsing first and then a comma-decimal form: "1.234,5" fails the first
-        /// pass, becomes "1234.5" and gives 1234.5. Anything unparseable, and non-string objects,
-        /// become 0.
+        /// pass, becomes "1234.5" and gives 1234.5. Other numeric types (SQL decimal, int, ...)
+        /// convert directly; anything unparseable, and other objects, become 0.
         /// </summary>
         public static double ToNum(object? v)
         {
             if (v == null) return 0;
             if (v is double d) return d;
             if (v is bool b) return b ? 1 : 0;
+            if (IsOtherNum(v)) return Convert.ToDouble(v, CultureInfo.InvariantCulture);
             if (v is not string str) return 0;
             string s = str.Trim();
             if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double r)) return r;
@@ -55,17 +56,20 @@ namespace alvatix
         }
 
         /// <summary>
-        /// Strings are false only when empty, "0" or "false" in any case; any other non-null object
-        /// is true.
+        /// Strings are false only when empty, "0" or "false" in any case; numbers are false only when
+        /// zero; any other non-null object is true.
         /// </summary>
         public static bool ToBool(object? v)
         {
             if (v == null) return false;
             if (v is bool b) return b;
             if (v is double d) return d != 0;
+            if (IsOtherNum(v)) return ToNum(v) != 0;
             if (v is string s) return !string.IsNullOrEmpty(s) && s != "0" && !s.Equals("false", StringComparison.OrdinalIgnoreCase);
             return true;
         }
+
+        private static bool IsOtherNum(object v) => v is decimal or float or int or long or short or byte or sbyte or uint or ulong or ushort;
 
         public static string ToStr(object? v)
         {
@@ -133,7 +137,7 @@ namespace alvatix
                 if (op == "") return left;
                 var right = ParseAdd();
                 double ln = ToNum(left), rn = ToNum(right);
-                // Equality compares numerically only when both sides are double or bool. If a
+                // Equality compares numerically only when both sides are numbers or bool. If a
                 // string is involved it compares text, so "5" == 5.0 compares "5" with "5" and is
                 // true, while "5.0" == 5 is false.
                 bool numCmp = IsNumLike(left) && IsNumLike(right);
@@ -330,7 +334,7 @@ namespace alvatix
                 return null;
             }
 
-            private static bool IsNumLike(object? v) => v is double or bool;
+            private static bool IsNumLike(object? v) => v is double or bool || (v != null && IsOtherNum(v));
             private char Peek(int n) => _i + n < _s.Length ? _s[_i + n] : '\0';
         }
     }

@@ -54,9 +54,9 @@ public static class RakamToYazi
             int display = int.Parse(lira[j], System.Globalization.CultureInfo.InvariantCulture);
             sbMain.Append(Yuzler[(display / 100) % 10]).Append(' ');
             sbMain.Append(Onlar[(display / 10) % 10]).Append(' ');
-            // Turkish says "Bin" rather than "Bir Bin", so the ones digit is dropped for the
-            // thousands group of 1000 to 1999.
-            if (!(mainInt >= 1000 && mainInt < 2000 && i - j == 1) || display > 1)
+            // Turkish says "Bin" rather than "Bir Bin", so the ones digit is dropped when the
+            // thousands group is exactly 1 (1 000, 1 001 000, ...).
+            if (!(display == 1 && i - j == 1))
                 sbMain.Append(Birler[display % 10]).Append(' ');
             // The unit word is written for a nonzero group, and "Lira" for the last group only
             // when the whole part is nonzero.
@@ -83,6 +83,7 @@ public static class RakamToYazi
         if (eksi != "" && kurus <= 0)
             ret = eksi + ret;
 
-        return ret.Trim();
+        // Empty digit words leave runs of spaces ("Yüz   Lira"); they are collapsed to one.
+        return System.Text.RegularExpressions.Regex.Replace(ret, " {2,}", " ").Trim();
     }
 }

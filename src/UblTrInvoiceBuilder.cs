@@ -709,9 +709,8 @@ public static class UblTrInvoiceBuilder
             var l = lines[i];
             H("InvoiceLine");
             F("ID", (i + 1).ToString(CultureInfo.InvariantCulture));
-            // Only & is escaped in the line note. Other markup characters pass through as they
-            // are.
-            F("Note", (l.Aciklama ?? "").Replace("&", "&amp;"));
+            // The line note is escaped like the header notes (and the other builders' line notes).
+            F("Note", Esc(l.Aciklama ?? ""));
             F("InvoicedQuantity", Num(l.Miktar), attrs: $"unitCode=\"{l.Birim}\"");
             // The line amount is net of all three discounts, matching the taxable bases used
             // above.
