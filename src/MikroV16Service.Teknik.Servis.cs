@@ -100,14 +100,14 @@ public partial class TechnicalService
             cmd.Parameters.AddWithValue("@uid", kullaniciId);
             var result = await cmd.ExecuteScalarAsync().ConfigureAwait(false);
             if (result == null || result == DBNull.Value) return 0;
-            // The permission JSON is expected to hold TeknikServis.GorebilecegiServisTuru as a
-            // number or numeric string; anything else, including malformed JSON or a query error,
-            // yields 0.
+            // The permission JSON holds TeknikServis.Servis (0 all, 1 own, 2 none; written by
+            // UserSettingsWindow) as a number or numeric string; anything else, including
+            // malformed JSON or a query error, yields 0.
             using var doc = JsonDocument.Parse(result.ToString() ?? "{}");
             var root = doc.RootElement;
             if (root.TryGetProperty("TeknikServis", out var ts) && ts.ValueKind == JsonValueKind.Object)
             {
-                if (ts.TryGetProperty("GorebilecegiServisTuru", out var gt))
+                if (ts.TryGetProperty("Servis", out var gt))
                 {
                     if (gt.ValueKind == JsonValueKind.Number) return gt.GetInt32();
                     if (gt.ValueKind == JsonValueKind.String && int.TryParse(gt.GetString(), out var n)) return n;

@@ -342,11 +342,26 @@ public partial class TechnicalService
             yorumlar = yorumlarData,
             loglar = loglarData
         };
+    }
 
-        static string GetRowStr(Dictionary<string, object?> row, string key)
-            => row.GetValueOrDefault(key)?.ToString() ?? "";
+    static string GetRowStr(Dictionary<string, object?> row, string key)
+        => row.GetValueOrDefault(key)?.ToString() ?? "";
 
-        static int GetRowInt(Dictionary<string, object?> row, string key)
-            => int.TryParse(row.GetValueOrDefault(key)?.ToString(), out var value) ? value : 0;
+    static int GetRowInt(Dictionary<string, object?> row, string key)
+        => int.TryParse(row.GetValueOrDefault(key)?.ToString(), out var value) ? value : 0;
+
+    // A stock row that was not found reads as "".
+    static string GetStokStr(Dictionary<string, object?>? row, string key)
+        => row == null ? "" : GetRowStr(row, key);
+
+    static string RowDate(Dictionary<string, object?> row, string key)
+        => FormatHelper.GetDate(row.GetValueOrDefault(key) as DateTime?);
+
+    static double RowDouble(Dictionary<string, object?> row, string key)
+    {
+        var v = row.GetValueOrDefault(key);
+        if (v == null) return 0;
+        try { return Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture); }
+        catch { return 0; }
     }
 }

@@ -37,22 +37,22 @@ namespace alvatix
 
             while (await rd.ReadAsync().ConfigureAwait(false))
             {
-                int harTip = (int)GetRdrDouble(rd, "sip_harekettipi");
+                int harTip = (int)GetDbl(rd, "sip_harekettipi");
                 string cinsi = "", birim = "", isim = "";
-                if (harTip == 0) { cinsi = "Stok"; birim = GetRdrString(rd, "sto_birim1_ad"); isim = GetRdrString(rd, "sto_isim"); }
-                else if (harTip == 1) { cinsi = "Hizmet"; birim = GetRdrString(rd, "hiz_birim_ad"); isim = GetRdrString(rd, "hiz_isim"); }
-                else if (harTip == 2) { cinsi = "Masraf"; birim = GetRdrString(rd, "his_birim_ad"); isim = GetRdrString(rd, "his_isim"); }
-                else if (harTip == 3) { cinsi = "Demirbaş"; birim = GetRdrString(rd, "dem_birim"); isim = GetRdrString(rd, "dem_isim"); }
+                if (harTip == 0) { cinsi = "Stok"; birim = GetStr(rd, "sto_birim1_ad"); isim = GetStr(rd, "sto_isim"); }
+                else if (harTip == 1) { cinsi = "Hizmet"; birim = GetStr(rd, "hiz_birim_ad"); isim = GetStr(rd, "hiz_isim"); }
+                else if (harTip == 2) { cinsi = "Masraf"; birim = GetStr(rd, "his_birim_ad"); isim = GetStr(rd, "his_isim"); }
+                else if (harTip == 3) { cinsi = "Demirbaş"; birim = GetStr(rd, "dem_birim"); isim = GetStr(rd, "dem_isim"); }
 
-                double miktar = GetRdrDouble(rd, "sip_miktar");
-                double bFiyat = GetRdrDouble(rd, "sip_b_fiyat");
+                double miktar = GetDbl(rd, "sip_miktar");
+                double bFiyat = GetDbl(rd, "sip_b_fiyat");
                 double tutar = (miktar != 0 && bFiyat != 0) ? miktar * bFiyat : 0;
 
-                double isk1 = GetRdrDouble(rd, "sip_iskonto_1");
-                double isk2 = GetRdrDouble(rd, "sip_iskonto_2");
-                double isk3 = GetRdrDouble(rd, "sip_iskonto_3");
-                double isk4 = GetRdrDouble(rd, "sip_iskonto_4");
-                double isk5 = GetRdrDouble(rd, "sip_iskonto_5");
+                double isk1 = GetDbl(rd, "sip_iskonto_1");
+                double isk2 = GetDbl(rd, "sip_iskonto_2");
+                double isk3 = GetDbl(rd, "sip_iskonto_3");
+                double isk4 = GetDbl(rd, "sip_iskonto_4");
+                double isk5 = GetDbl(rd, "sip_iskonto_5");
 
                 double yuzde1 = 0, yuzde2 = 0, yuzde3 = 0, yuzde4 = 0, yuzde5 = 0;
                 if (isk1 != 0 && tutar > 0) { yuzde1 = isk1 * 100.0 / tutar; tutar -= isk1; }
@@ -61,21 +61,21 @@ namespace alvatix
                 if (isk4 != 0 && tutar > 0) { yuzde4 = isk4 * 100.0 / tutar; tutar -= isk4; }
                 if (isk5 != 0 && tutar > 0) { yuzde5 = isk5 * 100.0 / tutar; tutar -= isk5; }
 
-                var kdv = await GetKdvInfoAsync(conn, (int)GetRdrDouble(rd, "sip_vergi_pntr")).ConfigureAwait(false);
+                var kdv = await GetKdvInfoAsync(conn, (int)GetDbl(rd, "sip_vergi_pntr")).ConfigureAwait(false);
                 grid.Add(new
                 {
-                    gridId = GetRdrString(rd, "sip_Guid"),
+                    gridId = GetStr(rd, "sip_Guid"),
                     cinsi,
-                    barkod = GetRdrString(rd, "sto_barkod"),
-                    kod = GetRdrString(rd, "sip_stok_kod"),
+                    barkod = GetStr(rd, "sto_barkod"),
+                    kod = GetStr(rd, "sip_stok_kod"),
                     isim,
                     birim,
                     miktar,
                     teslim = miktar,
-                    teslimTarih = GetRdrDateStr(rd, "sip_teslim_tarih"),
+                    teslimTarih = GetStr(rd, "sip_teslim_tarih"),
                     bfiyat = bFiyat,
                     kdv = kdv,
-                    dvergi = GetRdrDouble(rd, "sip_vergi"),
+                    dvergi = GetDbl(rd, "sip_vergi"),
                     isk1,
                     yuzde1 = yuzde1.ToString("0.00"),
                     isk2,
@@ -86,16 +86,16 @@ namespace alvatix
                     yuzde4 = yuzde4.ToString("0.00"),
                     isk5,
                     yuzde5 = yuzde5.ToString("0.00"),
-                    dtutari = GetRdrDouble(rd, "sip_tutar"),
-                    aciklama = GetRdrString(rd, "sip_aciklama"),
-                    teklif = GetRdrString(rd, "sip_teklif_uid"),
+                    dtutari = GetDbl(rd, "sip_tutar"),
+                    aciklama = GetStr(rd, "sip_aciklama"),
+                    teklif = GetStr(rd, "sip_teklif_uid"),
                     gridInc = 0
                 });
 
-                doviz = (int)GetRdrDouble(rd, "sip_cari_grupno");
-                depo = (int)GetRdrDouble(rd, "sip_depono");
-                sorumlulukMerkezi = (int)GetRdrDouble(rd, "sip_cari_sormerk");
-                dovizKuru = doviz == 0 ? 1 : GetRdrDouble(rd, "sip_doviz_kuru");
+                doviz = (int)GetDbl(rd, "sip_cari_grupno");
+                depo = (int)GetDbl(rd, "sip_depono");
+                sorumlulukMerkezi = (int)GetDbl(rd, "sip_cari_sormerk");
+                dovizKuru = doviz == 0 ? 1 : GetDbl(rd, "sip_doviz_kuru");
             }
 
             var ucretlendirme = new

@@ -231,7 +231,7 @@ namespace alvatix
                     eldenmiktar = GetDbl(rd, "eldeki_miktar"),
                     lotNo = partiLotStr,
                     tevkifatid = GetInt(rd, "sip_Tevkifat_turu"),
-                    atarih = GetAnyStr(rd, "sip_teslim_tarih"),
+                    atarih = GetStr(rd, "sip_teslim_tarih"),
                     birimfiyat = birimFi,
                     tutar = birimFi * GetDbl(rd, "sip_miktar"),
                     alisFi = alisFi,
@@ -241,7 +241,7 @@ namespace alvatix
                     durum1 = durum1,
                     detay_takip = detayTakip,
                     vergi = kdvInfo,
-                    sip_masvergi = GetAnyStr(rd, "sip_masvergi"),
+                    sip_masvergi = GetStr(rd, "sip_masvergi"),
                     sip_vergi = GetDbl(rd, "sip_vergi"),
                     iskonto1 = GetDbl(rd, "sip_iskonto_1"),
                     iskonto2 = GetDbl(rd, "sip_iskonto_2"),
@@ -273,9 +273,9 @@ namespace alvatix
                     depoKodu = GetInt(rd, "depo_kodu"),
                     otvToplam = GetDbl(rd, "sip_otvtutari"),
                     otvUygula = 0,
-                    stOtvUygula = GetAnyStr(rd, "sto_otvuygulama"),
+                    stOtvUygula = GetStr(rd, "sto_otvuygulama"),
                     stOtvTutar = GetDbl(rd, "sto_otvtutar"),
-                    stOtvBirim = GetAnyStr(rd, "sto_otvbirimi"),
+                    stOtvBirim = GetStr(rd, "sto_otvbirimi"),
                     option12 = 0,
                     depo_isim = 0
                 });
@@ -286,10 +286,10 @@ namespace alvatix
                 createUser = GetStr(rd, "sip_create_user");
                 evrakSeriOut = GetStr(rd, "sip_evrakno_seri");
                 evrakSiraOut = GetStr(rd, "sip_evrakno_sira");
-                tarihOut = GetAnyStr(rd, "sip_tarih");
-                teslimTarihiOut = GetAnyStr(rd, "sip_teslim_tarih");
+                tarihOut = GetStr(rd, "sip_tarih");
+                teslimTarihiOut = GetStr(rd, "sip_teslim_tarih");
                 belgeNoOut = GetStr(rd, "sip_belgeno");
-                belgeTarihiOut = GetAnyStr(rd, "sip_belge_tarih");
+                belgeTarihiOut = GetStr(rd, "sip_belge_tarih");
                 odemePlaniOut = string.IsNullOrEmpty(GetStr(rd, "sip_opno")) ? "0" : GetStr(rd, "sip_opno");
                 sorumluOut = GetStr(rd, "cari_per_kod");
                 teslimTuruOut = GetStr(rd, "sip_teslimturu");
@@ -299,7 +299,7 @@ namespace alvatix
                 // The rate shown for the header is forced to 1.0 when sip_cari_grupno is 0,
                 // otherwise the raw rate of the last line, which may itself be 0.
                 dovizKuruOut = dovizOut == 0 ? 1.0 : p;
-                gecerlilikOut = GetAnyStr(rd, "sip_gecerlilik_tarihi");
+                gecerlilikOut = GetStr(rd, "sip_gecerlilik_tarihi");
                 sormMerkOut = GetStr(rd, "sorm_kodu");
                 projeOut = GetStr(rd, "proje_kodu");
                 depoOut = GetStr(rd, "depo_kodu");

@@ -87,8 +87,8 @@ public partial class TechnicalService
         }
 
         var ekParams = new List<SqlParameter> { new SqlParameter("@id", id) };
-        // singleMode limits the shared list query to the one job selected by the @id filter.
-        return await FetchServislerListeRowsAsync(conn, "CALDEVAN_istak.id = @id", ekParams, singleMode: true).ConfigureAwait(false);
+        // The shared list query, limited to the one job by the @id filter, in the list's shape.
+        return await FetchServislerListeRowsAsync(conn, "CALDEVAN_istak.id = @id", ekParams, includeAnaCari: true).ConfigureAwait(false);
     }
     
     /// <summary>
@@ -386,7 +386,7 @@ public partial class TechnicalService
     /// <summary>
     /// Returns the responsibility-centre codes the user may see, or null. Null means no filter
     /// applies and covers several cases: a user id that is not positive, no active permission row,
-    /// JSON without SormMerkGenel.gorebilecegiMerkezler as an array, a list with only blank
+    /// JSON without GorebilecegiSorumlulukMerkezleri.Kodlar as an array, a list with only blank
     /// entries, or any parse or query error.
     /// </summary>
     private static async Task<List<string>> GetSormMerkGorebilecegiListesiAsync(SqlConnection conn, int kullaniciId)
@@ -401,9 +401,9 @@ public partial class TechnicalService
             // A null value is parsed as "{}", which has no matching property, so the result is
             // null.
             using var doc = System.Text.Json.JsonDocument.Parse(veri.ToString() ?? "{}");
-            if (doc.RootElement.TryGetProperty("SormMerkGenel", out var sM) &&
+            if (doc.RootElement.TryGetProperty("GorebilecegiSorumlulukMerkezleri", out var sM) &&
                 sM.ValueKind == System.Text.Json.JsonValueKind.Object &&
-                sM.TryGetProperty("gorebilecegiMerkezler", out var arr) &&
+                sM.TryGetProperty("Kodlar", out var arr) &&
                 arr.ValueKind == System.Text.Json.JsonValueKind.Array)
             {
                 var list = new List<string>();
@@ -431,7 +431,7 @@ public partial class TechnicalService
     {
         using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync();
-        // Kullanıcının yetkiler.gorebilecegiMerkezler listesi varsa sorumluluk merkezleri ona göre filtrelenir.
+        // Kullanıcının yetkiler.GorebilecegiSorumlulukMerkezleri.Kodlar listesi varsa sorumluluk merkezleri ona göre filtrelenir.
         var gorM = await GetSormMerkGorebilecegiListesiAsync(conn, kullaniciId).ConfigureAwait(false);
         string sql = @"SELECT msg_S_0078 AS som_kod, (msg_S_0078 + ' - ' + msg_S_0870) AS som_isim
                         FROM SORUMLULUK_MERKEZLERI_CHOOSE_2";

@@ -7,7 +7,7 @@ using Microsoft.Data.SqlClient;
 
 namespace alvatix
 {
-    public class TechnicalService
+    public partial class TechnicalService
     {
         private readonly string _connectionString;
 
@@ -214,6 +214,39 @@ namespace alvatix
             // offset keeps Kind Unspecified and no conversion to local time is made.
             if (DateTime.TryParse(val, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime res)) return res;
             return def;
+        }
+
+        // SqlDataReader forms of the same extractors. A column that is not in the SELECT or holds
+        // NULL gives the default; dates are written as ISO text (IsoDateTs).
+        private static object? ReaderValueTs(SqlDataReader rd, string field)
+        {
+            if (!rd.HasColumn(field)) return null;
+            var v = rd[field];
+            return v == DBNull.Value ? null : v;
+        }
+
+        private static string GetStr(SqlDataReader rd, string field, string def = "")
+        {
+            var v = ReaderValueTs(rd, field);
+            if (v == null) return def;
+            var result = v is DateTime dt ? IsoDateTs(dt) : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) ?? "";
+            return string.IsNullOrEmpty(result) ? def : result;
+        }
+
+        private static int GetInt(SqlDataReader rd, string field, int def = 0)
+        {
+            var v = ReaderValueTs(rd, field);
+            if (v == null) return def;
+            try { return (int)Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture); }
+            catch { return def; }
+        }
+
+        private static double GetDbl(SqlDataReader rd, string field, double def = 0.0)
+        {
+            var v = ReaderValueTs(rd, field);
+            if (v == null) return def;
+            try { return Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture); }
+            catch { return def; }
         }
 
         private static List<int> GetAssigneeIds(JsonElement servis)

@@ -30,13 +30,13 @@ namespace alvatix
                 for (int i = 0; i < rd.FieldCount; i++) row[rd.GetName(i)] = (rd.IsDBNull(i) ? null : rd.GetValue(i));
             }
 
-			string musteriCariKodu = RowString(row, "musteri");
+			string musteriCariKodu = GetRowStr(row, "musteri");
 			string seri = await GetServisFormSerisiAsync(conn).ConfigureAwait(false);
 			string servisNo = $"{seri}{servisId.ToString().PadLeft(8, '0')}";
 			string tarih = RowDate(row, "tarih");
 			string sonTarih = RowDate(row, "son_tarih");
-			string isTipi = WebUtility.HtmlEncode(RowString(row, "is_tipi_adi"));
-			string yapilacakIs = RowString(row, "yapilacak_is");
+			string isTipi = WebUtility.HtmlEncode(GetRowStr(row, "is_tipi_adi"));
+			string yapilacakIs = GetRowStr(row, "yapilacak_is");
 			string ad = "", tel = "", posta = "", adres = "";
 
 			if (!string.IsNullOrWhiteSpace(musteriCariKodu))
@@ -87,7 +87,7 @@ namespace alvatix
 			sozlesmeAdlari = string.IsNullOrEmpty(sozlesmeAdlari) ? "Sözleşme Yok" : sozlesmeAdlari.TrimEnd('/');
 			sozlesmeAdlari = WebUtility.HtmlEncode(sozlesmeAdlari);
 
-			string sonuc = RowString(row, "sonuc");
+			string sonuc = GetRowStr(row, "sonuc");
 
 			List<string> kullaniciAdlari = new();
 			using (SqlCommand cKns = new("SELECT kullanici_id FROM CALDEVAN_istak_kullanici WHERE is_id=@id", conn))
@@ -103,17 +103,17 @@ namespace alvatix
 			}
 			string kullanicibirlestir = WebUtility.HtmlEncode(string.Join(",", kullaniciAdlari));
 
-			string arayan = WebUtility.HtmlEncode(RowString(row, "arayan"));
-			string irtibat = WebUtility.HtmlEncode(RowString(row, "irtibat"));
+			string arayan = WebUtility.HtmlEncode(GetRowStr(row, "arayan"));
+			string irtibat = WebUtility.HtmlEncode(GetRowStr(row, "irtibat"));
 			List<ServisFormSiparisSatiri> siparisRows = new();
 
-			string seri2 = RowString(row, "evrak_seri");
-			string sira2 = RowString(row, "evrak_sira");
+			string seri2 = GetRowStr(row, "evrak_seri");
+			string sira2 = GetRowStr(row, "evrak_sira");
 			double ucretDeger = RowDouble(row, "ucret");
 
 			if (string.IsNullOrEmpty(seri2) && string.IsNullOrEmpty(sira2))
 			{
-				string utData = RowString(row, "ucretlendirme");
+				string utData = GetRowStr(row, "ucretlendirme");
 				if (!string.IsNullOrWhiteSpace(utData))
 				{
 					try
@@ -170,21 +170,21 @@ namespace alvatix
 					{
 						while (await rdOrd.ReadAsync().ConfigureAwait(false))
 						{
-							int hTip = (int)ReaderDouble(rdOrd, "sip_harekettipi");
-							string stoIsim = hTip == 0 ? ReaderString(rdOrd, "sto_isim") : ReaderString(rdOrd, "hiz_isim");
-							string stoBirim = hTip == 0 ? ReaderString(rdOrd, "sto_birim1_ad") : "ADET";
-							double sTutar = ReaderDouble(rdOrd, "sip_tutar");
-							double sVergi = ReaderDouble(rdOrd, "sip_vergi");
-							double sIsk1 = ReaderDouble(rdOrd, "sip_iskonto_1");
-							double sIsk2 = ReaderDouble(rdOrd, "sip_iskonto_2");
-							double sIsk3 = ReaderDouble(rdOrd, "sip_iskonto_3");
+							int hTip = (int)GetDbl(rdOrd, "sip_harekettipi");
+							string stoIsim = hTip == 0 ? GetStr(rdOrd, "sto_isim") : GetStr(rdOrd, "hiz_isim");
+							string stoBirim = hTip == 0 ? GetStr(rdOrd, "sto_birim1_ad") : "ADET";
+							double sTutar = GetDbl(rdOrd, "sip_tutar");
+							double sVergi = GetDbl(rdOrd, "sip_vergi");
+							double sIsk1 = GetDbl(rdOrd, "sip_iskonto_1");
+							double sIsk2 = GetDbl(rdOrd, "sip_iskonto_2");
+							double sIsk3 = GetDbl(rdOrd, "sip_iskonto_3");
 							toplamTutar += sTutar; toplamKdv += sVergi; toplamIskonto += (sIsk1 + sIsk2 + sIsk3);
 							siparisRows.Add(new ServisFormSiparisSatiri
 							{
 								StokIsmi = stoIsim, Birim = stoBirim,
-								BFiyat = ReaderDouble(rdOrd, "sip_b_fiyat"), Miktar = ReaderDouble(rdOrd, "sip_miktar"),
+								BFiyat = GetDbl(rdOrd, "sip_b_fiyat"), Miktar = GetDbl(rdOrd, "sip_miktar"),
 								Tutar = sTutar, Vergi = sVergi, Iskonto1 = sIsk1, Iskonto2 = sIsk2, Iskonto3 = sIsk3,
-								DovizCinsi = (int)ReaderDouble(rdOrd, "sip_doviz_cinsi")
+								DovizCinsi = (int)GetDbl(rdOrd, "sip_doviz_cinsi")
 							});
 						}
 					}

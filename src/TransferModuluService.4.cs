@@ -58,7 +58,7 @@ namespace alvatix
                 {
                     using var json = JsonDocument.Parse(obj.ToString() ?? "{}");
                     if (json.RootElement.TryGetProperty("TeknikServis", out var ts) && ts.ValueKind == JsonValueKind.Object &&
-                        ts.TryGetProperty("GorebilecegiServisTuru", out var gst))
+                        ts.TryGetProperty("Servis", out var gst))
                     {
                         // The setting may be stored as a number or as a numeric string; both are
                         // accepted, anything else falls through to 0.
