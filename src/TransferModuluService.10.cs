@@ -129,8 +129,9 @@ public partial class TransferModuluService
 
         var where = whereParts.Count > 0 ? "WHERE " + string.Join(" AND ", whereParts) : "";
 
-        var query = $@"SELECT tk.*, td.durum_adi, td.renk, tt.adi AS is_tipi_adi, ttr.adi AS is_turu_adi, tct.adi AS is_cagri_turu
+        var query = $@"SELECT tk.*, td.durum_adi, td.renk, tt.adi AS is_tipi_adi, ttr.adi AS is_turu_adi, tct.adi AS is_cagri_turu, pfd.deger AS fatura_durumu_deger
                 FROM CALDEVAN_transfer_kayitlari tk
+                LEFT OUTER JOIN CALDEVAN_transfer_parametreler pfd ON pfd.id = tk.fatura_durumu
                 LEFT OUTER JOIN CALDEVAN_transfer_durumlari td ON td.id = tk.durum
                 LEFT OUTER JOIN CALDEVAN_is_tipleri tt ON tt.id = tk.is_tipi
                 LEFT OUTER JOIN CALDEVAN_is_turleri ttr ON ttr.id = tk.is_turu
@@ -291,7 +292,7 @@ public partial class TransferModuluService
                 hizmet_kodu = string.IsNullOrEmpty(hizmetAdi) ? hizmetKodu : $"{hizmetKodu} - {hizmetAdi}",
                 hizmet_tipi = hizmetTipi == "stok" ? "Stok" : (hizmetTipi == "hizmet" ? "Hizmet" : ""),
                 tedarik_firma = RIntFromObj(r["calisma_tipi"]) == 1 ? "Tedarik" : "Kendimiz",
-                fatura_durum = RIntFromObj(r["fatura_durumu"]) == 0 ? "Faturasız" : "Faturalı",
+                fatura_durum = RIntFromObj(r["fatura_durumu_deger"]) == 1 ? "Faturalı" : "Faturasız",
                 tedarikci_cari = string.IsNullOrEmpty(tedarikciAdi) ? tedarikciKod : $"{tedarikciKod} - {tedarikciAdi}",
                 arac_plaka = r["arac_plaka"]?.ToString() ?? "",
                 km_baslangic = RIntFromObj(r["km_baslangic"]),

@@ -14,7 +14,7 @@ public partial class TransferModuluService
 {
     /// <summary>
     /// Returns the agenda for one date range as a flat list: transfer jobs first, then insurance
-    /// expiry entries. Returns an error pair when the user's visibility level is neither 0 nor 1.
+    /// expiry entries. Returns an error object when the user's visibility level is neither 0 nor 1.
     /// </summary>
     public async Task<object> TransferGunlukAjandaAsync(JsonElement payload)
     {
@@ -27,7 +27,7 @@ public partial class TransferModuluService
         // further down.
         int servisTuru = await GetGorebilecegiServisTuruAsync(connection, kullaniciId).ConfigureAwait(false);
         if (servisTuru != 0 && servisTuru != 1)
-            return new jd<string, string>("error", "Yetkiniz Yok");
+            return new { error = "Yetkiniz Yok" };
 
         // A missing or non-object "filters" leaves a default element whose ValueKind is Undefined,
         // so hasFilters stays false and every filter falls back to its default.

@@ -55,8 +55,8 @@ namespace alvatix
             // Zero-pads the id to eight digits, so 42 becomes "TRF00000042". Ids longer than eight
             // digits are kept whole, so the number gets longer rather than cut.
             string evrakNo    = "TRF" + servisId.ToString().PadLeft(8, '0');
-            string tarih      = TarihStr("kayit_tarih", row);
-            string sonTarih   = TarihStr("son_tarih", row);
+            string tarih      = D("kayit_tarih", row);
+            string sonTarih   = D("son_tarih", row);
             string isTipi     = System.Net.WebUtility.HtmlEncode(DStr(row, "verilen_hizmet_kod"));
             // An empty service code falls back to the label "Transfer".
             if (string.IsNullOrEmpty(isTipi)) isTipi = "Transfer";

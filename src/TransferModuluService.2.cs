@@ -398,8 +398,8 @@ public partial class TransferModuluService
         // "Diger", not as a date. "True" means the status is not 1 and no start date is set,
         // "False" means the status is not 1 and a start date exists, and "Diger" means the status
         // is 1.
-        int durum1 = RowInt("durum", 1, row);
-        bool termin1 = RowValue("baslama_tarihi", row) == null;
+        int durum1 = Vi("durum", 1, row);
+        bool termin1 = V("baslama_tarihi", row) == null;
         string baslaBitir;
         if (durum1 != 1 && termin1)
         {
@@ -433,7 +433,7 @@ public partial class TransferModuluService
             gridData = new List<object>(),
             vinScanModal = new { },
         };
-        string? ucStr = RowText("ucretlendirme_verileri", row);
+        string? ucStr = Vs("ucretlendirme_verileri", row);
         if (!string.IsNullOrWhiteSpace(ucStr))
         {
             try
@@ -458,9 +458,9 @@ public partial class TransferModuluService
 
         // This exact inline style is stripped from the three HTML fields; any other variant of the
         // attribute stays.
-        string yapilacakhtml = RowText("yapilacak_is", row).Replace("style=\"margin-left:-15px;\"", "");
-        string gncDurum = RowText("guncel_durum", row).Replace("style=\"margin-left:-15px;\"", "");
-        string sonuHtml = RowText("sonuc", row).Replace("style=\"margin-left:-15px;\"", "");
+        string yapilacakhtml = Vs("yapilacak_is", row).Replace("style=\"margin-left:-15px;\"", "");
+        string gncDurum = Vs("guncel_durum", row).Replace("style=\"margin-left:-15px;\"", "");
+        string sonuHtml = Vs("sonuc", row).Replace("style=\"margin-left:-15px;\"", "");
 
         // Text fields fall back to "", numeric fields to 0, exchange rates to 1.0 and
         // fatura_durumu to 1, so a missing column never turns into null for these.
@@ -468,60 +468,60 @@ public partial class TransferModuluService
         {
             id,
             kullaniciPanelId = id.ToString(),
-            kayitTarih = RowValue("kayit_tarih", row),
-            islemTarih = RowValue("islem_tarih", row),
-            tarih = RowValue("tarih", row),
-            sonTarih = RowValue("son_tarih", row),
-            talepTarihi = RowValue("talep_tarihi", row),
+            kayitTarih = V("kayit_tarih", row),
+            islemTarih = V("islem_tarih", row),
+            tarih = V("tarih", row),
+            sonTarih = V("son_tarih", row),
+            talepTarihi = V("talep_tarihi", row),
             baslamaTarihi = baslaBitir,
-            terminTarihi = RowValue("termin_tarihi", row),
-            musteri = RowValue("musteri", row) ?? "",
-            alinacakYer = RowValue("alinacak_yer", row) ?? "",
+            terminTarihi = V("termin_tarihi", row),
+            musteri = V("musteri", row) ?? "",
+            alinacakYer = V("alinacak_yer", row) ?? "",
             yapilacakIs = yapilacakhtml,
-            sorumlusu = RowValue("sorumlusu", row),
+            sorumlusu = V("sorumlusu", row),
             guncelDurum = gncDurum,
             sonuc = sonuHtml,
-            durum = RowValue("durum", row),
+            durum = V("durum", row),
             sorumlular = assigneeIds,
-            isTipi = RowValue("is_tipi", row),
-            islemTuru = RowValue("is_turu", row),
+            isTipi = V("is_tipi", row),
+            islemTuru = V("is_turu", row),
             firmaTuru = "",
-            bedel = RowDouble("ucret", 0.0, row),
-            kdvBedeli = RowDouble("kdv_ucreti", 0.0, row),
-            kdvDahilTutar = RowDouble("toplam_ucret", 0.0, row),
-            toplamTutar = RowDouble("toplam_ucret_try", 0.0, row),
-            carimaliyet = RowDouble("maliyet", 0.0, row),
-            karTutar = RowDouble("kar", 0.0, row),
-            toplamCarimaliyet = RowDouble("satinalma_maliyet", 0.0, row),
-            birimBedel = RowDouble("birim_ucret", 0.0, row),
-            birimMaliyet = RowDouble("birim_satinalma", 0.0, row),
-            cagri = RowValue("cagri", row),
-            arayan = RowValue("arayan", row) ?? "",
-            irtibat = RowValue("irtibat", row) ?? "",
+            bedel = Vn("ucret", 0.0, row),
+            kdvBedeli = Vn("kdv_ucreti", 0.0, row),
+            kdvDahilTutar = Vn("toplam_ucret", 0.0, row),
+            toplamTutar = Vn("toplam_ucret_try", 0.0, row),
+            carimaliyet = Vn("maliyet", 0.0, row),
+            karTutar = Vn("kar", 0.0, row),
+            toplamCarimaliyet = Vn("satinalma_maliyet", 0.0, row),
+            birimBedel = Vn("birim_ucret", 0.0, row),
+            birimMaliyet = Vn("birim_satinalma", 0.0, row),
+            cagri = V("cagri", row),
+            arayan = V("arayan", row) ?? "",
+            irtibat = V("irtibat", row) ?? "",
             ucretlendirmeVerileri = ucJson,
-            arac = RowValue("arac", row),
-            firmaKodu = RowValue("sormMerk", row),
-            km = RowValue("km", row),
-            evrakSeri = RowValue("evrak_seri", row) ?? "",
-            evrakSira = RowValue("evrak_sira", row) ?? "",
+            arac = V("arac", row),
+            firmaKodu = V("sormMerk", row),
+            km = V("km", row),
+            evrakSeri = V("evrak_seri", row) ?? "",
+            evrakSira = V("evrak_sira", row) ?? "",
             demandsData = new List<object>(),
             comments,
             logs,
-            verilenHizmetKod = RowValue("verilen_hizmet_kod", row) ?? "",
-            verilenHizmetTip = RowValue("verilen_hizmet_tip", row) ?? "",
-            faturaDurumu = RowInt("fatura_durumu", 1, row),
-            aracPlaka = RowValue("arac_plaka", row) ?? "",
-            kmBaslangic = RowInt("km_baslangic", 0, row),
-            kmBitis = RowInt("km_bitis", 0, row),
-            hizmetGunSayisi = RowInt("hizmet_gun_sayisi", 0, row),
-            hizmetDoviz = RowInt("hizmet_doviz", 0, row),
-            hizmetKur = RowDouble("hizmet_kur", 1.0, row),
-            tahsilatDoviz = RowInt("tahsilat_doviz", 0, row),
-            tahsilatKur = RowDouble("tahsilat_kur", 1.0, row),
-            calismaTipi = RowInt("calisma_tipi", 0, row),
-            tedarikciCariKod = RowValue("tedarikci_cari_kod", row) ?? "",
-            soforTahsilatTutari = RowDouble("sofor_tahsilat_tutari", 0.0, row),
-            kasaKod = RowValue("kasa_kod", row) ?? "",
+            verilenHizmetKod = V("verilen_hizmet_kod", row) ?? "",
+            verilenHizmetTip = V("verilen_hizmet_tip", row) ?? "",
+            faturaDurumu = Vi("fatura_durumu", 1, row),
+            aracPlaka = V("arac_plaka", row) ?? "",
+            kmBaslangic = Vi("km_baslangic", 0, row),
+            kmBitis = Vi("km_bitis", 0, row),
+            hizmetGunSayisi = Vi("hizmet_gun_sayisi", 0, row),
+            hizmetDoviz = Vi("hizmet_doviz", 0, row),
+            hizmetKur = Vn("hizmet_kur", 1.0, row),
+            tahsilatDoviz = Vi("tahsilat_doviz", 0, row),
+            tahsilatKur = Vn("tahsilat_kur", 1.0, row),
+            calismaTipi = Vi("calisma_tipi", 0, row),
+            tedarikciCariKod = V("tedarikci_cari_kod", row) ?? "",
+            soforTahsilatTutari = Vn("sofor_tahsilat_tutari", 0.0, row),
+            kasaKod = V("kasa_kod", row) ?? "",
         };
     }
 }

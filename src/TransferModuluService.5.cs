@@ -109,14 +109,14 @@ namespace alvatix
             double hizDoviz = DNum(transfer, "hizmet_doviz");
             double hizKur = DNum(transfer, "hizmet_kur") != 0 ? DNum(transfer, "hizmet_kur") : 1;
 
-            double meblTry = MikroRound(sofTut * tahKur);
+            double meblTry = R2(sofTut * tahKur);
             string musteri = DStr(transfer, "musteri").Trim();
             if (string.IsNullOrEmpty(musteri))
             {
                 throw new Exception("Müşteri cari kodu olmadığı için tahsilat virmanı oluşturulamadı.");
             }
-            double ofrMusteri = MikroRound(sofTut);
-            double ofrMeblagHizmetDovizi = hizKur > 0 ? MikroRound(meblTry / hizKur) : MikroRound(meblTry);
+            double ofrMusteri = R2(sofTut);
+            double ofrMeblagHizmetDovizi = hizKur > 0 ? R2(meblTry / hizKur) : R2(meblTry);
             bool ayri1 = DNum(transfer, "calisma_tipi") == 1;
             string tedCari = DStr(transfer, "tedarikci_cari_kod").Trim();
             if (ayri1 && !string.IsNullOrEmpty(tedCari))
@@ -190,7 +190,7 @@ namespace alvatix
                 var mikro = new MikroV16Service(_connectionString);
                 int transferId = DInt(transfer, "id");
                 var firma = await GetTransferFirmaAyarlariAsync(conn).ConfigureAwait(false);
-                string seri = NzTrim(firma, "soforVirmanSerisi") ?? await GetTransferParametreSerisiAsync(conn, "sofor_virman_seri", "TRF").ConfigureAwait(false);
+                string seri = NzTrim(firma, "soforVirmanSerisi", null) ?? await GetTransferParametreSerisiAsync(conn, "sofor_virman_seri", "TRF").ConfigureAwait(false);
 
                 using (var tx = conn.BeginTransaction(IsolationLevel.ReadCommitted))
                 {
@@ -203,8 +203,8 @@ namespace alvatix
 
                         var kayitlar = new List<Dictionary<string, object>>
                         {
-                            SoforVirmanBacakJson(borcBacak, 0, 0, seri, sira, aciklama, transferId, altdKur),
-                            SoforVirmanBacakJson(alacakBacak, 1, 1, seri, sira, aciklama, transferId, altdKur)
+                            Bac(borcBacak, 0, 0, seri, transferId, sira, aciklama, altdKur),
+                            Bac(alacakBacak, 1, 1, seri, transferId, sira, aciklama, altdKur)
                         };
                         ThrowIfInsertFailed(await mikro.GenericInsertAsync(conn, tx, "CARI_HESAP_HAREKETLERI", "CARI_HESAP_HAREKETLERI", kayitlar, new List<string> { "cha_Guid" }, programId).ConfigureAwait(false), "Virman dekontu yazılamadı");
                         await InsertTransferIzAsync(conn, transferId, "KASA_DEKONT", seri, sira.ToString(), kullaniciId, tx).ConfigureAwait(false);

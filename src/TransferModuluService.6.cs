@@ -396,7 +396,7 @@ public partial class TransferModuluService
             }
         }
 
-        var (ok, hata, html) = await RenderTransferFormHtmlCoreAsync(servisId).ConfigureAwait(false);
+        var (ok, hata, html) = await BuildServisFormHtmlAsync(servisId).ConfigureAwait(false);
         if (!ok)
             return new { status = "error", message = hata };
 
@@ -409,7 +409,7 @@ public partial class TransferModuluService
     public async Task<object> RenderTransferFormHtmlAsync(JsonElement payload)
     {
         var servisId = GetInt(payload, "servisId", 0);
-        var (ok, hata, html) = await RenderTransferFormHtmlCoreAsync(servisId).ConfigureAwait(false);
+        var (ok, hata, html) = await BuildServisFormHtmlAsync(servisId).ConfigureAwait(false);
         if (!ok)
             return new { status = "error", message = hata };
         return new { status = "success", html = html };

@@ -62,12 +62,12 @@ public async Task<object> GetSozlesmeFiyatlariAsync(JsonElement payload)
                         }
                     }
                     // Each contract row is registered under both its stock code and its service
-                    // code, so a request by either code finds it; empty codes come from NULL
-                    // columns.
+                    // code, so a request by either code finds it; empty codes (NULL columns) are
+                    // skipped.
                     foreach (var s in satirlar)
                     {
-                        ArttırFiyat(s.stok, s.tutar, s.dov, sonuc);
-                        ArttırFiyat(s.hizmet, s.tutar, s.dov, sonuc);
+                        AzAylik(s.stok, s.tutar, s.dov, istenen, sonuc);
+                        AzAylik(s.hizmet, s.tutar, s.dov, istenen, sonuc);
                     }
                 }
             }
@@ -82,7 +82,7 @@ public async Task<object> GetSozlesmeFiyatlariAsync(JsonElement payload)
         if (sonuc.TryGetValue(ticks, out var mevcut) && mevcut.tutar > 0) continue;
         var stok = await StokVarsayilanFiyatAsync(ticks).ConfigureAwait(false);
         // A default price of zero leaves the code out of the result entirely.
-        if (stok.tutar > 0) sonuc[ticks] = (stok.tutar, stok.dov);
+        if (stok.fiyat > 0) sonuc[ticks] = (stok.fiyat, stok.doviz);
     }
 
     var sonucObj = new Dictionary<string, object>();

@@ -155,7 +155,7 @@ namespace alvatix
             Dictionary<string, object> erp;
             try
             {
-                erp = await MusteriEvraklariAsync(transfer, faturaOlustur, kullaniciId, programId).ConfigureAwait(false);
+                erp = await AktarTransferKaydiAsync(transfer, faturaOlustur, kullaniciId, programId).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -171,7 +171,7 @@ namespace alvatix
             {
                 try
                 {
-                    var tedarik = await TedarikSiparisiAsync(transfer, kullaniciId, programId).ConfigureAwait(false);
+                    var tedarik = await CreatePurchaseOrderForTransferAsync(transfer, programId, kullaniciId).ConfigureAwait(false);
                     erp["tedarik"] = tedarik;
                     erpMesaj = (erpMesaj + " " + DStr(tedarik, "message")).Trim();
                 }
