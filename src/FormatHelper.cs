@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 
-namespace alvatix.Data;
+namespace alvatix;
 
 public static class FormatHelper
 {
