@@ -170,7 +170,7 @@ public partial class TechnicalService
         return si.LengthInTextElements > len ? si.SubstringByTextElements(0, len) : s;
     }
 
-    private static string FormatDateDiffTs(System.DateTime start, System.DateTime end)
+    internal static string FormatDateDiffTs(System.DateTime start, System.DateTime end)
     {
         var s = start; var e = end;
         // The arguments are swapped when reversed, so the result is always a non-negative span and
@@ -182,9 +182,9 @@ public partial class TechnicalService
         // year, in this order; reordering them would leave a negative field unborrowed.
         if (minDiff < 0) { minDiff += 60; hourDiff--; }
         if (hourDiff < 0) { hourDiff += 24; dayDiff--; }
-        // Borrows the length of the month before the end date, so 31 Jan 10:00 to 1 Mar 09:00
-        // (leap year) gives 29 + 1 - 1 = 29 days and 1 month, read as "1 ay, 29 gün, 23 saat".
-        if (dayDiff < 0) { var prevMonth = new System.DateTime(e.Year, e.Month, 1).AddMonths(-1); dayDiff += System.DateTime.DaysInMonth(prevMonth.Year, prevMonth.Month); monthDiff--; }
+        // Borrows the length of the month before the end date, and of the one before that while
+        // the days stay negative, so 31 Jan 10:00 to 1 Mar 09:00 (leap year) reads "29 gün, 23 saat".
+        for (int geri = 1; dayDiff < 0; geri++) { var prevMonth = new System.DateTime(e.Year, e.Month, 1).AddMonths(-geri); dayDiff += System.DateTime.DaysInMonth(prevMonth.Year, prevMonth.Month); monthDiff--; }
         if (monthDiff < 0) { monthDiff += 12; yearDiff--; }
         var parts = new System.Collections.Generic.List<string>();
         if (yearDiff > 0) parts.Add($"{yearDiff} yıl");

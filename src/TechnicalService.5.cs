@@ -352,7 +352,7 @@ namespace alvatix
         /// 0.3 with code 31. Type 7 is full withholding, with a text code instead of a number.
         /// Unknown types, including 0, give rate 0 and code 0, so the code is typed object.
         /// </summary>
-        private static (double Rate, object Code) MapTevkifatTuru(int turu)
+        internal static (double Rate, object Code) MapTevkifatTuru(int turu)
         {
             switch (turu)
             {

@@ -330,7 +330,7 @@ namespace alvatix
         /// Reads a JSON number or a numeric string. Invariant culture is tried before TrTr, so
         /// "12.50" is read as 12.5. Blank strings, other value kinds and unparseable text give 0.
         /// </summary>
-        private static double GtsSayi(System.Text.Json.JsonElement el)
+        internal static double GtsSayi(System.Text.Json.JsonElement el)
         {
             if (el.ValueKind == System.Text.Json.JsonValueKind.Number)
                 return el.GetDouble();

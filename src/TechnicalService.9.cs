@@ -226,7 +226,7 @@ public async Task<object> SendServisFormMailAsync(JsonElement payload)
     return new { status = mailResult.Status, message = mailResult.Message };
 }
 
-private static bool JsonBoolFlexible(JsonElement el)
+internal static bool JsonBoolFlexible(JsonElement el)
 {
     if (el.ValueKind == JsonValueKind.True) return true;
     if (el.ValueKind == JsonValueKind.False) return false;

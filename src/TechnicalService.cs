@@ -167,7 +167,7 @@ namespace alvatix
             }
         }
 
-        private static string GetStr(JsonElement obj, string field, string def = "")
+        internal static string GetStr(JsonElement obj, string field, string def = "")
         {
             // A value that is itself an object is unwrapped one level: a property of the same name
             // wins, otherwise the first property is used, and an empty object yields the default.
@@ -183,7 +183,7 @@ namespace alvatix
             return string.IsNullOrEmpty(result) ? def : result;
         }
 
-        private static int GetInt(JsonElement obj, string field, int def = 0)
+        internal static int GetInt(JsonElement obj, string field, int def = 0)
         {
             var val = GetStr(obj, field, "");
             if (string.IsNullOrEmpty(val)) return def;
@@ -195,7 +195,7 @@ namespace alvatix
             return def;
         }
 
-        private static double GetDbl(JsonElement obj, string field, double def = 0.0)
+        internal static double GetDbl(JsonElement obj, string field, double def = 0.0)
         {
             var val = GetStr(obj, field, "");
             if (string.IsNullOrEmpty(val)) return def;
@@ -206,7 +206,7 @@ namespace alvatix
             return def;
         }
 
-        private static DateTime GetDate(JsonElement obj, string field, DateTime def)
+        internal static DateTime GetDate(JsonElement obj, string field, DateTime def)
         {
             var val = GetStr(obj, field, "");
             if (string.IsNullOrEmpty(val)) return def;
@@ -249,7 +249,7 @@ namespace alvatix
             catch { return def; }
         }
 
-        private static List<int> GetAssigneeIds(JsonElement servis)
+        internal static List<int> GetAssigneeIds(JsonElement servis)
         {
             var ids = new List<int>();
             if (servis.ValueKind == JsonValueKind.Object && servis.TryGetProperty("assigneeIds", out var arr) && arr.ValueKind == JsonValueKind.Array)

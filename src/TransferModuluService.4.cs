@@ -107,7 +107,7 @@ namespace alvatix
             return fallbackToNow ? DateTime.Now : null;
         }
 
-        private static double NumOrDefaultTs(JsonElement obj, string field, double def)
+        internal static double NumOrDefaultTs(JsonElement obj, string field, double def)
         {
             string s = GetStr(obj, field, "");
             // A parsed value of zero is treated like a missing one and replaced by the default, so
@@ -127,7 +127,7 @@ namespace alvatix
         }
 
         // PHP truthiness: false/null/0/""/"0" false; true/dizi/nesne true (PHP'de dizi truthy)
-        private static bool IsJsTruthyTs(JsonElement el)
+        internal static bool IsJsTruthyTs(JsonElement el)
         {
             switch (el.ValueKind)
             {
@@ -153,7 +153,7 @@ namespace alvatix
         }
 
         // Atanan kişi listesini normalize eder; id hem object içinde hem de düz olarak gelebilir (id || a veya a doğrudan)
-        private static List<string> NormalizeAssigneesTs(JsonElement servis)
+        internal static List<string> NormalizeAssigneesTs(JsonElement servis)
         {
             var list = new List<string>();
             if (!servis.TryGetProperty("assigneeIds", out var arr) || arr.ValueKind != JsonValueKind.Array) return list;
@@ -377,7 +377,7 @@ namespace alvatix
         }
 
         // İki tarih arasındaki farkı "gün, saat, dakika" olarak verir; biri boşsa veya çevrilemezse boş string döner
-        private static string TarihFarkiTs(object baslangic, object bitis)
+        internal static string TarihFarkiTs(object baslangic, object bitis)
         {
             if (baslangic == null || bitis == null) return "";
             DateTime bas, bit;

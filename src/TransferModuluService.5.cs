@@ -536,7 +536,7 @@ namespace alvatix
             }
         }
 
-        private static bool IsJsTruthyDict(Dictionary<string, object> d, string key)
+        internal static bool IsJsTruthyDict(Dictionary<string, object> d, string key)
         {
             if (!d.TryGetValue(key, out object v) || v == null) return false;
             if (v is bool b) return b;

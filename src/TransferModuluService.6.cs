@@ -142,7 +142,7 @@ public partial class TransferModuluService
     }
 
     /// <summary>JS benzeri doğruluk: null, boş, "0" ve "false" yanlış sayılır.</summary>
-    private static bool IsJsTruthyStr(object? v)
+    internal static bool IsJsTruthyStr(object? v)
     {
         if (v == null)
             return false;
@@ -264,7 +264,7 @@ public partial class TransferModuluService
         }
     }
 
-    private static bool TransferFaturaliTs(Dictionary<string, object?> r)
+    internal static bool TransferFaturaliTs(Dictionary<string, object?> r)
     {
         // fatura_durumu_deger equal to 1 decides first; otherwise a name ending in "faturalı" or
         // "faturali", in any case, counts as invoiced.
