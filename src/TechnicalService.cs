@@ -7,7 +7,7 @@ using Microsoft.Data.SqlClient;
 
 namespace alvatix
 {
-    public class TechnicalService
+    public partial class TechnicalService
     {
         private readonly string _connectionString;
 
@@ -167,7 +167,7 @@ namespace alvatix
             }
         }
 
-        private static string GetStr(JsonElement obj, string field, string def = "")
+        internal static string GetStr(JsonElement obj, string field, string def = "")
         {
             // A value that is itself an object is unwrapped one level: a property of the same name
             // wins, otherwise the first property is used, and an empty object yields the default.
@@ -183,7 +183,7 @@ namespace alvatix
             return string.IsNullOrEmpty(result) ? def : result;
         }
 
-        private static int GetInt(JsonElement obj, string field, int def = 0)
+        internal static int GetInt(JsonElement obj, string field, int def = 0)
         {
             var val = GetStr(obj, field, "");
             if (string.IsNullOrEmpty(val)) return def;
@@ -195,7 +195,7 @@ namespace alvatix
             return def;
         }
 
-        private static double GetDbl(JsonElement obj, string field, double def = 0.0)
+        internal static double GetDbl(JsonElement obj, string field, double def = 0.0)
         {
             var val = GetStr(obj, field, "");
             if (string.IsNullOrEmpty(val)) return def;
@@ -206,7 +206,7 @@ namespace alvatix
             return def;
         }
 
-        private static DateTime GetDate(JsonElement obj, string field, DateTime def)
+        internal static DateTime GetDate(JsonElement obj, string field, DateTime def)
         {
             var val = GetStr(obj, field, "");
             if (string.IsNullOrEmpty(val)) return def;
@@ -216,7 +216,40 @@ namespace alvatix
             return def;
         }
 
-        private static List<int> GetAssigneeIds(JsonElement servis)
+        // SqlDataReader forms of the same extractors. A column that is not in the SELECT or holds
+        // NULL gives the default; dates are written as ISO text (IsoDateTs).
+        private static object? ReaderValueTs(SqlDataReader rd, string field)
+        {
+            if (!rd.HasColumn(field)) return null;
+            var v = rd[field];
+            return v == DBNull.Value ? null : v;
+        }
+
+        private static string GetStr(SqlDataReader rd, string field, string def = "")
+        {
+            var v = ReaderValueTs(rd, field);
+            if (v == null) return def;
+            var result = v is DateTime dt ? IsoDateTs(dt) : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) ?? "";
+            return string.IsNullOrEmpty(result) ? def : result;
+        }
+
+        private static int GetInt(SqlDataReader rd, string field, int def = 0)
+        {
+            var v = ReaderValueTs(rd, field);
+            if (v == null) return def;
+            try { return (int)Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture); }
+            catch { return def; }
+        }
+
+        private static double GetDbl(SqlDataReader rd, string field, double def = 0.0)
+        {
+            var v = ReaderValueTs(rd, field);
+            if (v == null) return def;
+            try { return Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture); }
+            catch { return def; }
+        }
+
+        internal static List<int> GetAssigneeIds(JsonElement servis)
         {
             var ids = new List<int>();
             if (servis.ValueKind == JsonValueKind.Object && servis.TryGetProperty("assigneeIds", out var arr) && arr.ValueKind == JsonValueKind.Array)

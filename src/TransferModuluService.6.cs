@@ -142,7 +142,7 @@ public partial class TransferModuluService
     }
 
     /// <summary>JS benzeri doğruluk: null, boş, "0" ve "false" yanlış sayılır.</summary>
-    private static bool IsJsTruthyStr(object? v)
+    internal static bool IsJsTruthyStr(object? v)
     {
         if (v == null)
             return false;
@@ -264,7 +264,7 @@ public partial class TransferModuluService
         }
     }
 
-    private static bool TransferFaturaliTs(Dictionary<string, object?> r)
+    internal static bool TransferFaturaliTs(Dictionary<string, object?> r)
     {
         // fatura_durumu_deger equal to 1 decides first; otherwise a name ending in "faturalı" or
         // "faturali", in any case, counts as invoiced.
@@ -396,7 +396,7 @@ public partial class TransferModuluService
             }
         }
 
-        var (ok, hata, html) = await RenderTransferFormHtmlCoreAsync(servisId).ConfigureAwait(false);
+        var (ok, hata, html) = await BuildServisFormHtmlAsync(servisId).ConfigureAwait(false);
         if (!ok)
             return new { status = "error", message = hata };
 
@@ -409,7 +409,7 @@ public partial class TransferModuluService
     public async Task<object> RenderTransferFormHtmlAsync(JsonElement payload)
     {
         var servisId = GetInt(payload, "servisId", 0);
-        var (ok, hata, html) = await RenderTransferFormHtmlCoreAsync(servisId).ConfigureAwait(false);
+        var (ok, hata, html) = await BuildServisFormHtmlAsync(servisId).ConfigureAwait(false);
         if (!ok)
             return new { status = "error", message = hata };
         return new { status = "success", html = html };
