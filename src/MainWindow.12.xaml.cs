@@ -191,7 +191,7 @@ namespace alvatix
                     catch (Exception) { }
                 }
             } catch (Exception) { }
-            NotifySocketOfUserRoutingAsync();
+            UpdateUserRoutingAsync();
         }
         #endregion
     }

@@ -321,8 +321,8 @@ namespace alvatix
             {
                 // Keys are checked in priority order. A higher-priority key under erpSettings wins
                 // over a lower-priority key at the root.
-                if (TryGetIntProperty(root, k, out int v1)) return v1;
-                if (root.TryGetProperty("erpSettings", out JsonElement e) && TryGetIntProperty(e, k, out int v2)) return v2;
+                if (TryGetInt(root, k, out int v1)) return v1;
+                if (root.TryGetProperty("erpSettings", out JsonElement e) && TryGetInt(e, k, out int v2)) return v2;
             }
             return -1;
         }
@@ -482,7 +482,7 @@ namespace alvatix
         /// (Db "_01" ile bitiyorsa bu sonek değiştirilmiş) hali listede varsa o kullanılır.
         /// db_config.json okunamazsa varsayılan host ve DB kullanılır.
         /// </summary>
-        private string CreateConnectionString(string companyCode)
+        private string CreateConnectionString(string companyCode = null)
         {
             string host = "172.17.0.1";
             string dbName = "MikroDB_V16_DEFAULT";

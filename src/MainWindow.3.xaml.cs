@@ -271,7 +271,7 @@ public partial class MainWindow : Window
                 {
                     try
                     {
-                        await HandleVeriEsitleAsync(item.Item1, item.Item2).ConfigureAwait(false);
+                        await VeriEsitleIstegiIsleAsync(item.Item1, item.Item2).ConfigureAwait(false);
                     }
                     catch (Exception itemEx)
                     {

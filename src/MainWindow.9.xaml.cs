@@ -37,21 +37,21 @@ namespace alvatix
             try
             {
                 var reqStopwatch = Stopwatch.StartNew();
-                string tabloAdi = JsonTextValue(root, "tablo", "");
-                string parcaEsitlemeId = JsonTextValue(root, "esitleme_id", "");
+                string tabloAdi = GetStringFlexible(root, "tablo");
+                string parcaEsitlemeId = GetStringFlexible(root, "esitleme_id");
                 bool sonSozu = !root.TryGetProperty("son", out var sonEl) || sonEl.ValueKind == JsonValueKind.True;
                 int parcaNo = root.TryGetProperty("parca", out var parcaEl) && parcaEl.ValueKind == JsonValueKind.Number && parcaEl.TryGetInt32(out var parcaSayisi) ? parcaSayisi : 0;
-                bool iletisimBozuldu = string.Equals(JsonTextValue(root, "status", ""), "error", StringComparison.OrdinalIgnoreCase);
+                bool iletisimBozuldu = string.Equals(GetStringFlexible(root, "status"), "error", StringComparison.OrdinalIgnoreCase);
                 // Terk edilmiş (idle > 30 dk) eşitleme durumlarını temizle.
                 foreach (var eski in _veriEsitleDurumlari)
                     if ((DateTime.UtcNow - eski.Value.SonHareketUtc).TotalMinutes > 30)
                         _veriEsitleDurumlari.TryRemove(eski.Key, out _);
-                firma = JsonTextValue(root, "hedef_firma_db", "");
-                if (string.IsNullOrWhiteSpace(firma)) firma = JsonTextValue(root, "firma_db", "");
+                firma = GetStringFlexible(root, "hedef_firma_db");
+                if (string.IsNullOrWhiteSpace(firma)) firma = GetStringFlexible(root, "firma_db");
                 if (string.IsNullOrWhiteSpace(firma) && !string.IsNullOrWhiteSpace(parcaEsitlemeId))
                     firma = _veriEsitleHedefleri.TryGetValue(parcaEsitlemeId, out var onayliFirma) ? (onayliFirma ?? "") : "";
                 // Hiçbiri yoksa son çare firma_kodu.
-                if (string.IsNullOrWhiteSpace(firma)) firma = JsonTextValue(root, "firma_kodu", "");
+                if (string.IsNullOrWhiteSpace(firma)) firma = GetStringFlexible(root, "firma_kodu");
                 esitlemeAnahtari = string.IsNullOrWhiteSpace(parcaEsitlemeId) ? "(idsiz)" : parcaEsitlemeId;
 
                 // Çok parçalı bir eşitlemenin geç gelen parçaları; sahibi çoktan bitip kaydı kaldırıldıysa
@@ -70,7 +70,7 @@ namespace alvatix
                 // Bulut hata bildirdi: o ana kadar gelen tablolar lokale yazıldı ama eşitleme yarım kaldı.
                 if (iletisimBozuldu)
                 {
-                    string hataMesaji = JsonTextValue(root, "message", "");
+                    string hataMesaji = GetStringFlexible(root, "message");
                     if (string.IsNullOrWhiteSpace(hataMesaji)) hataMesaji = "Bulut eşitlemeyi tamamlayamadı.";
                     bool yarim = root.TryGetProperty("yarim", out var yarimEl) && yarimEl.ValueKind == JsonValueKind.True;
                     AddLog($"[Eşitle] Bulut hatası (parça {parcaNo}{(yarim ? ", yarım kaldı" : "")}): {hataMesaji} — " +

@@ -97,7 +97,7 @@ public partial class MainWindow : Window, IComponentConnector
 					case "mobile_auth_request":
 					case "global_login":
 						AddLog("[Mob] Giriş isteği geldi: " + (root.TryGetProperty("email", out var _me) ? _me.GetString() : "Bilinmeyen"));
-						_ = HandleMobileAuthRequestAsync(root);
+						_ = HandleMobileAuth(root);
 							break;
 							
 						case "success":
@@ -128,8 +128,8 @@ public partial class MainWindow : Window, IComponentConnector
 							}
 							
 							_maxActiveUsers = ReadMaxActiveUsers(root);
-							NotifySocketOfUserRoutingAsync();
-							_ = Helpers.Sozlesmeler.BekleyenleriGonderAsync(this);
+							UpdateUserRoutingAsync();
+							_ = Sozlesmeler.BekleyenleriGonderAsync(this);
 
 							UpdateUpdateStatus("Güncellemeler Denetleniyor...");
 							await SendPingCheckUpdate(token).ConfigureAwait(false);
@@ -200,7 +200,7 @@ public partial class MainWindow : Window, IComponentConnector
 								await HandleMobileSessionCheckAsync(root);
 								break;
 					case "mobile_logout_request":
-							await HandleMobileLogoutRequestAsync(root);
+							await HandleMobileLogoutAsync(root);
 							break;
 					case "business":
 							string evrakTipi2 = root.TryGetProperty("evrakTipi", out var etEl) ? etEl.GetString() ?? "" : "";
@@ -246,14 +246,14 @@ public partial class MainWindow : Window, IComponentConnector
 				if (hasMenus)
 				{
 					var el = menusEl.Clone();
-					SyncMenusAsync(el);
+					SyncMenuListAsync(el);
 				}
 
 				JsonElement viewsEl = default;
 						if (root.TryGetProperty("default_views", out viewsEl) && viewsEl.ValueKind == JsonValueKind.Array && viewsEl.GetArrayLength() > 0)
 						{
 							var vEl = viewsEl.Clone();
-							SyncDefaultViewsAsync(vEl);
+							SyncDefaultVarsayilantableToAllCompaniesAsync(vEl);
 						}
 
 						JsonElement usersEl = default;
@@ -264,7 +264,7 @@ public partial class MainWindow : Window, IComponentConnector
 						if (hasUsers)
 						{
 							var uEl = usersEl.Clone();
-							SyncUsersAsync(uEl);
+							SyncUserListAsync(uEl);
 						}
 						
 						JsonElement firmaYetkileriEl = default;
@@ -275,7 +275,7 @@ public partial class MainWindow : Window, IComponentConnector
 						if (hasFirmaYetkileri)
 						{
 							var yEl = firmaYetkileriEl.Clone();
-							SyncCompanySettingsAsync(yEl);
+							CleanOldDefaultTablesAsync(yEl);
 						 }
 						
 					}
@@ -408,7 +408,7 @@ public partial class MainWindow : Window, IComponentConnector
 		}
 	}
 
-		private async Task<string> GetCompanyConfigJsonAsync(string companyCode)
+		private async Task<string> GetCompanyConfigJsonAsync(string companyCode = null)
 		{
 			try
 			{

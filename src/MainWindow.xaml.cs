@@ -303,8 +303,8 @@ public partial class MainWindow : Window
     /// <summary>JSON'daki lisans başlangıç/bitiş tarihlerini saklar ve lisans kartını yeniler.</summary>
     void TryReadLicenseDates(JsonElement root)
     {
-        _licenseStart = TryGetDate(root, new[] { "lisansBaslangic", "licenseStart", "lisans_baslangic" });
-        _licenseEnd = TryGetDate(root, new[] { "lisansBitis", "licenseEnd", "lisans_bitis" });
+        _licenseStart = GetDateProperty(root, new[] { "lisansBaslangic", "licenseStart", "lisans_baslangic" });
+        _licenseEnd = GetDateProperty(root, new[] { "lisansBitis", "licenseEnd", "lisans_bitis" });
         Dispatcher.Invoke(RenderLicenseCard);
     }
 

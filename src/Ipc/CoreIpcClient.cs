@@ -166,7 +166,7 @@ public sealed class CoreIpcClient : IDisposable
         try
         {
             var satir = JsonSerializer.Serialize(
-                new IpcMessage { Type = "auditreq", RequestId = id, AuditQuery = query }, Json);
+                new IpcMessage { Type = "audit", RequestId = id, AuditQuery = query }, Json);
             lock (w) w.WriteLine(satir);
 
             using var cts = new CancellationTokenSource(timeout ?? TimeSpan.FromSeconds(30));

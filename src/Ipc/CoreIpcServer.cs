@@ -18,7 +18,7 @@ namespace alvatix.Ipc;
 /// </summary>
 public sealed class CoreIpcServer : IDisposable
 {
-    /// <summary>Arayüzden gelen durum/log istekleri ("getstatus", "getlog").</summary>
+    /// <summary>Arayüzden gelen durum/log istekleri ("getstatus", "getlog") ve "veriEsitle:&lt;firma&gt;" komutu.</summary>
     public event Action<string>? CommandReceived;
 
     /// <summary>Periyodik durum bildirimi için çağrılan fonksiyon (1 sn).</summary>
@@ -206,6 +206,18 @@ public sealed class CoreIpcServer : IDisposable
                         // Ayar yazma/silme ve yönetici şifresi değişimi; yanıt tek
                         // giden kanaldan döner.
                         HandleConfigRequest(pipe, channel.Writer, msg);
+                        continue;
+                    }
+                    if (msg.Type == "auditadd")
+                    {
+                        // Arayüzün bildirdiği olay, pipe kimliğiyle denetim kaydına yazılır.
+                        if (msg.AuditEvent is not null) RecordClientEvent(pipe, msg.AuditEvent);
+                        continue;
+                    }
+                    if (msg.Type == "cmd" && msg.Command?.StartsWith("veriEsitle:", StringComparison.Ordinal) == true)
+                    {
+                        // Tanınan tek arayüz komutu: veri eşitleme isteği ("veriEsitle:<firma>").
+                        CommandReceived?.Invoke(msg.Command);
                         continue;
                     }
                     if (msg.Type != "getstatus" && msg.Type != "getlog")

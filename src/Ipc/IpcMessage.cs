@@ -5,7 +5,7 @@ namespace alvatix.Ipc;
 /// <summary>JSON satırı olarak pipe üzerinden gönderilen mesaj.</summary>
 public sealed class IpcMessage
 {
-    /// <summary>"log" | "status" | "getlog" | "getstatus"</summary>
+    /// <summary>"log" | "status" | "getlog" | "getstatus" | "cmd" | "audit"/"auditres" | "auditadd" | "cfgwrite"/"cfgdel"/"adminpass"/"cfgres"</summary>
     public string Type { get; set; } = "";
 
     /// <summary>Log satırı (Type == "log").</summary>
