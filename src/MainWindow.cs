@@ -141,6 +141,7 @@ public partial class MainWindow : Window, IComponentConnector
 						break;
 							
 						case "auth_error":
+							IsAuthenticated = false;
 							string errAuth = root.TryGetProperty("message", out JsonElement msgAuthErr) ? msgAuthErr.GetString() ?? "Hata" : "Hata";
 							UpdateLicenseStatus("HATA: " + errAuth, false);
 							UpdateWebSocketStatus("✗ Kimlik Doğrulama Başarısız", false);
