@@ -130,6 +130,11 @@ namespace alvatix
             _netQualityTimer = new System.Threading.Timer(_ => CheckNetworkQuality(), null,
                 TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5));
 
+            // Sunucuya ulaşılana kadar kartlar son bilinen lisansla dolar (yalnız gösterim ve sınırlar).
+            _licenseInfo = LicenseCache.Load();
+            RenderLicenseCard();
+            RenderUserCard();
+            RenderPackageCard();
             LoadLicenseFromStore();
 
             // Çekirdek ya bu süreçte çalışır ya da (servis varsa) ona bağlanılır.
