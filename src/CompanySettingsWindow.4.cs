@@ -9,22 +9,6 @@ namespace alvatix
 {
     public partial class CompanySettingsWindow : Window
     {
-        // Kargo entegrasyonu alanlari
-        private ComboBox? _cmbKargoFirma;
-        private CheckBox? _chkKargoAktif;
-        private TextBox? _txtKargoKullanici;
-        private PasswordBox? _txtKargoSifre;
-        private CheckBox? _chkKargoTest;
-        private TextBox? _txtKargoMusteriKodu;
-        private TextBox? _txtKargoSenderAddress;
-        private TextBox? _txtKargoXdock;
-        private TextBox? _txtKargoGondericiUnvan;
-        private TextBox? _txtKargoGondericiAdres;
-        private TextBox? _txtKargoGondericiIl;
-        private TextBox? _txtKargoGondericiIlce;
-        private StackPanel? _kargoHepsijetPanel;
-        private StackPanel? _kargoListPanel;
-
         // Kargo firmalari (slug -> etiket)
         private static readonly (string slug, string label)[] KARGO_FIRMALARI = new[]
         {
@@ -191,46 +175,6 @@ namespace alvatix
             {
                 Log.Warning(ex, "[Kargo] Ayar formu yüklenemedi ({Slug})", slug);
             }
-        }
-
-        private async void BtnKargoKaydet_Click(object sender, RoutedEventArgs e)
-        {
-            string slug = (_cmbKargoFirma?.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
-            if (string.IsNullOrEmpty(slug))
-            {
-                StatusMessage.Show("Lütfen bir kargo firması seçin.", false);
-                return;
-            }
-
-            bool aktif = _chkKargoAktif?.IsChecked == true;
-            string user = _txtKargoKullanici?.Text?.Trim() ?? "";
-            string pass = _txtKargoSifre?.Password ?? ""; // bos birakilirsa mevcut korunur
-            bool isTest = _chkKargoTest?.IsChecked == true;
-            string musteriKodu = _txtKargoMusteriKodu?.Text?.Trim() ?? "";
-            string senderAddressId = _txtKargoSenderAddress?.Text?.Trim() ?? "";
-            string xdockCode = _txtKargoXdock?.Text?.Trim() ?? "";
-            string gondericiUnvan = _txtKargoGondericiUnvan?.Text?.Trim() ?? "";
-            string gondericiAdres = _txtKargoGondericiAdres?.Text?.Trim() ?? "";
-            string gondericiIl = _txtKargoGondericiIl?.Text?.Trim() ?? "";
-            string gondericiIlce = _txtKargoGondericiIlce?.Text?.Trim() ?? "";
-
-            try
-            {
-                string conn = GetConnectionString();
-                if (string.IsNullOrEmpty(conn)) { StatusMessage.Show("Veritabanı bağlantısı bulunamadı.", false); return; }
-                var svc = new CargoService(conn);
-                bool ok = await svc.SaveCargoIntegrationAsync(slug, aktif, user, pass, isTest,
-                    musteriKodu, senderAddressId, xdockCode, gondericiUnvan, gondericiAdres, gondericiIl, gondericiIlce);
-                if (ok)
-                {
-                    string label = (_cmbKargoFirma?.SelectedItem as ComboBoxItem)?.Content as string ?? "Kargo";
-                    StatusMessage.Show($"✅ {label} entegrasyonu kaydedildi.", true);
-                    if (_txtKargoSifre != null) _txtKargoSifre.Password = "";
-                    await LoadKargoEntegrasyonlariAsync();
-                }
-                else StatusMessage.Show("Kaydedilemedi.", false);
-            }
-            catch (Exception ex) { Log.Error(ex, "[Kargo] Ayar kaydedilemedi"); StatusMessage.Show("Hata: " + ex.Message, false); }
         }
 
         /// <summary>

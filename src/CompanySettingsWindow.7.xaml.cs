@@ -184,15 +184,6 @@ public partial class CompanySettingsWindow : Window
         ("bayi-mail-dogrulama", "Bayi Mail Doğrulama")
     };
 
-    /// <summary>
-    /// Carrier keys paired with their display titles. The keys serve as identifiers, so changing
-    /// one breaks the match with any value already stored under the old key.
-    /// </summary>
-    private static readonly (string Key, string Title)[] KARGO_FIRMALARI =
-    {
-        ("yurtici", "Yurtiçi Kargo"), ("aras", "Aras Kargo"), ("hepsijet", "Hepsijet")
-    };
-
     // (anahtar, etiket)
     private static readonly (string Key, string Label)[] GfFields =
     {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Alvatix.alvatix.Helpers;
-using Alvatix.alvatix.Services;
 
 namespace alvatix;
 
