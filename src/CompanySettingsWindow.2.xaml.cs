@@ -428,16 +428,9 @@ namespace alvatix
             var rowStyle = (Style)FindResource("SettingRow");
 
             // Bu bölümün mevcut kayıtlı değerlerini oku
-            Dictionary<string, object>? currentSection = null;
             // Saved values may be either an edited Dictionary or the raw JsonElement loaded from
             // JSON; both are read here so controls start with the stored value.
-            if (_companySettingsDict!.ContainsKey(jsonKey))
-            {
-                var val = _companySettingsDict[jsonKey];
-                if (val is Dictionary<string, object> dict) currentSection = dict;
-                else if (val is JsonElement je)
-                    currentSection = JsonSerializer.Deserialize<Dictionary<string, object>>(je.GetRawText());
-            }
+            Dictionary<string, object>? currentSection = AyarBolumu(jsonKey, olustur: false);
 
             foreach (var item in items)
             {
@@ -525,26 +518,45 @@ namespace alvatix
             string sectionKey = parts[0];
             string itemKey = parts[1];
 
-            if (!_companySettingsDict!.ContainsKey(sectionKey))
-                _companySettingsDict[sectionKey] = new Dictionary<string, object>();
-
-            Dictionary<string, object> section;
             // Bölüm Dictionary ya da ham JsonElement olarak gelmiş olabilir — ikisini de ele alıyoruz.
-            if (_companySettingsDict[sectionKey] is Dictionary<string, object> d0)
-                section = d0;
-            else if (_companySettingsDict[sectionKey] is JsonElement je)
-                section = JsonSerializer.Deserialize<Dictionary<string, object>>(je.GetRawText())
-                          ?? new Dictionary<string, object>();
-            else
-                section = new Dictionary<string, object>();
+            Dictionary<string, object> section = AyarBolumu(sectionKey, olustur: true)!;
 
             // Values are stored by control type: a toggle keeps its bool, a text box keeps the raw
             // text, and a combo box keeps the selected option's text.
             if (sender is ToggleButton tgl) section[itemKey] = tgl.IsChecked!;
             else if (sender is TextBox tb) section[itemKey] = tb.Text;
             else if (sender is ComboBox cb) section[itemKey] = cb.SelectedItem?.ToString()!;
+        }
 
-            _companySettingsDict[sectionKey] = section;
+        /// <summary>
+        /// Returns the settings section at a dot path ("Siparis", "MailTemalari.Mutabakat"),
+        /// reading a Dictionary or a raw JsonElement at each level. With olustur, missing levels
+        /// are created and every level is stored back as a Dictionary; without it, null is
+        /// returned for a missing level and nothing is written.
+        /// </summary>
+        private Dictionary<string, object>? AyarBolumu(string yol, bool olustur)
+        {
+            Dictionary<string, object> ust = _companySettingsDict!;
+            Dictionary<string, object>? bolum = null;
+            foreach (var ad in yol.Split('.'))
+            {
+                ust.TryGetValue(ad, out var val);
+                bolum = val switch
+                {
+                    Dictionary<string, object> d => d,
+                    JsonElement je when je.ValueKind == JsonValueKind.Object
+                        => JsonSerializer.Deserialize<Dictionary<string, object>>(je.GetRawText()),
+                    _ => null
+                };
+                if (bolum == null)
+                {
+                    if (!olustur) return null;
+                    bolum = new Dictionary<string, object>();
+                }
+                if (olustur) ust[ad] = bolum;
+                ust = bolum;
+            }
+            return bolum;
         }
 
 

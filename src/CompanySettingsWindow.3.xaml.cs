@@ -422,7 +422,7 @@ namespace alvatix
             PnlCompanyContent.Children.Add(border);
             // Called without awaiting, so the section is added to the window before the status
             // list is filled.
-            LoadGorevDurumlariAsync();
+            _ = GorevDurumlariYukleAsync();
         }
     }
 }

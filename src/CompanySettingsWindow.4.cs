@@ -123,6 +123,21 @@ namespace alvatix
         }
 
         /// <summary>
+        /// Form satiri: 160 px etiket sutunu + giris kontrolu (etiket bossa sutun yine yer tutar,
+        /// alt aciklamalar 160 px girintiyle hizalanir).
+        /// </summary>
+        private UIElement FormRow(string label, FrameworkElement input)
+        {
+            var grid = new Grid { Margin = new Thickness(0, 3, 0, 3) };
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(160) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.Children.Add(new TextBlock { Text = label, Foreground = Hex("#E2E8F0"), FontSize = 13, VerticalAlignment = VerticalAlignment.Center });
+            Grid.SetColumn(input, 1);
+            grid.Children.Add(input);
+            return grid;
+        }
+
+        /// <summary>
         /// Secili kargo firmasina gore ozel alanlari (Hepsijet) goster/gizle ve formu doldur.
         /// </summary>
         private void KargoFirmaSecimiDegisti()

@@ -18,7 +18,7 @@ namespace alvatix
         private void AddCrmTanimGrupKarti(
             string grup,
             string aciklama,
-            (string Tablo, string Etiket, bool Varsayilan)[] listeler)
+            (string Etiket, string Tablo, bool Varsayilan)[] listeler)
         {
             var cardBrush = Hex("#1E2230"); var cardBorder = Hex("#2A2D3E"); var accentBg = Hex("#252A3A");
             var textBrush = Hex("#E2E8F0"); var muteBrush = Hex("#8892A4");
@@ -76,7 +76,7 @@ namespace alvatix
                     if (kart.Secili == idx) return;
                     kart.Secili = idx;
                     CrmSekmeleriTazele(kart);
-                    await LoadCrmTanimlariAsync(kart);
+                    await LoadCrmTanimListAsync(kart);
                 };
                 kart.Sekmeler.Add(tab);
                 tabPanel.Children.Add(tab);
@@ -118,7 +118,7 @@ namespace alvatix
             PnlCompanyContent.Children.Add(card);
 
             // Kart oluşturulurken liste bir kez doldurulur.
-            _ = LoadCrmTanimlariAsync(kart);
+            _ = LoadCrmTanimListAsync(kart);
         }
 
         private void CrmSekmeleriTazele(CrmTanimKarti kart)
@@ -216,7 +216,7 @@ namespace alvatix
                     // The box is cleared only after every SQL step succeeded; on an exception the
                     // typed name stays so the user can retry.
                     if (kart.TxtAd != null) kart.TxtAd.Text = "";
-                    await LoadCrmTanimlariAsync(kart);
+                    await LoadCrmTanimListAsync(kart);
                 }
             }
             catch (Exception ex) { MessageBox.Show("Kayıt eklenemedi:\n" + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error); }
@@ -244,7 +244,7 @@ namespace alvatix
                         updCmd.Parameters.AddWithValue("@renk", RenkNormalize(renkSecim?.Renk));
                         updCmd.Parameters.AddWithValue("@id", id);
                         await updCmd.ExecuteNonQueryAsync();
-                        await LoadCrmTanimlariAsync(kart);
+                        await LoadCrmTanimListAsync(kart);
                     }
                 }
             }
@@ -268,7 +268,7 @@ namespace alvatix
                     {
                         delCmd.Parameters.AddWithValue("@id", id);
                         await delCmd.ExecuteNonQueryAsync();
-                        await LoadCrmTanimlariAsync(kart);
+                        await LoadCrmTanimListAsync(kart);
                     }
                 }
             }
@@ -303,7 +303,7 @@ namespace alvatix
         // ── Proje & Sözleşme Tanımları ────────────────────────────────
         // Proje ek inputları, proje durumları, proje tipleri ve sözleşme etiketleri aynı kart
         // içinde açılır listeden seçilerek tanımlanır; ekle/güncelle/sil anında tabloya yazılır.
-        private (string Etiket, string Tablo, string RenkKolonu, string LabelKolonu, string TipKolonu, string[] TipDegerleri) SeciliProjeTanimTablosu()
+        private (string Baslik, string Tablo, string ColKey, string? ColValue, string? ColExtra, string[]? ExtraSecenek) SeciliProjeTanimTablosu()
         {
             // A null combo box (section not built yet) or an out-of-range index falls back to the
             // first definition, so the call always returns an entry.
@@ -370,7 +370,7 @@ namespace alvatix
 
             _cmbProjeTanimTuru = new ComboBox { Height = 32, Width = 165, Style = cmbStyle, Margin = new Thickness(0, 0, 8, 0) };
             foreach (var t in PROJE_SOZLESME_TANIMLARI)
-                _cmbProjeTanimTuru.Items.Add(new ComboBoxItem { Content = t.etiket });
+                _cmbProjeTanimTuru.Items.Add(new ComboBoxItem { Content = t.Baslik });
             _cmbProjeTanimTuru.SelectedIndex = 0;
             // The input fields are adjusted before the list reload so the type and colour boxes
             // match the newly chosen table.
@@ -422,10 +422,10 @@ namespace alvatix
             {
                 // The type box is refilled and reset to its first value only for tables with type
                 // values; otherwise it is just hidden and keeps its old items.
-                if (td.TipDegerleri.Length > 0)
+                if (td.ExtraSecenek is { Length: > 0 })
                 {
                     _cmbYeniProjeTanimTip.Items.Clear();
-                    foreach (var v in td.TipDegerleri)
+                    foreach (var v in td.ExtraSecenek)
                         _cmbYeniProjeTanimTip.Items.Add(new ComboBoxItem { Content = v });
                     _cmbYeniProjeTanimTip.SelectedIndex = 0;
                     _cmbYeniProjeTanimTip.Visibility = Visibility.Visible;
@@ -434,9 +434,9 @@ namespace alvatix
                     _cmbYeniProjeTanimTip.Visibility = Visibility.Collapsed;
             }
             if (_txtYeniProjeTanimRenk != null)
-                _txtYeniProjeTanimRenk.Visibility = td.RenkKolonu == "renk" ? Visibility.Visible : Visibility.Collapsed;
+                _txtYeniProjeTanimRenk.Visibility = td.ColExtra == "renk" ? Visibility.Visible : Visibility.Collapsed;
             if (_txtYeniProjeTanimAd != null)
-                _txtYeniProjeTanimAd.ToolTip = td.Etiket + " adı";
+                _txtYeniProjeTanimAd.ToolTip = td.Baslik + " adı";
         }
     }
 }

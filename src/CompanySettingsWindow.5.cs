@@ -27,7 +27,7 @@ public partial class CompanySettingsWindow : Window
             if (dlg.ShowDialog() != true) return;
 
             string xslt = File.ReadAllText(dlg.FileName);
-            var cs = _xsltLoader.GetConnectionString();
+            var cs = GetConnectionString();
             if (string.IsNullOrEmpty(cs)) { MessageBox.Show("Bağlantı dizgesi oluşturulamadı.", "Hata", MessageBoxButton.OK, MessageBoxImage.Error); return; }
             using var conn = new Microsoft.Data.SqlClient.SqlConnection(cs);
             await conn.OpenAsync();
@@ -49,7 +49,7 @@ public partial class CompanySettingsWindow : Window
         {
             var onEk = txtOnEkIrsaliye.Text.Trim();
             if (string.IsNullOrEmpty(onEk)) { MessageBox.Show("Ön ek boş olamaz.", "Uyarı", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-            var cs = _xsltLoader.GetConnectionString();
+            var cs = GetConnectionString();
             // Returns silently here, unlike the upload and sync handlers, which show an error
             // dialog for the same case.
             if (string.IsNullOrEmpty(cs)) return;
@@ -84,7 +84,7 @@ public partial class CompanySettingsWindow : Window
             btnDizaynSenkron.IsEnabled = false;
             txtDizaynSenkronSonuc.Text = "⏳ Mikro/GİB'ten dizaynlar çekiliyor (birkaç dakika sürebilir)...";
             txtDizaynSenkronSonuc.Foreground = mutedFg;
-            var cs = _xsltLoader.GetConnectionString();
+            var cs = GetConnectionString();
             if (string.IsNullOrEmpty(cs)) { MessageBox.Show("Bağlantı dizgesi oluşturulamadı.", "Hata", MessageBoxButton.OK, MessageBoxImage.Error); return; }
             var svc = new EBelgeMikroService(cs);
             var jr = await svc.EbelgeSyncXsltAsync(default);
@@ -108,7 +108,7 @@ public partial class CompanySettingsWindow : Window
             }
             // Reloads the design choices even when the sync reports failure, so partial results
             // still appear.
-            await DizaynSecenekleriYukle();
+            await DizaynLoadAsync();
         }
         catch (Exception ex)
         {
@@ -142,7 +142,7 @@ public partial class CompanySettingsWindow : Window
             if (sira <= 0) { MessageBox.Show("Önce soldaki listeden bir satır numarası seçin (boş satıra yeni kriter eklenir).", "Uyarı", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             var deger = txtKriterDeger.Text.Trim();
             if (string.IsNullOrEmpty(deger)) { MessageBox.Show("Değer (UBL yolu) boş olamaz — örn Invoice/Note.", "Uyarı", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-            var cs = _xsltLoader.GetConnectionString();
+            var cs = GetConnectionString();
             if (string.IsNullOrEmpty(cs)) return;
             using var conn = new Microsoft.Data.SqlClient.SqlConnection(cs);
             await conn.OpenAsync();
@@ -153,7 +153,7 @@ public partial class CompanySettingsWindow : Window
             else
                 await EislemKriterleriStore.InsertAsync(conn, KriterTipId(), sira, deger, txtKriterSorgu.Text, chkKriterPasif.IsChecked == true);
             // Reloads with the saved slot so the same row stays selected.
-            await KriterListesiYukle(sira);
+            await YukleKriterAsync(sira);
             txtKriterSonuc.Text = "✅ Kriter kaydedildi.";
             txtKriterSonuc.Foreground = Hex("#4ADE80");
         }
@@ -171,7 +171,7 @@ public partial class CompanySettingsWindow : Window
         if (MessageBox.Show($"'{kriterSecili.KriterKey} — {kriterSecili.Deger}' kriteri silinsin mi?", "Kriter Sil", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
         try
         {
-            var cs = _xsltLoader.GetConnectionString();
+            var cs = GetConnectionString();
             if (string.IsNullOrEmpty(cs)) return;
             using var conn = new Microsoft.Data.SqlClient.SqlConnection(cs);
             await conn.OpenAsync();
@@ -179,7 +179,7 @@ public partial class CompanySettingsWindow : Window
             // The form is cleared before the list reloads so the deleted rule is no longer held as
             // the selection.
             FormuTemizle();
-            await KriterListesiYukle();
+            await YukleKriterAsync();
             txtKriterSonuc.Text = "✅ Kriter silindi.";
             txtKriterSonuc.Foreground = Hex("#4ADE80");
         }

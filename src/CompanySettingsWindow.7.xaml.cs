@@ -153,8 +153,18 @@ public partial class CompanySettingsWindow : Window
         /// An empty string means no colour has been chosen yet.
         /// </summary>
         public string Renk = "";
+        /// <summary>Paletteki eşlenik (açık) ton; yalnız paletten kurulan seçimde dolu.</summary>
+        public string Karanlik = "";
         public System.Windows.Controls.Border? Kutu;
         public FrameworkElement? Kok;
+
+        public CrmRenkSecim() { }
+
+        public CrmRenkSecim(string renk, string karanlik)
+        {
+            Renk = renk;
+            Karanlik = karanlik;
+        }
     }
 
     // —————————————————— P R O J E   A L A N I   T A N I M L A R I

@@ -16,7 +16,7 @@ public partial class CompanySettingsWindow : Window
         dizaynListPanel.Children.Clear();
         try
         {
-            string conn = _activeConfig.GetConnectionString();
+            string conn = GetConnectionString();
             if (string.IsNullOrEmpty(conn)) return;
 
             var svc  = new EBelgeMikroService(conn);
@@ -70,7 +70,7 @@ public partial class CompanySettingsWindow : Window
                     {
                         try
                         {
-                            string conn2 = _activeConfig.GetConnectionString();
+                            string conn2 = GetConnectionString();
                             if (string.IsNullOrEmpty(conn2)) return;
                             var svc3  = new EBelgeMikroService(conn2);
                             // Only the chosen design is sent with varsayilan = "1". The list is
@@ -105,7 +105,7 @@ public partial class CompanySettingsWindow : Window
         seriListPanel.Children.Clear();
         try
         {
-            string conn = _activeConfig.GetConnectionString();
+            string conn = GetConnectionString();
             if (string.IsNullOrEmpty(conn)) return;
 
             var svc  = new EBelgeMikroService(conn);
@@ -157,7 +157,7 @@ public partial class CompanySettingsWindow : Window
                 {
                     try
                     {
-                        string conn2 = _activeConfig.GetConnectionString();
+                        string conn2 = GetConnectionString();
                         if (string.IsNullOrEmpty(conn2)) return;
                         var svc3  = new EBelgeMikroService(conn2);
                         // eBelgeTipi is sent along with the id, so the default is set per
@@ -195,6 +195,7 @@ public partial class CompanySettingsWindow : Window
             BorderThickness = new Thickness(2),
             Cursor = System.Windows.Input.Cursors.Hand
         };
+        secim.Kutu = kutu;
 
         var popup = new System.Windows.Controls.Primitives.Popup
         {
@@ -367,7 +368,7 @@ public partial class CompanySettingsWindow : Window
                 col.Children.Add(sagPanel);
             }
 
-            kart.TanimListPanel.Children.Add(col);
+            kart.ListPanel.Children.Add(col);
         }
     }
 }

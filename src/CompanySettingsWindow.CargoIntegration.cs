@@ -199,7 +199,7 @@ namespace alvatix
                     };
                     // The name and colour are read when the button is clicked, so edits made in
                     // the row are saved, not the values it loaded with.
-                    btnSave.Click += async (_, __) => await CrmTanimGuncelleAsync(tablo, id, adTb.Text.Trim(), CrmRenkHex(renkSecim.Secilen));
+                    btnSave.Click += async (_, __) => await CrmTanimGuncelleAsync(kart, tablo, id, adTb, renkSecim);
                     Grid.SetColumn(btnSave, 3);
                     satir.Children.Add(btnSave);
 
@@ -213,7 +213,7 @@ namespace alvatix
                     };
                     // Delete passes the loaded name, not the edited text, so the name shown for
                     // the deletion is the stored one.
-                    btnDel.Click += async (_, __) => await CrmTanimSilAsync(tablo, id, d.ad);
+                    btnDel.Click += async (_, __) => await CrmTanimSilAsync(kart, tablo, id, d.ad);
                     Grid.SetColumn(btnDel, 4);
                     satir.Children.Add(btnDel);
 

@@ -23,11 +23,11 @@ namespace alvatix
             {
                 lstKriter.Items.Clear();
                 kriterMap.Clear();
-                var cs = firmaBaglanti.GetConnectionString();
+                var cs = GetConnectionString();
                 if (string.IsNullOrEmpty(cs)) return;
                 await using var con = new SqlConnection(cs);
                 await con.OpenAsync();
-                var liste = await EislemKriterleriStore.ListAsync(con, FirmaKodu());
+                var liste = await EislemKriterleriStore.ListAsync(con, KriterTipId());
                 // Keys of zero or below are dropped, and a repeated key keeps the last row
                 // returned.
                 foreach (var k in liste)
@@ -68,6 +68,55 @@ namespace alvatix
             }
         }
 
+        /// <summary>Seçili e-işlem tipi (cmbKriterTip Tag'i): 1 e-Fatura, 3 e-İrsaliye.</summary>
+        private int KriterTipId() =>
+            (cmbKriterTip?.SelectedItem as ComboBoxItem)?.Tag is int tip ? tip : 1;
+
+        /// <summary>Hazır UBL yollarını seçili tipe göre doldurur; ilk öğe boş Tag'li yer tutucudur.</summary>
+        private void loadKriterYolCombo()
+        {
+            cmbKriterYol.Items.Clear();
+            cmbKriterYol.Items.Add(new ComboBoxItem { Content = "(hazır yol seç)", Tag = "" });
+            string[] yollar = KriterTipId() == KriterTipEIrsaliye
+                ? new[] { "DespatchAdvice/Note" }
+                : new[] { "Invoice/Note", "InvoiceTypeCode", "Invoice/AdditionalDocumentReference" };
+            foreach (var yol in yollar)
+                cmbKriterYol.Items.Add(new ComboBoxItem { Content = yol, Tag = yol });
+            cmbKriterYol.SelectedIndex = 0;
+        }
+
+        private static void ForceGridRefresh(ListBox liste) => liste.Items.Refresh();
+
+        /// <summary>Liste satırı seçilince (satır no = anahtar) kayıtlı kriteri düzenleme alanlarına yazar.</summary>
+        private void LstKriter_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (kriterYukleniyor) return;
+            int key = lstKriter.SelectedIndex + 1;
+            if (key > 0 && kriterMap.TryGetValue(key, out var k))
+            {
+                kriterSecili = k;
+                txtKriterDeger.Text = k.Deger;
+                txtKriterSorgu.Text = k.Sorgu;
+                chkKriterPasif.IsChecked = k.Pasif;
+            }
+            else
+            {
+                kriterSecili = null;
+                txtKriterDeger.Text = "";
+                txtKriterSorgu.Text = "";
+                chkKriterPasif.IsChecked = false;
+            }
+            txtKriterSonuc.Text = "";
+        }
+
+        private void FormuTemizle()
+        {
+            kriterSecili = null;
+            txtKriterDeger.Text = "";
+            txtKriterSorgu.Text = "";
+            chkKriterPasif.IsChecked = false;
+        }
+
         private async void OnLoadDizayn(object sender, RoutedEventArgs e)
         {
             var dlg = new OpenFileDialog
@@ -80,7 +129,7 @@ namespace alvatix
             try
             {
                 string xslt = System.IO.File.ReadAllText(dlg.FileName);
-                var cs = firmaBaglanti.GetConnectionString();
+                var cs = GetConnectionString();
                 if (string.IsNullOrEmpty(cs)) { MessageBox.Show("Bağlantı dizgesi oluşturulamadı.", "Hata", MessageBoxButton.OK, MessageBoxImage.Error); return; }
                 await using var con = new SqlConnection(cs);
                 await con.OpenAsync();
@@ -110,7 +159,7 @@ namespace alvatix
             try
             {
                 string xslt = System.IO.File.ReadAllText(dlg.FileName);
-                var cs = firmaBaglanti.GetConnectionString();
+                var cs = GetConnectionString();
                 if (string.IsNullOrEmpty(cs)) { MessageBox.Show("Bağlantı dizgesi oluşturulamadı.", "Hata", MessageBoxButton.OK, MessageBoxImage.Error); return; }
                 await using var con = new SqlConnection(cs);
                 await con.OpenAsync();
@@ -133,7 +182,7 @@ namespace alvatix
             if (string.IsNullOrEmpty(onEk)) { MessageBox.Show("Ön ek boş olamaz.", "Uyarı", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             try
             {
-                var cs = firmaBaglanti.GetConnectionString();
+                var cs = GetConnectionString();
                 if (string.IsNullOrEmpty(cs)) return;
                 await using var con = new SqlConnection(cs);
                 await con.OpenAsync();
@@ -161,7 +210,7 @@ namespace alvatix
             if (string.IsNullOrEmpty(onEk)) { MessageBox.Show("Ön ek boş olamaz.", "Uyarı", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             try
             {
-                var cs = firmaBaglanti.GetConnectionString();
+                var cs = GetConnectionString();
                 if (string.IsNullOrEmpty(cs)) return;
                 await using var con = new SqlConnection(cs);
                 await con.OpenAsync();
@@ -190,7 +239,7 @@ namespace alvatix
             txtSeriSenkronSonuc.Foreground = mutedFg;
             try
             {
-                var cs = firmaBaglanti.GetConnectionString();
+                var cs = GetConnectionString();
                 if (string.IsNullOrEmpty(cs)) { MessageBox.Show("Bağlantı dizgesi oluşturulamadı.", "Hata", MessageBoxButton.OK, MessageBoxImage.Error); return; }
                 var sonuc = await new EBelgeMikroService(cs).EbelgeSyncSeriAsync(default);
                 // The result is turned into JSON so its status, message and count can be read by
@@ -216,7 +265,7 @@ namespace alvatix
                     txtSeriSenkronSonuc.Foreground = Hex("#F87171");
                 }
                 // Reloaded whether the sync succeeded or not.
-                await YukleUnvanEslestirmeAsync();
+                await SeriLoadAsync();
             }
             catch (Exception ex)
             {

@@ -177,7 +177,7 @@ namespace alvatix
                     grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(90) });
                     grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-                    var badgePrev = Brush(renk);
+                    var badgePrev = Hex(renk);
                     var tbSira = new TextBox { Text = sira.ToString(), Height = 32, Style = darkCombo, ToolTip = "Kolon sırası (küçükten büyüğe)" };
                     Grid.SetColumn(tbSira, 0);
                     grid.Children.Add(tbSira);
@@ -194,7 +194,7 @@ namespace alvatix
                     var tbRenk = new TextBox { Text = renk, Height = 32, Width = 90, Margin = new Thickness(8, 0, 0, 0), Style = darkCombo, ToolTip = "Rozet arka plan rengi (hex)" };
                     // The preview updates on every keystroke. While a hex is only partly typed,
                     // Brush may throw, and the last valid colour stays visible.
-                    tbRenk.TextChanged += (_, _) => { try { badgeBorder.Background = Brush(tbRenk.Text); } catch { } };
+                    tbRenk.TextChanged += (_, _) => { try { badgeBorder.Background = Hex(tbRenk.Text); } catch { } };
                     Grid.SetColumn(tbRenk, 3);
                     grid.Children.Add(tbRenk);
                     var cmbYazi = YaziRenkComboOlustur(darkCombo, string.IsNullOrWhiteSpace(renk) ? "#fff" : renk);
@@ -278,7 +278,7 @@ namespace alvatix
                 // The name box is cleared only after a successful insert. The colour box and the
                 // text-colour choice keep their values for the next add.
                 if (_txtYeniDurumAd != null) _txtYeniDurumAd.Text = "";
-                await LoadGorevDurumlariAsync();
+                await GorevDurumlariYukleAsync();
             }
             catch (Exception ex) { MessageBox.Show("Durum eklenemedi:\n" + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
@@ -313,7 +313,7 @@ namespace alvatix
                     updCmd.Parameters.AddWithValue("@id", id);
                     await updCmd.ExecuteNonQueryAsync();
                 }
-                await LoadGorevDurumlariAsync();
+                await GorevDurumlariYukleAsync();
             }
             catch (Exception ex) { MessageBox.Show("Durum güncellenemedi:\n" + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
@@ -350,7 +350,7 @@ namespace alvatix
                     await delCmd.ExecuteNonQueryAsync();
                 // Reloading rebuilds the list, so any default chosen by the repair step above is
                 // shown.
-                await LoadGorevDurumlariAsync();
+                await GorevDurumlariYukleAsync();
             }
             catch (Exception ex) { MessageBox.Show("Durum silinemedi:\n" + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error); }
         }

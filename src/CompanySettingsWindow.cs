@@ -271,10 +271,10 @@ public partial class CompanySettingsWindow : Window
                 }
                 {
                     string target = "Mail Tema Parametreleri";
-                    string rKey = "MailTemalari";
+                    string rKey = "MailTemalari.Mutabakat";
                     SettingItem[] items =
                     [
-                        new("MutabakatAnaRenk", "Mutabakat Maili Baskın Renk (hex kodu)", "string")
+                        new("AnaRenk", "Mutabakat Maili Baskın Renk (hex kodu)", "string")
                     ];
                     AddCompanyGroupBox(target, rKey, items);
                 }

@@ -66,7 +66,7 @@ public partial class CompanySettingsWindow
 
         // Each row registers its control under the given key. These keys are what the load and
         // save code reads, so renaming one here must be matched there.
-        AddEbelgeBoolRow(body, "aktif", "E-Belge (Mikro) entegrasyonu aktif mi?", lightFg, borderBrush, defaultValue: true);
+        AddEbelgeBoolRow(body, "aktif", "E-Belge (Mikro) entegrasyonu aktif mi?", lightFg, borderBrush, defaultChecked: true);
         AddEbelgeRow(body, "sube_kodu", "Şube Kodu", lightFg, tbStyle);
         AddEbelgeRow(body, "sanal_sube_kodu", "Sanal Şube Kodu", lightFg, tbStyle);
         // The label promises that an empty password keeps the stored one. The save path has to
@@ -85,7 +85,7 @@ public partial class CompanySettingsWindow
             TextWrapping = TextWrapping.Wrap
         });
         // Defaults to unchecked, so a company with no stored value is treated as live, not demo.
-        AddEbelgeBoolRow(body, "demo_mu", "Test / Demo ortamı kullan (işaretsiz = Canlı)", lightFg, borderBrush, defaultValue: false);
+        AddEbelgeBoolRow(body, "demo_mu", "Test / Demo ortamı kullan (işaretsiz = Canlı)", lightFg, borderBrush, defaultChecked: false);
 
         var testRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
         var testBtn = new Button { Content = "🔌 Bağlantıyı Test Et (login + hesap durumu)", Height = 34, Padding = new Thickness(14, 0, 14, 0), Style = (Style)FindResource("TbBtnPrimary") };
@@ -186,7 +186,7 @@ public partial class CompanySettingsWindow
         var fazBody = new StackPanel { Margin = new Thickness(14, 8, 14, 12) };
         // Defaults to unchecked, so real submission stays off until it is explicitly enabled and
         // saved.
-        AddEbelgeBoolRow(fazBody, "gonderim_aktif", "⚠️ Gönderim Aktif (işaretlenirse fatura-gonder-full CANLI GİB'e gönderim yapar; işaretli değilken sadece doğrulama/test modu çalışır)", lightFg, borderBrush, defaultValue: false);
+        AddEbelgeBoolRow(fazBody, "gonderim_aktif", "⚠️ Gönderim Aktif (işaretlenirse fatura-gonder-full CANLI GİB'e gönderim yapar; işaretli değilken sadece doğrulama/test modu çalışır)", lightFg, borderBrush, defaultChecked: false);
 
         fazBody.Children.Add(new Border { Background = borderBrush, Height = 1, Margin = new Thickness(0, 10, 0, 10) });
         fazBody.Children.Add(new TextBlock
@@ -206,8 +206,8 @@ public partial class CompanySettingsWindow
             TextWrapping = TextWrapping.Wrap
         });
         var syncRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
-        // These controls are stored in fields, not locals, because SyncAllDizaynlarAsync and
-        // LoadDizaynListAsync update them from outside this method.
+        // These controls are stored in fields, not locals, because BtnDizaynSenkron_Click and
+        // DizaynLoadAsync update them from outside this method.
         btnDizaynSenkron = new Button { Content = "🔄 Dizaynları Senkron Et", Height = 34, Padding = new Thickness(14, 0, 14, 0), Style = (Style)FindResource("TbBtnPrimary") };
         var btnDizaynListele = new Button { Content = "📋 Listele", Height = 34, Padding = new Thickness(14, 0, 14, 0), Margin = new Thickness(8, 0, 0, 0) };
         txtDizaynSenkronSonuc = new TextBlock { Text = "", Foreground = mutedFg, FontSize = 12, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
@@ -217,12 +217,12 @@ public partial class CompanySettingsWindow
         fazBody.Children.Add(syncRow);
         dizaynListPanel = new StackPanel { Margin = new Thickness(0, 6, 0, 10) };
         fazBody.Children.Add(dizaynListPanel);
-        btnDizaynSenkron.Click += async (_, _) => await SyncAllDizaynlarAsync();
-        btnDizaynListele.Click += async (_, _) => await LoadDizaynListAsync();
+        btnDizaynSenkron.Click += BtnDizaynSenkron_Click;
+        btnDizaynListele.Click += async (_, _) => await DizaynLoadAsync();
         // Fire-and-forget initial load. It runs after dizaynListPanel and txtDizaynSenkronSonuc
         // are assigned, which it needs. Exceptions it throws are not observed here, so the method
         // must handle its own errors.
-        _ = LoadDizaynListAsync();
+        _ = DizaynLoadAsync();
 
         fazBody.Children.Add(new Border { Background = borderBrush, Height = 1, Margin = new Thickness(0, 10, 0, 10) });
         var seriSyncRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
@@ -235,11 +235,11 @@ public partial class CompanySettingsWindow
         fazBody.Children.Add(seriSyncRow);
         seriListPanel = new StackPanel { Margin = new Thickness(0, 6, 0, 10) };
         fazBody.Children.Add(seriListPanel);
-        btnSeriSenkron.Click += async (_, _) => await SyncAllSerilerAsync();
-        btnSeriListele.Click += async (_, _) => await LoadSeriListAsync();
+        btnSeriSenkron.Click += OnSeriSenkronClick;
+        btnSeriListele.Click += async (_, _) => await SeriLoadAsync();
         // Same fire-and-forget pattern as the design list. seriListPanel must already exist before
         // this call.
-        _ = LoadSeriListAsync();
+        _ = SeriLoadAsync();
 
         // --- Elle Yükleme (alternatif) — SOAP'tan çekilemeyen özel bir dizayn/seri varsa türleri ayrı ayrı yüklenir ---
         fazBody.Children.Add(new Border { Background = borderBrush, Height = 1, Margin = new Thickness(0, 14, 0, 10) });
@@ -272,10 +272,9 @@ public partial class CompanySettingsWindow
         var dizaynRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
         var btnDizaynImport = new Button { Content = "📄 Dizayn İçe Aktar (.xslt/.xml)", Height = 34, Padding = new Thickness(14, 0, 14, 0), Style = (Style)FindResource("TbBtnPrimary") };
         txtDizaynSonuc = new TextBlock { Text = "", Foreground = mutedFg, FontSize = 12, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
-        // The string keys passed here are "e_fatura", "e_arsiv" and "e_irsaliye". ImportDizayn and
-        // SaveOnEk pick the document type and the matching result TextBlock from them, so the
-        // three keys must stay in sync with those methods.
-        btnDizaynImport.Click += (_, _) => ImportDizayn("e_fatura");
+        // Each document type has its own import and prefix-save handler (e-Fatura, e-Arşiv,
+        // e-İrsaliye), each writing to its own result TextBlock.
+        btnDizaynImport.Click += OnLoadDizayn;
         dizaynRow.Children.Add(btnDizaynImport);
         dizaynRow.Children.Add(txtDizaynSonuc);
         fazBody.Children.Add(dizaynRow);
@@ -307,7 +306,7 @@ public partial class CompanySettingsWindow
         txtOnEkSonuc = new TextBlock { Text = "", Foreground = mutedFg, FontSize = 12, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
         // Each save button reads its own prefix TextBox through the document-type key. txtOnEk,
         // txtOnEkArsiv and txtOnEkIrsaliye must be assigned before any click.
-        btnOnEkSave.Click += (_, _) => SaveOnEk("e_fatura");
+        btnOnEkSave.Click += OnSaveOnEk;
         onEkRow.Children.Add(btnOnEkSave);
         onEkRow.Children.Add(txtOnEkSonuc);
         fazBody.Children.Add(onEkRow);
@@ -326,7 +325,7 @@ public partial class CompanySettingsWindow
         var arsivDizaynRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
         var btnArsivDizaynImport = new Button { Content = "📄 e-Arşiv Dizaynı İçe Aktar (.xslt/.xml)", Height = 34, Padding = new Thickness(14, 0, 14, 0), Style = (Style)FindResource("TbBtnPrimary") };
         txtDizaynSonucArsiv = new TextBlock { Text = "", Foreground = mutedFg, FontSize = 12, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
-        btnArsivDizaynImport.Click += (_, _) => ImportDizayn("e_arsiv");
+        btnArsivDizaynImport.Click += OnLoadDizaynArsiv;
         arsivDizaynRow.Children.Add(btnArsivDizaynImport);
         arsivDizaynRow.Children.Add(txtDizaynSonucArsiv);
         fazBody.Children.Add(arsivDizaynRow);
@@ -345,7 +344,7 @@ public partial class CompanySettingsWindow
         var onEkRowArsiv = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
         var btnOnEkArsivSave = new Button { Content = "🏷️ e-Arşiv Ön Eki Kaydet (varsayılan yap)", Height = 34, Padding = new Thickness(14, 0, 14, 0), Style = (Style)FindResource("TbBtnPrimary") };
         txtOnEkSonucArsiv = new TextBlock { Text = "", Foreground = mutedFg, FontSize = 12, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
-        btnOnEkArsivSave.Click += (_, _) => SaveOnEk("e_arsiv");
+        btnOnEkArsivSave.Click += OnSaveOnEkArsiv;
         onEkRowArsiv.Children.Add(btnOnEkArsivSave);
         onEkRowArsiv.Children.Add(txtOnEkSonucArsiv);
         fazBody.Children.Add(onEkRowArsiv);
@@ -364,7 +363,7 @@ public partial class CompanySettingsWindow
         var irsaliyeDizaynRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
         var btnIrsaliyeDizaynImport = new Button { Content = "📄 e-İrsaliye Dizaynı İçe Aktar (.xslt/.xml)", Height = 34, Padding = new Thickness(14, 0, 14, 0), Style = (Style)FindResource("TbBtnPrimary") };
         txtDizaynSonucIrsaliye = new TextBlock { Text = "", Foreground = mutedFg, FontSize = 12, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
-        btnIrsaliyeDizaynImport.Click += (_, _) => ImportDizayn("e_irsaliye");
+        btnIrsaliyeDizaynImport.Click += TxtDizaynYukleIrsaliye_Click;
         irsaliyeDizaynRow.Children.Add(btnIrsaliyeDizaynImport);
         irsaliyeDizaynRow.Children.Add(txtDizaynSonucIrsaliye);
         fazBody.Children.Add(irsaliyeDizaynRow);
@@ -383,7 +382,7 @@ public partial class CompanySettingsWindow
         var onEkRowIrsaliye = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
         var btnOnEkIrsaliyeSave = new Button { Content = "🏷️ e-İrsaliye Ön Eki Kaydet (varsayılan yap)", Height = 34, Padding = new Thickness(14, 0, 14, 0), Style = (Style)FindResource("TbBtnPrimary") };
         txtOnEkSonucIrsaliye = new TextBlock { Text = "", Foreground = mutedFg, FontSize = 12, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
-        btnOnEkIrsaliyeSave.Click += (_, _) => SaveOnEk("e_irsaliye");
+        btnOnEkIrsaliyeSave.Click += BtnOnEkKaydetIrsaliye_Click;
         onEkRowIrsaliye.Children.Add(btnOnEkIrsaliyeSave);
         onEkRowIrsaliye.Children.Add(txtOnEkSonucIrsaliye);
         fazBody.Children.Add(onEkRowIrsaliye);
@@ -521,7 +520,7 @@ public partial class CompanySettingsWindow
             // right after switching creates a new criterion instead of overwriting a row of the
             // other type.
             kriterSecili = null;
-            LoadKriterlerGrid();
+            _ = YukleKriterAsync();
             loadKriterYolCombo();
             ForceGridRefresh(lstKriter);
         };
@@ -549,7 +548,7 @@ public partial class CompanySettingsWindow
         btnKriterSablon.Click += (_, _) =>
         {
             // Mikro'daki 'Sorgu oluştur' karşılığı: seçili UBL yoluna/belgeye göre örnek %%SQL...%% şablonu ekler.
-            bool irsaliye = selectedGrupKodu() == KriterTipEIrsaliye;
+            bool irsaliye = KriterTipId() == KriterTipEIrsaliye;
             string yol = txtKriterDeger.Text.Trim();
             if (irsaliye)
             {
@@ -583,8 +582,8 @@ public partial class CompanySettingsWindow
             }
             txtKriterSonuc.Text = "Şablon yüklendi; gerekirse düzenleyip Kaydet'e basın.";
         };
-        btnKriterKaydet.Click += async (_, _) => await SaveKriter();
-        btnKriterSil.Click += async (_, _) => await DeleteKriter();
+        btnKriterKaydet.Click += BtnKriterKaydet_Click;
+        btnKriterSil.Click += BtnKriterSil_Click;
 
         // The path combo is filled once for the initial type. The type handler refills it on every
         // later change.
@@ -596,7 +595,7 @@ public partial class CompanySettingsWindow
 
         // Grid load runs after the section is on screen and after kriterMap and the handlers are
         // set up, because the load fills lstKriter through that state.
-        LoadKriterlerGrid();
+        _ = YukleKriterAsync();
 
         var saveRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 10) };
         var btnSave = new Button { Content = "💾 E-BELGE AYARLARINI KAYDET", Height = 36, Padding = new Thickness(18, 0, 18, 0), Style = (Style)FindResource("TbBtnPrimary") };

@@ -69,6 +69,48 @@ namespace alvatix
         private TextBlock? _ebelgeVknText;
         private TextBlock? _ebelgeGfStatusText;
 
+        // e-Belge (Mikro) bölümünün kodla kurulan kontrolleri (AddEbelgeAyarlariSection)
+        private Button btnDizaynSenkron = null!;
+        private Button btnSeriSenkron = null!;
+        private Button btnKriterYeni = null!;
+        private Button btnKriterSablon = null!;
+        private Button btnKriterKaydet = null!;
+        private Button btnKriterSil = null!;
+        private TextBlock txtDizaynSenkronSonuc = null!;
+        private TextBlock txtSeriSenkronSonuc = null!;
+        private TextBlock txtDizaynSonuc = null!;
+        private TextBlock txtDizaynSonucArsiv = null!;
+        private TextBlock txtDizaynSonucIrsaliye = null!;
+        private TextBlock txtOnEkSonuc = null!;
+        private TextBlock txtOnEkSonucArsiv = null!;
+        private TextBlock txtOnEkSonucIrsaliye = null!;
+        private TextBlock txtKriterSonuc = null!;
+        private TextBox txtOnEk = null!;
+        private TextBox txtOnEkArsiv = null!;
+        private TextBox txtOnEkIrsaliye = null!;
+        private TextBox txtKriterDeger = null!;
+        private TextBox txtKriterSorgu = null!;
+        private StackPanel dizaynListPanel = null!;
+        private StackPanel seriListPanel = null!;
+        private ComboBox cmbKriterTip = null!;
+        private ComboBox cmbKriterYol = null!;
+        private ListBox lstKriter = null!;
+        private CheckBox chkKriterPasif = null!;
+
+        // e-İşlem kriterleri: anahtar → satır, seçili satır, liste yeniden dolarken true
+        private Dictionary<int, EislemKriterRow> kriterMap = new();
+        private EislemKriterRow? kriterSecili;
+        private bool kriterYukleniyor;
+        private const int KriterTipEIrsaliye = 3;
+
+        // Kodla kurulan e-Belge/CRM parçalarının renkleri
+        private readonly System.Windows.Media.Brush lightFg = Hex("#E2E8F0");
+        private readonly System.Windows.Media.Brush mutedFg = Hex("#8892A4");
+        private const string grayFg = "#64748B";
+        private const string sidebarBg = "#1E2230";
+        private const string inputBg = "#252836";
+        private const string borderColor = "#2A2D3E";
+
         private System.Collections.Generic.Dictionary<string, object> _companySettingsDict = new();
 
         private readonly System.Collections.Generic.Dictionary<string, System.Windows.Controls.Control> _ebelgeControls = new();
