@@ -88,10 +88,19 @@ public sealed class MikroApiClient
         }
 
         var hata = jsonMu ? HataMesaji(kok) : null;
-        if (!yanit.IsSuccessStatusCode)
-            throw new MikroApiException($"{metot}: HTTP {(int)yanit.StatusCode} — {hata ?? govde}");
-        if (hata != null)
-            throw new MikroApiException($"{metot}: {hata}");
+        if (!yanit.IsSuccessStatusCode || hata != null)
+        {
+            var metin = hata ?? govde;
+            // 401/403 or a message naming the key marks a rejected ApiKey; a message naming the
+            // licence marks a licence problem, so the caller can show the matching hint.
+            bool anahtar = yanit.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden
+                           || metin.Contains("apikey", StringComparison.OrdinalIgnoreCase)
+                           || metin.Contains("api key", StringComparison.OrdinalIgnoreCase);
+            bool lisans = metin.Contains("lisans", StringComparison.OrdinalIgnoreCase);
+            throw new MikroApiException(
+                yanit.IsSuccessStatusCode ? $"{metot}: {metin}" : $"{metot}: HTTP {(int)yanit.StatusCode} — {metin}",
+                gecersizApiKey: anahtar, lisansSorunu: lisans);
+        }
         if (!jsonMu)
             throw new MikroApiException($"{metot}: yanıt JSON değil.");
         return kok;
