@@ -68,7 +68,7 @@ public partial class CompanySettingsWindow : Window
                         id INT IDENTITY(1,1) PRIMARY KEY,
                         page NVARCHAR(100) NOT NULL,
                         veri NVARCHAR(MAX) NULL,
-                        update_user NVARCHAR(100) NULL,
+                        update_user INT NULL,
                         created_at DATETIME NULL DEFAULT GETDATE(),
                         updated_at DATETIME NULL);", conn))
                 await ddl.ExecuteNonQueryAsync();
@@ -80,13 +80,12 @@ public partial class CompanySettingsWindow : Window
                 string veri = JsonSerializer.Serialize(m);
                 using var cmd = new SqlCommand(@"
                     IF EXISTS (SELECT 1 FROM CALDEVAN_onay_parametreleri WHERE page = @page)
-                        UPDATE CALDEVAN_onay_parametreleri SET veri = @veri, update_user = @user, updated_at = GETDATE() WHERE page = @page;
+                        UPDATE CALDEVAN_onay_parametreleri SET veri = @veri, updated_at = GETDATE() WHERE page = @page;
                     ELSE
-                        INSERT INTO CALDEVAN_onay_parametreleri (page, veri, update_user, created_at, updated_at)
-                        VALUES (@page, @veri, @user, GETDATE(), GETDATE());", conn, tx);
+                        INSERT INTO CALDEVAN_onay_parametreleri (page, veri, created_at, updated_at)
+                        VALUES (@page, @veri, GETDATE(), GETDATE());", conn, tx);
                 cmd.Parameters.AddWithValue("@page", sayfa);
                 cmd.Parameters.AddWithValue("@veri", veri);
-                cmd.Parameters.AddWithValue("@user", Environment.UserName);
                 await cmd.ExecuteNonQueryAsync();
             }
             await tx.CommitAsync();
