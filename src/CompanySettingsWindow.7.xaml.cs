@@ -153,8 +153,18 @@ public partial class CompanySettingsWindow : Window
         /// An empty string means no colour has been chosen yet.
         /// </summary>
         public string Renk = "";
+        /// <summary>Paletteki eşlenik (açık) ton; yalnız paletten kurulan seçimde dolu.</summary>
+        public string Karanlik = "";
         public System.Windows.Controls.Border? Kutu;
         public FrameworkElement? Kok;
+
+        public CrmRenkSecim() { }
+
+        public CrmRenkSecim(string renk, string karanlik)
+        {
+            Renk = renk;
+            Karanlik = karanlik;
+        }
     }
 
     // —————————————————— P R O J E   A L A N I   T A N I M L A R I
@@ -182,15 +192,6 @@ public partial class CompanySettingsWindow : Window
         ("siparisler", "Siparişler"), ("mutabakat", "Mutabakat"), ("onay-bildirimi", "Onay Bildirimi"),
         ("odeme-kanali", "Ödeme Kanalı"), ("personel-sistemi", "Personel Sistemi"),
         ("bayi-mail-dogrulama", "Bayi Mail Doğrulama")
-    };
-
-    /// <summary>
-    /// Carrier keys paired with their display titles. The keys serve as identifiers, so changing
-    /// one breaks the match with any value already stored under the old key.
-    /// </summary>
-    private static readonly (string Key, string Title)[] KARGO_FIRMALARI =
-    {
-        ("yurtici", "Yurtiçi Kargo"), ("aras", "Aras Kargo"), ("hepsijet", "Hepsijet")
     };
 
     // (anahtar, etiket)
