@@ -187,7 +187,7 @@ namespace alvatix
                     catch (Exception) { }
                 }
             } catch (Exception) { }
-            NotifySocketOfUserRoutingAsync();
+            UpdateUserRoutingAsync();
         }
         #endregion
     }
