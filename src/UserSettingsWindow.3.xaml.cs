@@ -52,6 +52,72 @@ namespace alvatix
             catch (Exception ex) { MessageBox.Show("Menüler yüklenirken hata: " + ex.Message); }
         }
 
+        // Dashboard kartları, gruplarıyla. MenuKey, izin kutusunun Tag'inde ("dash_" + MenuKey),
+        // CALDEVAN_parametreler'de (param_key) ve yetki JSON'unda (Dashboard.DashGorunum[].Key) geçer.
+        private static readonly (string Grup, (string Ad, string MenuKey)[] Ogeler)[] DashGorunumGruplari =
+        {
+            ("CRM", new[]
+            {
+                ("Fırsatlar", "firsatlar"),
+                ("Aktiviteler", "aktiviteler"),
+                ("Teknik Servis", "teknik_servis"),
+                ("Görevler", "gorevler"),
+                ("Ziyaretler", "ziyaretler")
+            }),
+            ("Satış", new[]
+            {
+                ("Verilen Teklifler", "verilen_teklifler"),
+                ("Alınan Siparişler", "alinan_siparisler"),
+                ("Yapılan Satışlar", "yapilan_satislar"),
+                ("Satış İrsaliyesi", "satis_irsaliyesi")
+            }),
+            ("Satın Alma", new[]
+            {
+                ("Verilen Siparişler", "verilen_siparisler"),
+                ("Alış Faturaları", "alis_faturalari"),
+                ("Alış İrsaliyesi", "alis_irsaliyesi")
+            }),
+            ("Finans ve Stok", new[]
+            {
+                ("Mevcut Stok Değeri", "mevcut_stok_degeri"),
+                ("Kasalar", "kasalar"),
+                ("Bankalar", "bankalar")
+            })
+        };
+
+        // Mobil (v2) dashboard kartları. Anahtarlar "mobil_" ile başlar, çünkü iki panelin
+        // kutuları aynı parametre anahtar alanına yazılır (GetCurrentParams).
+        private static readonly (string Grup, (string Ad, string MenuKey)[] Ogeler)[] MobilV2DashGruplari =
+        {
+            ("CRM", new[]
+            {
+                ("Fırsatlar", "mobil_firsatlar"),
+                ("Aktiviteler", "mobil_aktiviteler"),
+                ("Teknik Servis", "mobil_teknik_servis"),
+                ("Görevler", "mobil_gorevler"),
+                ("Ziyaretler", "mobil_ziyaretler")
+            }),
+            ("Satış", new[]
+            {
+                ("Verilen Teklifler", "mobil_verilen_teklifler"),
+                ("Alınan Siparişler", "mobil_alinan_siparisler"),
+                ("Yapılan Satışlar", "mobil_yapilan_satislar"),
+                ("Satış İrsaliyesi", "mobil_satis_irsaliyesi")
+            }),
+            ("Satın Alma", new[]
+            {
+                ("Verilen Siparişler", "mobil_verilen_siparisler"),
+                ("Alış Faturaları", "mobil_alis_faturalari"),
+                ("Alış İrsaliyesi", "mobil_alis_irsaliyesi")
+            }),
+            ("Finans ve Stok", new[]
+            {
+                ("Mevcut Stok Değeri", "mobil_mevcut_stok_degeri"),
+                ("Kasalar", "mobil_kasalar"),
+                ("Bankalar", "mobil_bankalar")
+            })
+        };
+
         private Task PopulateDashboardPermissionsAsync()
         {
             try

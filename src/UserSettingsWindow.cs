@@ -24,7 +24,7 @@ namespace alvatix
         public int RestrictedUserLimit { get; set; } = -1;
         public int LicensedUserLimit { get; set; } = -1;
 
-        private readonly List<(FrameworkElement el, string lane)> _rootMenuControls = new();
+        private readonly List<(FrameworkElement El, string MenuName)> _rootMenuControls = new();
 
         private string _fatCariRadioLoaded = "";
         private string _fatSeriRadioLoaded = "";
@@ -36,12 +36,15 @@ namespace alvatix
         private List<KodAdItem> _lkTeslimTurleri = new();
         private List<KodAdItem> _lkOdemePlanlari = new();
         private List<KodAdItem> _lkDovizler   = new();
+        private List<KodAdItem> _lkKapamaSekilleri = new();
 
         private string _currentResimBase64 = "";
 
         public UserSettingsWindow()
         {
             InitializeComponent();
+            // Binds XAML expressions against this window's own members.
+            DataContext = this;
             InitParamGroups();
             InitializeAsync();
         }
@@ -228,6 +231,15 @@ namespace alvatix
                 // stored 0 selects a real entry instead of a "(listede yok)" placeholder.
                 if (!_lkOdemePlanlari.Any(x => x.Kod == "0")) _lkOdemePlanlari.Insert(0, new KodAdItem { Kod = "0", Ad = "0 - (Ödeme planı yok)" });
                 _lkDovizler      = await LookupCekAsync(connStr, "SELECT KUR_NUMARASI, (CAST(KUR_NUMARASI AS NVARCHAR(10)) + ' - ' + KUR_ISMI) FROM KUR_ISIMLERI_VIEW WITH (NOLOCK) ORDER BY KUR_NUMARASI ASC", "döviz isimleri");
+                // Kapama şekilleri sabit bir listedir (ERP'de seçim görünümü yok); kod, evrakın
+                // kapama alanına yazılan sayıdır.
+                _lkKapamaSekilleri = new List<KodAdItem>
+                {
+                    new KodAdItem { Kod = "0", Ad = "0 - Açık Hesap" },
+                    new KodAdItem { Kod = "1", Ad = "1 - Nakit (Kasa)" },
+                    new KodAdItem { Kod = "2", Ad = "2 - Banka" },
+                    new KodAdItem { Kod = "3", Ad = "3 - Kredi Kartı" }
+                };
 
                 // Binding has to come after every lookup list above is filled. Otherwise the
                 // combos get the previous database's lists or empty ones.
