@@ -3,7 +3,6 @@ using System.Data;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
@@ -70,16 +69,6 @@ namespace alvatix
                 _selectedUserId = null;
                 TxtSelectedUserName.Text = "Kullanıcı Seçilmedi";
             }
-        }
-
-        /// <summary>
-        /// Puts the parameter pages in the state stored for userId; -1 (a new user) gets the
-        /// defaults.
-        /// </summary>
-        private Task LoadParameterSettingsAsync(int userId)
-        {
-            ResetAllFields();
-            return Task.CompletedTask;
         }
 
         /// <summary>
