@@ -9,22 +9,6 @@ namespace alvatix
 {
     public partial class CompanySettingsWindow : Window
     {
-        // Kargo entegrasyonu alanlari
-        private ComboBox? _cmbKargoFirma;
-        private CheckBox? _chkKargoAktif;
-        private TextBox? _txtKargoKullanici;
-        private PasswordBox? _txtKargoSifre;
-        private CheckBox? _chkKargoTest;
-        private TextBox? _txtKargoMusteriKodu;
-        private TextBox? _txtKargoSenderAddress;
-        private TextBox? _txtKargoXdock;
-        private TextBox? _txtKargoGondericiUnvan;
-        private TextBox? _txtKargoGondericiAdres;
-        private TextBox? _txtKargoGondericiIl;
-        private TextBox? _txtKargoGondericiIlce;
-        private StackPanel? _kargoHepsijetPanel;
-        private StackPanel? _kargoListPanel;
-
         // Kargo firmalari (slug -> etiket)
         private static readonly (string slug, string label)[] KARGO_FIRMALARI = new[]
         {
@@ -139,6 +123,21 @@ namespace alvatix
         }
 
         /// <summary>
+        /// Form satiri: 160 px etiket sutunu + giris kontrolu (etiket bossa sutun yine yer tutar,
+        /// alt aciklamalar 160 px girintiyle hizalanir).
+        /// </summary>
+        private UIElement FormRow(string label, FrameworkElement input)
+        {
+            var grid = new Grid { Margin = new Thickness(0, 3, 0, 3) };
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(160) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.Children.Add(new TextBlock { Text = label, Foreground = Hex("#E2E8F0"), FontSize = 13, VerticalAlignment = VerticalAlignment.Center });
+            Grid.SetColumn(input, 1);
+            grid.Children.Add(input);
+            return grid;
+        }
+
+        /// <summary>
         /// Secili kargo firmasina gore ozel alanlari (Hepsijet) goster/gizle ve formu doldur.
         /// </summary>
         private void KargoFirmaSecimiDegisti()
@@ -191,46 +190,6 @@ namespace alvatix
             {
                 Log.Warning(ex, "[Kargo] Ayar formu yüklenemedi ({Slug})", slug);
             }
-        }
-
-        private async void BtnKargoKaydet_Click(object sender, RoutedEventArgs e)
-        {
-            string slug = (_cmbKargoFirma?.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
-            if (string.IsNullOrEmpty(slug))
-            {
-                StatusMessage.Show("Lütfen bir kargo firması seçin.", false);
-                return;
-            }
-
-            bool aktif = _chkKargoAktif?.IsChecked == true;
-            string user = _txtKargoKullanici?.Text?.Trim() ?? "";
-            string pass = _txtKargoSifre?.Password ?? ""; // bos birakilirsa mevcut korunur
-            bool isTest = _chkKargoTest?.IsChecked == true;
-            string musteriKodu = _txtKargoMusteriKodu?.Text?.Trim() ?? "";
-            string senderAddressId = _txtKargoSenderAddress?.Text?.Trim() ?? "";
-            string xdockCode = _txtKargoXdock?.Text?.Trim() ?? "";
-            string gondericiUnvan = _txtKargoGondericiUnvan?.Text?.Trim() ?? "";
-            string gondericiAdres = _txtKargoGondericiAdres?.Text?.Trim() ?? "";
-            string gondericiIl = _txtKargoGondericiIl?.Text?.Trim() ?? "";
-            string gondericiIlce = _txtKargoGondericiIlce?.Text?.Trim() ?? "";
-
-            try
-            {
-                string conn = GetConnectionString();
-                if (string.IsNullOrEmpty(conn)) { StatusMessage.Show("Veritabanı bağlantısı bulunamadı.", false); return; }
-                var svc = new CargoService(conn);
-                bool ok = await svc.SaveCargoIntegrationAsync(slug, aktif, user, pass, isTest,
-                    musteriKodu, senderAddressId, xdockCode, gondericiUnvan, gondericiAdres, gondericiIl, gondericiIlce);
-                if (ok)
-                {
-                    string label = (_cmbKargoFirma?.SelectedItem as ComboBoxItem)?.Content as string ?? "Kargo";
-                    StatusMessage.Show($"✅ {label} entegrasyonu kaydedildi.", true);
-                    if (_txtKargoSifre != null) _txtKargoSifre.Password = "";
-                    await LoadKargoEntegrasyonlariAsync();
-                }
-                else StatusMessage.Show("Kaydedilemedi.", false);
-            }
-            catch (Exception ex) { Log.Error(ex, "[Kargo] Ayar kaydedilemedi"); StatusMessage.Show("Hata: " + ex.Message, false); }
         }
 
         /// <summary>

@@ -177,7 +177,7 @@ namespace alvatix
                     grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(90) });
                     grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-                    var badgePrev = Brush(renk);
+                    var badgePrev = Hex(renk);
                     var tbSira = new TextBox { Text = sira.ToString(), Height = 32, Style = darkCombo, ToolTip = "Kolon sırası (küçükten büyüğe)" };
                     Grid.SetColumn(tbSira, 0);
                     grid.Children.Add(tbSira);
@@ -194,7 +194,7 @@ namespace alvatix
                     var tbRenk = new TextBox { Text = renk, Height = 32, Width = 90, Margin = new Thickness(8, 0, 0, 0), Style = darkCombo, ToolTip = "Rozet arka plan rengi (hex)" };
                     // The preview updates on every keystroke. While a hex is only partly typed,
                     // Brush may throw, and the last valid colour stays visible.
-                    tbRenk.TextChanged += (_, _) => { try { badgeBorder.Background = Brush(tbRenk.Text); } catch { } };
+                    tbRenk.TextChanged += (_, _) => { try { badgeBorder.Background = Hex(tbRenk.Text); } catch { } };
                     Grid.SetColumn(tbRenk, 3);
                     grid.Children.Add(tbRenk);
                     var cmbYazi = YaziRenkComboOlustur(darkCombo, string.IsNullOrWhiteSpace(renk) ? "#fff" : renk);
@@ -278,7 +278,7 @@ namespace alvatix
                 // The name box is cleared only after a successful insert. The colour box and the
                 // text-colour choice keep their values for the next add.
                 if (_txtYeniDurumAd != null) _txtYeniDurumAd.Text = "";
-                await LoadGorevDurumlariAsync();
+                await GorevDurumlariYukleAsync();
             }
             catch (Exception ex) { MessageBox.Show("Durum eklenemedi:\n" + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
@@ -313,7 +313,7 @@ namespace alvatix
                     updCmd.Parameters.AddWithValue("@id", id);
                     await updCmd.ExecuteNonQueryAsync();
                 }
-                await LoadGorevDurumlariAsync();
+                await GorevDurumlariYukleAsync();
             }
             catch (Exception ex) { MessageBox.Show("Durum güncellenemedi:\n" + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
@@ -350,7 +350,7 @@ namespace alvatix
                     await delCmd.ExecuteNonQueryAsync();
                 // Reloading rebuilds the list, so any default chosen by the repair step above is
                 // shown.
-                await LoadGorevDurumlariAsync();
+                await GorevDurumlariYukleAsync();
             }
             catch (Exception ex) { MessageBox.Show("Durum silinemedi:\n" + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
@@ -427,88 +427,6 @@ namespace alvatix
             // The load is started without waiting, so the section appears first and the rows fill
             // in later. Failures are shown by the load's own message box.
             _ = LoadServisDurumlariAsync();
-        }
-
-        private async Task LoadServisDurumlariAsync()
-        {
-            // The panel must exist before this runs. Otherwise the method returns without touching
-            // the database.
-            if (_servisDurumListPanel == null) return;
-            string connStr = GetConnectionString();
-            if (string.IsNullOrEmpty(connStr)) return;
-
-            // NULL name, colour or order are replaced in SQL by an empty name, grey and 0. The
-            // IsDBNull checks below are therefore only a second safety net.
-            const string sql = "SELECT id, ISNULL(durum_adi,N''), ISNULL(renk,'#6c757d'), ISNULL(sira,0) FROM CALDEVAN_is_durumlari ORDER BY sira, id";
-            try
-            {
-                using var conn = new SqlConnection(connStr);
-                await conn.OpenAsync();
-                using var cmd = new SqlCommand(sql, conn);
-                using var rdr = await cmd.ExecuteReaderAsync();
-
-                var pnl = _servisDurumListPanel;
-                pnl.Children.Clear();
-                var pasifBtnStyle = (Style)FindResource("TbBtnSecondary");
-                var darkCombo = (Style)FindResource("DarkTb");
-                var muted = Hex("#8892A4");
-
-                while (await rdr.ReadAsync())
-                {
-                    int id = rdr.GetInt32(0);
-                    string ad = rdr.IsDBNull(1) ? "" : rdr.GetString(1);
-                    string renk = rdr.IsDBNull(2) ? "#6c757d" : rdr.GetString(2);
-                    int sira = rdr.IsDBNull(3) ? 0 : rdr.GetInt32(3);
-
-                    var grid = new Grid { Margin = new Thickness(0, 0, 0, 8) };
-                    grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                    grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });
-                    grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                    grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                    grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(90) });
-                    grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-
-                    var tbSira = new TextBox { Text = sira.ToString(), Height = 32, Style = darkCombo, ToolTip = "Kolon sırası (küçükten büyüğe)" };
-                    Grid.SetColumn(tbSira, 0);
-                    grid.Children.Add(tbSira);
-
-                    var badgePrev = Brush(renk);
-                    var badgeBorder = new Border { Background = badgePrev, Width = 30, Height = 26, CornerRadius = new CornerRadius(5), Margin = new Thickness(0, 0, 8, 0) };
-                    badgeBorder.Child = new TextBlock { Text = "#", FontSize = 11, FontWeight = FontWeights.Bold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center, Foreground = new SolidColorBrush(Colors.White) };
-                    Grid.SetColumn(badgeBorder, 1);
-                    grid.Children.Add(badgeBorder);
-
-                    var tbAd = new TextBox { Text = ad, Height = 32, Style = darkCombo };
-                    Grid.SetColumn(tbAd, 2);
-                    grid.Children.Add(tbAd);
-
-                    var tbRenk = new TextBox { Text = renk, Height = 32, Width = 90, Margin = new Thickness(8, 0, 0, 0), Style = darkCombo, ToolTip = "Rozet arka plan rengi (hex)" };
-                    // The preview follows every keystroke. Text that cannot be turned into a
-                    // colour leaves the previous background in place.
-                    tbRenk.TextChanged += (_, _) => { try { badgeBorder.Background = Brush(tbRenk.Text); } catch { } };
-                    Grid.SetColumn(tbRenk, 3);
-                    grid.Children.Add(tbRenk);
-
-                    var tbSiraDisplay = new TextBlock { Text = "#" + id, FontSize = 11, Foreground = muted, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
-                    Grid.SetColumn(tbSiraDisplay, 4);
-                    grid.Children.Add(tbSiraDisplay);
-
-                    var btnPanel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(8, 0, 0, 0) };
-                    // The Tag is a four-slot tuple with object-typed controls. It must match the
-                    // pattern in the save handler exactly.
-                    var btnSave = new Button { Content = "💾", Width = 34, Height = 32, Style = pasifBtnStyle, Cursor = System.Windows.Input.Cursors.Hand, ToolTip = "Durumu Kaydet", Tag = (id, (object)tbAd, (object)tbRenk, (object)tbSira) };
-                    btnSave.Click += BtnServisDurumGuncelle_Click;
-                    btnPanel.Children.Add(btnSave);
-                    Grid.SetColumn(btnPanel, 5);
-                    grid.Children.Add(btnPanel);
-
-                    pnl.Children.Add(grid);
-                }
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show("Servis durumları yüklenemedi:\n" + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
-            }
         }
 
         private async void BtnServisDurumEkle_Click(object sender, RoutedEventArgs e)
