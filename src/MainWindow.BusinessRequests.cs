@@ -21,8 +21,10 @@ namespace alvatix
     /// </summary>
     public partial class MainWindow : Window
     {
-        /// <summary>UBL girdi sınıfları alan (field) tabanlı olduğu için alanlar da okunur.</summary>
-        private static readonly JsonSerializerOptions UblJson = new(MikroJson.Deserialize) { IncludeFields = true };
+        /// <summary>UBL girdi sınıfları alan (field) tabanlıdır: alanlar da okunur. Esnek dönüştürücüler
+        /// MikroJson.Inner'dan gelir; Deserialize'daki boş-dizi fabrikası özelliksiz bu sınıfları
+        /// alanları okumayan Inner'a devrederdi.</summary>
+        private static readonly JsonSerializerOptions UblJson = new(MikroJson.Inner) { IncludeFields = true };
 
         private static readonly JsonSerializerOptions FormJson = new() { PropertyNameCaseInsensitive = true };
 
