@@ -605,9 +605,13 @@ namespace alvatix
             };
         }
 
+        /// <summary>Tarih alanı (metin ya da epoch ms); alan yoksa istek reddedilir.</summary>
         private static DateTime Tarih(JsonElement p, string ad)
-            => (p.ValueKind == JsonValueKind.Object ? GetDateProperty(p, ad) : null)
-               ?? throw new ArgumentException($"'{ad}' tarihi eksik ya da okunamadı.");
+        {
+            var v = Alt(p, ad);
+            if (v.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null) throw new ArgumentException($"'{ad}' tarihi eksik.");
+            return ParseJsonDate(v);
+        }
 
         /// <summary>İşlemi yapan kullanıcı: payload'daki kullanici_id (yoksa userId).</summary>
         private static int KullaniciId(JsonElement p)
