@@ -72,7 +72,7 @@ namespace alvatix
         }
 
         /// <summary>
-        /// Only checkboxes whose Tag is "dash_" plus an item's string "value" are touched;
+        /// Only checkboxes whose Tag is "dash_" plus an item's string "Key" are touched;
         /// unmatched items and checkboxes not listed keep their current state.
         /// </summary>
         private void ApplyDashYetkiJsonArray(System.Text.Json.JsonElement arr, Panel panel)
@@ -82,13 +82,13 @@ namespace alvatix
             foreach (var item in arr.EnumerateArray())
             {
                 if (item.ValueKind != System.Text.Json.JsonValueKind.Object) continue;
-                if (!item.TryGetProperty("value", out var vEl) || vEl.ValueKind != System.Text.Json.JsonValueKind.String) continue;
+                if (!item.TryGetProperty("Key", out var vEl) || vEl.ValueKind != System.Text.Json.JsonValueKind.String) continue;
                 string tag = "dash_" + vEl.GetString()!;
                 var chk = dashChecks.FirstOrDefault(c => (string)c.Tag == tag);
                 if (chk == null) continue;
-                // An entry with no "checked" property counts as checked.
+                // An entry with no "V" property counts as checked.
                 bool isChecked = true;
-                if (item.TryGetProperty("checked", out var cEl))
+                if (item.TryGetProperty("V", out var cEl))
                     isChecked = JsonBoolTolerant(cEl, defaultValue: true);
                 chk.IsChecked = isChecked;
             }

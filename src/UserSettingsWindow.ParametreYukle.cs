@@ -1308,8 +1308,8 @@ namespace alvatix
             }
             if (Al(kok, "Dashboard", out var dashboard))
             {
-                if (Al(dashboard, "DashGorunum", out var dashGorunum)) DashYetkiDizisiYukle(dashGorunum, PnlDashViewPermissions);
-                if (Al(dashboard, "MobilDash", out var mobilDash)) DashYetkiDizisiYukle(mobilDash, PnlMobilDashPermissions);
+                if (Al(dashboard, "DashGorunum", out var dashGorunum)) ApplyDashYetkiJsonArray(dashGorunum, PnlDashViewPermissions);
+                if (Al(dashboard, "MobilDash", out var mobilDash)) ApplyDashYetkiJsonArray(mobilDash, PnlMobilDashPermissions);
                 YukleBool(dashboard, "SatisIadeDahil", Dash_SatisIadeDahil);
                 YukleBool(dashboard, "SatisKdvDahil", Dash_SatisKdvDahil);
                 YukleBool(dashboard, "AlisIadeDahil", Dash_AlisIadeDahil);
@@ -1330,24 +1330,6 @@ namespace alvatix
                 YukleMetin(dashboard, "EsmmSeri", Dash_EsmmSeri);
                 YukleMetin(dashboard, "EmustahsilSeri", Dash_EmustahsilSeri);
             }
-        }
-
-        /// <summary>
-        /// Dashboard arrays as BtnSave_Click writes them ({Label, Key, V}); entries in the
-        /// {value, checked} form go through ApplyDashYetkiJsonArray.
-        /// </summary>
-        private void DashYetkiDizisiYukle(JsonElement dizi, Panel panel)
-        {
-            if (dizi.ValueKind != JsonValueKind.Array) return;
-            var kutular = FindVisualChildren<CheckBox>(panel).Where(c => c.Tag is string).ToList();
-            foreach (var oge in dizi.EnumerateArray())
-            {
-                if (oge.ValueKind != JsonValueKind.Object) continue;
-                if (!oge.TryGetProperty("Key", out var k) || k.ValueKind != JsonValueKind.String) continue;
-                var kutu = kutular.FirstOrDefault(c => (string)c.Tag == "dash_" + k.GetString());
-                if (kutu != null && oge.TryGetProperty("V", out var v)) kutu.IsChecked = JsonBoolTolerant(v, true);
-            }
-            ApplyDashYetkiJsonArray(dizi, panel);
         }
 
         private static bool Al(JsonElement o, string anahtar, out JsonElement deger)
