@@ -514,6 +514,7 @@ namespace alvatix
             {
                 SaveLicenseToStore(license);
                 UpdateLicenseStatus("Lisans kaydedildi.", true);
+                _ = ForceAuthAsync(license);
             }
             catch (Exception ex)
             {

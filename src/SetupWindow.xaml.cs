@@ -76,8 +76,11 @@ public partial class SetupWindow : Window
             }
             Log.Information("[Kurulum] Lisans ve veritabanı ayarları kaydedildi ({Host}/{Db})", ayar.Host, ayar.Db);
 
-            // Bağlantı henüz yoksa kayıt diskte bekler; ana pencere oturum açınca gönderilir.
-            await Sozlesmeler.KaydetVeGonderAsync(Application.Current?.MainWindow as MainWindow, ayar.Lisans, onaylar);
+            // Ana pencere yeni anahtarla oturum açar. Bağlantı henüz yoksa kayıt diskte bekler;
+            // ana pencere oturum açınca gönderilir.
+            var anaPencere = Application.Current?.MainWindow as MainWindow;
+            _ = anaPencere?.ForceAuthAsync(ayar.Lisans);
+            await Sozlesmeler.KaydetVeGonderAsync(anaPencere, ayar.Lisans, onaylar);
             Close();
         }
         catch (Exception ex)
