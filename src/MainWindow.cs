@@ -585,21 +585,7 @@ public partial class MainWindow : Window, IComponentConnector
 	}
 
 	private string GenerateMikroHash(string rawPass)
-	{
 		// MikroApi v2 formülü: HASH(GuncelTarih SIFRE)
-		if (string.IsNullOrEmpty(rawPass)) return "";
-		try
-		{
-			string dateStr = DateTime.Now.ToString("yyyy-MM-dd");
-			string plainText = dateStr + " " + rawPass;
-			using (MD5 md5 = MD5.Create())
-			{
-				byte[] inputBytes = System.Text.Encoding.UTF8.GetBytes(plainText);
-				byte[] hashBytes = md5.ComputeHash(inputBytes);
-				return BitConverter.ToString(hashBytes).Replace("-", "").ToLower();
-			}
-		}
-		catch { return rawPass; }
-	}
+		=> alvatix.Mikro.MikroApiClient.SifreHash(rawPass, DateTime.Now);
 	}
 }
