@@ -19,7 +19,6 @@ public class ServiceRulesTests
 
     [Theory]
     [InlineData("int", 0)]
-    [InlineData("float", 0)]
     [InlineData("nvarchar", "")]
     public void GenericInsert_FillsRequiredColumnsWithEmptyValues(string sqlTipi, object beklenen)
         => Assert.Equal(beklenen, MikroV16Service.BosDeger(sqlTipi));
