@@ -456,10 +456,10 @@ public partial class CompanySettingsWindow : Window, IComponentConnector
         // that LoadOnaySureciPageAsync expects.
         _onaySureciSayfaCombo = new ComboBox { Height = 32, Style = dkCombo, DisplayMemberPath = "Label", SelectedValuePath = "Key" };
         foreach (var p in OnaySureciSayfalari) _onaySureciSayfaCombo.Items.Add(new { Key = p.Key, Label = p.Label });
-        // The default page is selected before the SelectionChanged handler is attached, so no load
-        // starts here. The first load comes from InitOnaySureciAsync, using
+        // The remembered page is selected before the SelectionChanged handler is attached, so no
+        // load starts here. The first load comes from InitOnaySureciAsync, using
         // _onaySureciSecilenSayfa.
-        _onaySureciSayfaCombo.SelectedIndex = 1;
+        _onaySureciSayfaCombo.SelectedValue = _onaySureciSecilenSayfa;
         _onaySureciSayfaCombo.SelectionChanged += OnaySureciSayfaCombo_SelectionChanged;
         System.Windows.Controls.Grid.SetColumn(_onaySureciSayfaCombo, 1);
         pageRow.Children.Add(_onaySureciSayfaCombo);
@@ -482,9 +482,10 @@ public partial class CompanySettingsWindow : Window, IComponentConnector
         cardButtonRow.Children.Add(_onaySureciKaydetBtn);
         PnlCompanyContent.Children.Add(cardButtonRow);
 
-        // Marked open before the async init, so the flag is already set while data is still
-        // loading.
+        // Marked open before the async init, and not loaded until its load has finished, so a save
+        // meanwhile does not write defaults over the stored page.
         _onaySureciSectionOpened = true;
+        _onaySureciYuklemeHatali = true;
         // Fire-and-forget: the section is built at once while users and the page load in the
         // background. Failures are shown in _onaySureciStatusText, not thrown.
         _ = InitOnaySureciAsync();
@@ -529,11 +530,7 @@ public partial class CompanySettingsWindow : Window, IComponentConnector
         }
         catch (Exception ex)
         {
-            if (_onaySureciStatusText != null)
-            {
-                _onaySureciStatusText.Text = "❌ " + ex.Message;
-                _onaySureciStatusText.Foreground = Hex("#F87171");
-            }
+            SetOnaySureciYuklemeHatasi(ex.Message);
         }
     }
 
