@@ -265,6 +265,11 @@ namespace alvatix
             // connection string from being built without a database.
             if (CmbDatabases.SelectedItem == null) return;
 
+            // The previous database's e-document and approval pages are not saved into this one.
+            _ebelgeControls.Clear();
+            _ebelgeGfControls.Clear();
+            _onaySureciSectionOpened = false;
+
             PnlDetails.IsEnabled = true;
             TxtSelectedDb.Text = "Seçili Şirket: " + CmbDatabases.SelectedItem.ToString();
 
