@@ -149,16 +149,11 @@ public partial class CompanySettingsWindow : Window
             {
                 var row = new Grid { Margin = new Thickness(0, 2, 0, 2) };
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 row.Children.Add(new TextBlock
                 {
                     Text = $"{SmtpPrefixEtiketi(s.Prefix)} — {s.Mail} @ {s.Host}:{s.Port} ({s.Secure})",
                     Foreground = Hex("#E2E8F0"), FontSize = 12, VerticalAlignment = VerticalAlignment.Center
                 });
-                var btnSil = new Button { Content = "Sil", Height = 26, Padding = new Thickness(10, 0, 10, 0), Style = (Style)FindResource("TbBtnDanger"), Tag = s.Prefix };
-                btnSil.Click += BtnSmtpSil_Click;
-                Grid.SetColumn(btnSil, 1);
-                row.Children.Add(btnSil);
                 panel.Children.Add(row);
             }
         }
@@ -226,29 +221,6 @@ public partial class CompanySettingsWindow : Window
         catch (Exception ex)
         {
             MessageBox.Show("SMTP ayarları kaydedilemedi:\n" + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
-        }
-    }
-
-    private async void BtnSmtpSil_Click(object sender, RoutedEventArgs e)
-    {
-        if ((sender as Button)?.Tag is not string prefix) return;
-        if (MessageBox.Show($"'{SmtpPrefixEtiketi(prefix)}' SMTP ayarları silinsin mi?", "SMTP Sil", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
-            return;
-        try
-        {
-            string cs = GetConnectionString();
-            if (string.IsNullOrEmpty(cs)) return;
-            await using var conn = new SqlConnection(cs);
-            await conn.OpenAsync();
-            using var cmd = new SqlCommand("DELETE FROM CALDEVAN_firma_smtp_bilgileri WHERE prefix = @prefix", conn);
-            cmd.Parameters.AddWithValue("@prefix", prefix);
-            await cmd.ExecuteNonQueryAsync();
-            await LoadSmtpListesiAsync();
-            if (prefix == SeciliSmtpPrefix()) await SmtpFormuDoldurAsync();
-        }
-        catch (Exception ex)
-        {
-            MessageBox.Show("SMTP ayarları silinemedi:\n" + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 }
