@@ -48,12 +48,6 @@ public partial class CompanySettingsWindow : Window
     {
         if (string.IsNullOrEmpty(connStr)) return (false, "Bağlantı dizgesi oluşturulamadı.");
         var m = _onaySureciModel;
-        if (m.onayDurumu == 1 && m.onayTuru == 1)
-        {
-            for (int i = 0; i < m.onaySurecleri.Count; i++)
-                if (!m.onaySurecleri[i].onaylayabilecekKullanicilar.Any(k => GetKademeKullaniciId(k) != null))
-                    return (false, $"{i + 1}. kademede onaylayacak kullanıcı seçilmedi.");
-        }
 
         string[] sayfalar = _onaySureciSecilenSayfa == "tumu"
             ? OnaySureciSayfalari.Select(p => p.Key).Where(k => k != "tumu").ToArray()
@@ -62,17 +56,7 @@ public partial class CompanySettingsWindow : Window
         {
             await using var conn = new SqlConnection(connStr);
             await conn.OpenAsync();
-            using (var ddl = new SqlCommand(@"
-                IF NOT EXISTS (SELECT * FROM sys.tables WHERE name = 'CALDEVAN_onay_parametreleri')
-                    CREATE TABLE CALDEVAN_onay_parametreleri (
-                        id INT IDENTITY(1,1) PRIMARY KEY,
-                        page NVARCHAR(100) NOT NULL,
-                        veri NVARCHAR(MAX) NULL,
-                        update_user INT NULL,
-                        created_at DATETIME NULL DEFAULT GETDATE(),
-                        updated_at DATETIME NULL);", conn))
-                await ddl.ExecuteNonQueryAsync();
-
+            // Tabloyu sayfayı yükleyen MikroV16Service.GetOnayParametreleriAsync kurar.
             await using var tx = (SqlTransaction)await conn.BeginTransactionAsync();
             foreach (var sayfa in sayfalar)
             {
