@@ -4,11 +4,11 @@ using System.Text.Json;
 namespace alvatix.Mikro;
 
 /// <summary>
-/// Mikro'ya Mikro Desktop API üzerinden erişim: SqlGateway'in API modundaki kardeşi. Okumalar
+/// Mikro'ya Mikro Desktop API üzerinden yalnız okuma (şirket ayarlarının API testi). Okumalar
 /// SqlVeriOkuV2 metoduyla yapılır; parametreler SqlLiteral.Goml ile sorgu metnine gömülür, böylece
 /// iki modda da aynı SQL çalışır.
 /// </summary>
-public sealed class ApiGateway : IMikroGateway
+public sealed class ApiGateway
 {
     private readonly MikroApiClient _istemci;
 
@@ -17,44 +17,12 @@ public sealed class ApiGateway : IMikroGateway
         _istemci = istemci;
     }
 
-    public MikroErisimModu Mod => MikroErisimModu.Api;
-
-    /// <summary>Gösterilecek hedef etiketi (adres/firma); şifre içermez.</summary>
-    public string Hedef => $"API: {_istemci.Ayar.TabanAdres} / {_istemci.Ayar.FirmaKodu}";
-
     public async Task<DataTable> SorgulaAsync(string sql, IReadOnlyDictionary<string, object?>? parametreler = null, CancellationToken ct = default)
     {
         var metin = SqlLiteral.Goml(sql, parametreler);
         var yanit = await _istemci.CagirAsync("SqlVeriOkuV2",
             new Dictionary<string, object?> { ["SQLSorgu"] = metin }, ct).ConfigureAwait(false);
         return Tablo(yanit);
-    }
-
-    public async Task<object?> TekDegerAsync(string sql, IReadOnlyDictionary<string, object?>? parametreler = null, CancellationToken ct = default)
-    {
-        var tablo = await SorgulaAsync(sql, parametreler, ct).ConfigureAwait(false);
-        if (tablo.Rows.Count == 0 || tablo.Columns.Count == 0) return null;
-        var deger = tablo.Rows[0][0];
-        return deger is DBNull ? null : deger;
-    }
-
-    /// <summary>API yalnız okuma sorgusu çalıştırır; serbest komut desteklenmez.</summary>
-    public Task<int> CalistirAsync(string sql, IReadOnlyDictionary<string, object?>? parametreler = null, CancellationToken ct = default)
-        => throw new MikroApiDesteklenmeyenIslemException("API modunda serbest SQL komutu çalıştırılamaz; bu işlem doğrudan SQL bağlantısı ister.");
-
-    public Task<MikroYazmaSonucu> YazAsync(MikroYazmaIstegi istek, CancellationToken ct = default)
-    {
-        if (istek.Satirlar.Count == 0)
-            return Task.FromResult(new MikroYazmaSonucu { Basarili = true, EtkilenenSatir = 0 });
-        // Tablo Mikro'nun değilse MikroTabloNo kendi açıklamasıyla fırlatır.
-        var no = MikroTabloNo.Getir(istek.TabloAdi);
-        throw new MikroApiDesteklenmeyenIslemException($"\"{istek.TabloAdi}\" (tablo no {no}) için API üzerinden tablo yazma bu istemcide yok; doğrudan SQL bağlantısını kullanın.");
-    }
-
-    public async Task<bool> ErisilebilirMiAsync(CancellationToken ct = default)
-    {
-        try { return await _istemci.AyaktaMiAsync(ct).ConfigureAwait(false); }
-        catch { return false; }
     }
 
     /// <summary>

@@ -3,7 +3,7 @@ using System.Data;
 namespace alvatix.Mikro;
 
 /// <summary>
-/// Mikro veritabanına erişim yolu: doğrudan SQL (SqlGateway) ya da Mikro API (ApiGateway).
+/// Mikro veritabanına erişim yolu: doğrudan SQL (SqlGateway).
 /// Okumalar SQL ile, yazmalar tablo adı ve satırlarla yapılır.
 /// </summary>
 public interface IMikroGateway

@@ -82,16 +82,4 @@ public class CompanySettingsRulesTests
         Assert.Equal(anahtar, ex.GecersizApiKey);
         Assert.Equal(lisans, ex.LisansSorunu);
     }
-
-    [Fact]
-    public async Task YazAsync_RefusesTablesOutsideMikroAndEmptyRequestSucceeds()
-    {
-        var gateway = new ApiGateway(new MikroApiClient(Ayar(), new SahteSunucu(HttpStatusCode.OK, "{}")));
-        var satir = new Dictionary<string, object?> { ["ad"] = "x" };
-
-        var bos = await gateway.YazAsync(new MikroYazmaIstegi { TabloAdi = "CALDEVAN_x", Satirlar = [] });
-        Assert.True(bos.Basarili);
-        await Assert.ThrowsAsync<MikroApiDesteklenmeyenIslemException>(() =>
-            gateway.YazAsync(new MikroYazmaIstegi { TabloAdi = "CALDEVAN_x", Satirlar = [satir] }));
-    }
 }
