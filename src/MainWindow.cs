@@ -208,7 +208,7 @@ public partial class MainWindow : Window, IComponentConnector
 							string action2 = root.TryGetProperty("action", out var acEl2) ? acEl2.GetString() ?? "" : "";
 							await HandleBusinessRequestAsync(reqId, evrakTipi2, action2, root, token);
 							break;
-					case "yetkiKaydet":
+					case "yetkikaydet":
 					case "save_detailed_permissions":
 						HandleSaveUserDetailedPermissionsAsync(root);
 						break;
