@@ -94,7 +94,8 @@ namespace alvatix
         }
 
         /// <summary>
-        /// Parçalı gelen her mesajı birleştirip sırayla işler. Bir mesajın ilk parçasından sonra kalanı
+        /// Parçalı gelen her mesajı birleştirip işlemeye verir, bitmesini beklemeden sonrakini okur
+        /// (hatalarını ProcessWebSocketMessageAsync loglar). Bir mesajın ilk parçasından sonra kalanı
         /// CerceveZamanAsimi içinde gelmezse bağlantı bozuk sayılır.
         /// </summary>
         private async Task ReceiveLoopAsync(ClientWebSocket ws, CancellationToken token)
@@ -131,7 +132,7 @@ namespace alvatix
                 if (result.MessageType != WebSocketMessageType.Text) continue;
                 Interlocked.Increment(ref _packetsReceived);
                 string text = Encoding.UTF8.GetString(mesaj.GetBuffer(), 0, (int)mesaj.Length);
-                await ProcessWebSocketMessageAsync(text, token).ConfigureAwait(false);
+                _ = ProcessWebSocketMessageAsync(text, token);
             }
         }
 

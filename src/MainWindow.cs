@@ -38,6 +38,10 @@ public partial class MainWindow : Window, IComponentConnector
 				using (JsonDocument doc = JsonDocument.Parse(message))
 				{
 					JsonElement root = doc.RootElement;
+					// Eşitleme parçaları geliş sırasıyla kuyruğa yazılır; öteki mesajlar alma döngüsünü bekletmeden işlenir.
+					bool esitlemeParcasi = (root.TryGetProperty("type", out var turEl) || root.TryGetProperty("tip", out turEl))
+						&& turEl.ValueKind == JsonValueKind.String && turEl.GetString()!.ToLowerInvariant() is "veri-esitle" or "veri_esitle";
+					if (!esitlemeParcasi) await Task.Yield();
 
 					if (root.TryGetProperty("id", out JsonElement idEl))
 					{
