@@ -9,7 +9,8 @@
 //   - answers {"type":"check_update",...} with {"type":"check_update","update":{"available":false}}
 //     (no update available; it never offers a download);
 //   - sends each JSON line typed on its standard input to the connected client(s) as one text
-//     frame, and prints every frame a client sends.
+//     frame, except a sign-in frame (type "auth_success" or "success"), and prints every frame a
+//     client sends.
 // Usage: dotnet run --project stubs/cloud-server -- <port>
 
 using System.Collections.Concurrent;
@@ -91,15 +92,8 @@ async Task ServeAsync(HttpListenerContext ctx)
 // The only frames the stand-in answers by itself; everything else is just printed.
 static string? Answer(string text)
 {
-    string type;
-    try
-    {
-        using var doc = JsonDocument.Parse(text);
-        if (doc.RootElement.ValueKind != JsonValueKind.Object ||
-            !doc.RootElement.TryGetProperty("type", out var t) || t.ValueKind != JsonValueKind.String)
-            return null;
-        type = t.GetString()!.ToLowerInvariant();
-    }
+    string? type;
+    try { type = FrameType(text); }
     catch (JsonException) { return null; }
 
     return type switch
@@ -110,6 +104,17 @@ static string? Answer(string text)
     };
 }
 
+// A frame's type as the program reads it: "type", else "tip", in any letter case; null if it has
+// none. Throws JsonException when the text is not JSON.
+static string? FrameType(string text)
+{
+    using var doc = JsonDocument.Parse(text);
+    var root = doc.RootElement;
+    return root.ValueKind == JsonValueKind.Object &&
+        (root.TryGetProperty("type", out var t) || root.TryGetProperty("tip", out t)) && t.ValueKind == JsonValueKind.String
+        ? t.GetString()!.ToLowerInvariant() : null;
+}
+
 async Task ReadStdinAsync()
 {
     string? line;
@@ -117,8 +122,14 @@ async Task ReadStdinAsync()
     {
         line = line.Trim();
         if (line.Length == 0) continue;
-        try { using var _ = JsonDocument.Parse(line); }
+        string? type;
+        try { type = FrameType(line); }
         catch (JsonException ex) { Console.WriteLine($"[stub] not JSON, not sent: {ex.Message}"); continue; }
+        if (type is "auth_success" or "success")
+        {
+            Console.WriteLine($"[stub] a \"{type}\" frame would sign the program in; this stand-in signs no one in, not sent");
+            continue;
+        }
         if (clients.IsEmpty) { Console.WriteLine("[stub] no client connected, not sent"); continue; }
         foreach (var (cid, c) in clients)
         {
