@@ -404,11 +404,7 @@ namespace alvatix
                 return;
             }
 
-            var authMsg = new { type = "auth", licenseKey = licenseKey };
-            // Auth is sent before identify; both go through SendJsonAsync, so a send failure is
-            // only logged and identify is still attempted.
-            await SendJsonAsync(authMsg);
-            await IdentifyAsExeAsync(licenseKey);
+            await SendAuthToSocketAsync(_appCts.Token, licenseKey);
         }
 
         public async Task IdentifyAsExeAsync(string licenseKey)

@@ -136,10 +136,10 @@ namespace alvatix
             }
         }
 
-        /// <summary>Kayıtlı lisans anahtarıyla auth ve identify çerçevelerini gönderir.</summary>
-        private async Task SendAuthToSocketAsync(CancellationToken token)
+        /// <summary>Verilen (yoksa kayıtlı) lisans anahtarıyla auth ve identify çerçevelerini gönderir.</summary>
+        private async Task SendAuthToSocketAsync(CancellationToken token, string? licenseKey = null)
         {
-            var licenseKey = GetStoredLicenseKey();
+            licenseKey ??= GetStoredLicenseKey();
             if (string.IsNullOrEmpty(licenseKey))
             {
                 AddLog("[Auth] Lisans anahtarı kayıtlı değil — kimlik doğrulaması gönderilmedi.");
