@@ -392,6 +392,15 @@ namespace alvatix
             // before the mask.
             AddLog($"[Auth] Manuel yetkilendirme başlatılıyor: {licenseKey.Substring(0, Math.Min(licenseKey.Length, 4))}***");
 
+            // Soket başka süreçteki çekirdekteyse kayıtlı anahtarla kimlik çerçevelerini o gönderir.
+            if (!OwnsCore)
+            {
+                AddLog(_ipcClient?.SendCommand("lisansDogrula") == true
+                    ? "[Auth] Yetkilendirme isteği entegrasyon servisine iletildi."
+                    : "[Auth] Hata: entegrasyon servisine ulaşılamadı.");
+                return;
+            }
+
             // WebSocket'in bağlanmasını bekle (Maksimum 45 saniye)
             for (int retry = 0; !IsConnected && retry < 45; retry++)
             {

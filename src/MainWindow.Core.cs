@@ -189,6 +189,11 @@ namespace alvatix
                 AddLog("[Eşitle] Arayüzden veri eşitleme isteği alındı.");
                 _ = SendVeriEsitleRequestAsync(firma);
             }
+            if (command == "lisansDogrula")
+            {
+                AddLog("[Auth] Arayüzden lisans doğrulama isteği alındı.");
+                _ = SendAuthToSocketAsync(_appCts.Token);
+            }
         }
 
         /// <summary>IPC sunucusunun her saniye yayınladığı çekirdek durumu.</summary>

@@ -27,8 +27,14 @@ namespace alvatix
         public Task<string> SendRequestAsync(object obj, int timeoutMs = 15000)
             => SendWebSocketRequestAsync(obj, timeoutMs);
 
-        /// <summary>Menülerin yeniden gönderilmesi için lisans doğrulaması yenilenir (yanıt menüleri taşır).</summary>
-        public Task TriggerMenuRefreshAsync() => SendAuthToSocketAsync(_appCts.Token);
+        /// <summary>Menülerin yeniden gönderilmesi için lisans doğrulaması yenilenir (yanıt menüleri taşır);
+        /// çekirdek başka süreçteyse istek pipe ile ona iletilir.</summary>
+        public Task TriggerMenuRefreshAsync()
+        {
+            if (OwnsCore) return SendAuthToSocketAsync(_appCts.Token);
+            if (_ipcClient?.SendCommand("lisansDogrula") != true) throw new InvalidOperationException("Entegrasyon servisine ulaşılamadı.");
+            return Task.CompletedTask;
+        }
 
         private void StartWebSocketClient()
         {

@@ -18,7 +18,7 @@ namespace alvatix.Ipc;
 /// </summary>
 public sealed class CoreIpcServer : IDisposable
 {
-    /// <summary>Arayüzden gelen durum/log istekleri ("getstatus", "getlog") ve "veriEsitle:&lt;firma&gt;" komutu.</summary>
+    /// <summary>Arayüzden gelen durum/log istekleri ("getstatus", "getlog"), "veriEsitle:&lt;firma&gt;" ve "lisansDogrula" komutları.</summary>
     public event Action<string>? CommandReceived;
 
     /// <summary>Periyodik durum bildirimi için çağrılan fonksiyon (1 sn).</summary>
@@ -214,9 +214,10 @@ public sealed class CoreIpcServer : IDisposable
                         if (msg.AuditEvent is not null) RecordClientEvent(pipe, msg.AuditEvent);
                         continue;
                     }
-                    if (msg.Type == "cmd" && msg.Command?.StartsWith("veriEsitle:", StringComparison.Ordinal) == true)
+                    if (msg.Type == "cmd" && (msg.Command == "lisansDogrula" || msg.Command?.StartsWith("veriEsitle:", StringComparison.Ordinal) == true))
                     {
-                        // Tanınan tek arayüz komutu: veri eşitleme isteği ("veriEsitle:<firma>").
+                        // Tanınan arayüz komutları: veri eşitleme isteği ("veriEsitle:<firma>") ve kayıtlı
+                        // lisansla yeniden kimlik doğrulama ("lisansDogrula").
                         CommandReceived?.Invoke(msg.Command);
                         continue;
                     }

@@ -52,6 +52,10 @@ public class CoreIpcTests
         Assert.True(client.SendCommand("veriEsitle:FIRMA_01"));
         Assert.True(received.TryTake(out var command, TimeSpan.FromSeconds(10)));
         Assert.Equal("veriEsitle:FIRMA_01", command);
+        // So does its sign-in / menu refresh, for the core to send its auth frames.
+        Assert.True(client.SendCommand("lisansDogrula"));
+        Assert.True(received.TryTake(out command, TimeSpan.FromSeconds(10)));
+        Assert.Equal("lisansDogrula", command);
 
         // The audit query is answered by the core (audit log not started here: empty list and its status).
         var (records, status) = await client.QueryAuditAsync(new AuditQuery(), TimeSpan.FromSeconds(10));
