@@ -27,8 +27,14 @@ namespace alvatix
         public Task<string> SendRequestAsync(object obj, int timeoutMs = 15000)
             => SendWebSocketRequestAsync(obj, timeoutMs);
 
-        /// <summary>Menülerin yeniden gönderilmesi için lisans doğrulaması yenilenir (yanıt menüleri taşır).</summary>
-        public Task TriggerMenuRefreshAsync() => SendAuthToSocketAsync(_appCts.Token);
+        /// <summary>Menülerin yeniden gönderilmesi için lisans doğrulaması yenilenir (yanıt menüleri taşır);
+        /// çekirdek başka süreçteyse istek pipe ile ona iletilir.</summary>
+        public Task TriggerMenuRefreshAsync()
+        {
+            if (OwnsCore) return SendAuthToSocketAsync(_appCts.Token);
+            if (_ipcClient?.SendCommand("lisansDogrula") != true) throw new InvalidOperationException("Entegrasyon servisine ulaşılamadı.");
+            return Task.CompletedTask;
+        }
 
         private void StartWebSocketClient()
         {
@@ -94,7 +100,8 @@ namespace alvatix
         }
 
         /// <summary>
-        /// Parçalı gelen her mesajı birleştirip sırayla işler. Bir mesajın ilk parçasından sonra kalanı
+        /// Parçalı gelen her mesajı birleştirip işlemeye verir, bitmesini beklemeden sonrakini okur
+        /// (hatalarını ProcessWebSocketMessageAsync loglar). Bir mesajın ilk parçasından sonra kalanı
         /// CerceveZamanAsimi içinde gelmezse bağlantı bozuk sayılır.
         /// </summary>
         private async Task ReceiveLoopAsync(ClientWebSocket ws, CancellationToken token)
@@ -131,14 +138,14 @@ namespace alvatix
                 if (result.MessageType != WebSocketMessageType.Text) continue;
                 Interlocked.Increment(ref _packetsReceived);
                 string text = Encoding.UTF8.GetString(mesaj.GetBuffer(), 0, (int)mesaj.Length);
-                await ProcessWebSocketMessageAsync(text, token).ConfigureAwait(false);
+                _ = ProcessWebSocketMessageAsync(text, token);
             }
         }
 
-        /// <summary>Kayıtlı lisans anahtarıyla auth ve identify çerçevelerini gönderir.</summary>
-        private async Task SendAuthToSocketAsync(CancellationToken token)
+        /// <summary>Verilen (yoksa kayıtlı) lisans anahtarıyla auth ve identify çerçevelerini gönderir.</summary>
+        private async Task SendAuthToSocketAsync(CancellationToken token, string? licenseKey = null)
         {
-            var licenseKey = GetStoredLicenseKey();
+            licenseKey ??= GetStoredLicenseKey();
             if (string.IsNullOrEmpty(licenseKey))
             {
                 AddLog("[Auth] Lisans anahtarı kayıtlı değil — kimlik doğrulaması gönderilmedi.");
