@@ -297,7 +297,7 @@ namespace alvatix
 
             // Host/Port/Https bu paneldeki form alanlarında yer almıyor — kayıtlı önceki değerler
             // varsa onlar, yoksa localhost:8094 kullanılır.
-            var onceki = alvatix.Mikro.MikroBaglantiAyari.ApiAyariOku();
+            var adres = alvatix.Mikro.MikroBaglantiAyari.ApiAdresi();
             // The working year is parsed with the invariant culture; blank, non-numeric or
             // non-positive input falls back to the current year, so "abc" or "0" become
             // DateTime.Now.Year.
@@ -308,9 +308,9 @@ namespace alvatix
 
             return new alvatix.Mikro.MikroApiOptions
             {
-                Host          = string.IsNullOrWhiteSpace(onceki?.Host) ? "localhost" : onceki!.Host,
-                Port          = (onceki?.Port ?? 0) > 0 ? onceki!.Port : 8094,
-                Https         = onceki?.Https ?? false,
+                Host          = adres.Host,
+                Port          = adres.Port,
+                Https         = adres.Https,
                 ApiKey        = api,
                 KullaniciKodu = user,
                 Sifre         = pw,

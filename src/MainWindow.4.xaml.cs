@@ -313,11 +313,7 @@ namespace alvatix
         }
 
         private void BtnFormDesigner_Click(object sender, RoutedEventArgs e)
-        {
-            var fd = new FormDesignerWindow(CreateConnectionString());
-            fd.Owner = this;
-            fd.ShowDialog();
-        }
+            => OpenFormDesigner(CreateConnectionString(), dialog: true);
 
         /// <summary>Kullanıcılar tablosunun var olduğu ve bu oturumun erişimi olan
         /// veritabanlarını keşfeder. HAS_DBACCESS = 0 olan veritabanları atlanır.</summary>

@@ -16,7 +16,7 @@ namespace alvatix
     /// <summary>
     /// Buluttan gelen iş istekleri (evrakTipi + action + payload): firma bağlantısı seçilir, modülün
     /// servisi kurulur, action'ın metodu payload ile çağrılır ve sonuç istek kimliğine
-    /// <c>{id, type:"response", status, result}</c> olarak döner. Aynı kimlik ikinci kez gelirse
+    /// <c>{id, type:"response", status, result}</c> olarak döner. Aynı client_uid ikinci kez gelirse
     /// iş tekrar çalışmaz; kaydedilen sonuç gönderilir (Idempotency).
     /// </summary>
     public partial class MainWindow : Window
@@ -59,9 +59,8 @@ namespace alvatix
                     }
                 }
 
-                // Kimliği ayır: ilk geliş ise sonuç SendJsonAsync'te kaydedilir; tekrar geliş ise önceki sonuç döner.
+                // client_uid taşıyan istek ayrılır: ilk geliş ise sonuç kaydedilir; tekrar geliş ise önceki sonuç döner.
                 string uid = IstekMetni(payload, cerceve, "client_uid", "clientUid");
-                if (uid.Length == 0) uid = reqId ?? "";
                 if (!string.IsNullOrEmpty(reqId) && uid.Length > 0)
                 {
                     (bool ilk, string? onceki) ayirma = (true, null);
@@ -92,9 +91,11 @@ namespace alvatix
                 result = IsHatasi(ex.Message);
             }
 
-            await SendJsonAsync(new { id = reqId, type = "response", status = 200, result }, token).ConfigureAwait(false);
-            // Gönderilemeyen yanıtın bekleyen kaydı kalmasın.
-            if (!string.IsNullOrEmpty(reqId)) _idemPending.TryRemove(reqId!, out _);
+            var yanit = new { id = reqId, type = "response", status = 200, result };
+            await SendJsonAsync(yanit, token).ConfigureAwait(false);
+            // SendJsonAsync yalnız gönderilen yanıtı kaydeder; gönderilemeyen de kaydedilsin ki tekrar gelen istek sonucu alsın.
+            if (!string.IsNullOrEmpty(reqId) && _idemPending.TryRemove(reqId!, out var bekleyen))
+                await Idempotency.SaveResultAsync(bekleyen.connStr, bekleyen.uid, JsonSerializer.Serialize(yanit)).ConfigureAwait(false);
         }
 
         /// <summary>Aynı kimlikle tekrar gelen istek: kaydedilmiş yanıtın sonucu bu kimliğe gönderilir;
@@ -252,6 +253,7 @@ namespace alvatix
                             return await FormuVeriyleCizAsync(connStr, p, token).ConfigureAwait(false);
                         case "open_designer":
                         {
+                            if (Program.IsServiceMode) return new { type = "error", message = "Form tasarımcısı servisten açılamaz; masaüstündeki programda açılır." };
                             var scope = new FormDesignerScope { conn = connStr, scope = new biq { payload = p, tew = this } };
                             scope.OpenDesigner();
                             return new { type = "success", message = "Form tasarımcısı açıldı." };
@@ -259,14 +261,6 @@ namespace alvatix
                         default:
                             return await HandleFormDesignerAction(new MikroV16Service(connStr), action, p).ConfigureAwait(false);
                     }
-
-                case "veri-esitle":
-                case "veri_esitle":
-                    return action switch
-                    {
-                        "hedef_kaydet" => VeriEsitleHedefiKaydet(p, firma),
-                        _ => Bilinmeyen(evrakTipi, action)
-                    };
 
                 default:
                     return new { status = "error", message = "Bilinmeyen evrak tipi: " + evrakTipi };
@@ -481,14 +475,7 @@ namespace alvatix
             }
 
             var dt = await new SqlGateway(connStr).SorgulaAsync(sb.ToString(), prm, token).ConfigureAwait(false);
-            var satirlar = new List<Dictionary<string, object?>>();
-            foreach (DataRow r in dt.Rows)
-            {
-                var satir = new Dictionary<string, object?>();
-                foreach (DataColumn c in dt.Columns) satir[c.ColumnName] = r.IsNull(c) ? null : r[c];
-                satirlar.Add(satir);
-            }
-            return new { type = "success", columns = dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList(), rows = satirlar };
+            return new { type = "success", columns = dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList(), rows = MikroV16Service.Satirlar(dt) };
         }
 
         /// <summary>Formu veriyle PNG sayfalara çizer. Şablon payload'daki "schema" ya da kayıtlı şablon
@@ -538,18 +525,6 @@ namespace alvatix
                     : new List<Dictionary<string, object>>();
         }
 
-        /// <summary>Buluttan gelecek eşitleme parçaları için hedef firmayı önceden kaydeder: kimliği
-        /// "esitleme_id" olan parçalar hedef firma belirtmese de bu firmaya yazılır.</summary>
-        private object VeriEsitleHedefiKaydet(JsonElement payload, string firma)
-        {
-            string esitlemeId = Metin(payload, "esitleme_id");
-            if (esitlemeId.Length == 0 || string.IsNullOrWhiteSpace(firma))
-                return new { status = "error", message = "esitleme_id ve firma gerekli." };
-            var scope = new SyncStatusScope { firma = firma };
-            var durum = _veriEsitleDurumlari.GetOrAdd(esitlemeId, scope.CreateStatus);
-            return new { status = "success", esitleme_id = esitlemeId, firma = durum.Firma };
-        }
-
         // ------------------------------------------------------------------ payload okuma
 
         private static object Bilinmeyen(string evrakTipi, string action)
@@ -593,17 +568,7 @@ namespace alvatix
         private static JsonElement Alt(JsonElement p, string ad)
             => p.ValueKind == JsonValueKind.Object && p.TryGetProperty(ad, out var v) ? v : default;
 
-        private static bool Mantiksal(JsonElement p, string ad)
-        {
-            var v = Alt(p, ad);
-            return v.ValueKind switch
-            {
-                JsonValueKind.True => true,
-                JsonValueKind.Number => v.TryGetInt32(out var i) && i != 0,
-                JsonValueKind.String => v.GetString()?.Trim() is "1" || string.Equals(v.GetString()?.Trim(), "true", StringComparison.OrdinalIgnoreCase),
-                _ => false
-            };
-        }
+        private static bool Mantiksal(JsonElement p, string ad) => TechnicalService.JsonBoolFlexible(Alt(p, ad));
 
         /// <summary>Tarih alanı (metin ya da epoch ms); alan yoksa istek reddedilir.</summary>
         private static DateTime Tarih(JsonElement p, string ad)

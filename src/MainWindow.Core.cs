@@ -343,13 +343,15 @@ namespace alvatix
             }
         }
 
-        /// <summary>Form tasarımcısını verilen bağlantıyla açar (iş isteğinden gelebilir, UI iş parçacığına geçilir).</summary>
-        internal void OpenFormDesigner(string conn)
+        /// <summary>Form tasarımcısını verilen bağlantıyla açar (düğmeden ya da iş isteğinden; UI iş parçacığına geçilir).
+        /// Ana pencere yalnız görünürken sahip olur: gösterilmemiş pencere sahip olamaz.</summary>
+        internal void OpenFormDesigner(string conn, bool dialog = false)
         {
             Dispatcher.Invoke(() =>
             {
-                var fd = new FormDesignerWindow(conn) { Owner = this };
-                fd.Show();
+                var fd = new FormDesignerWindow(conn);
+                if (IsVisible) fd.Owner = this;
+                if (dialog) fd.ShowDialog(); else fd.Show();
             });
         }
 

@@ -564,8 +564,8 @@ public partial class MainWindow : Window, IComponentConnector
 				}
 			};
 
-			// Mikro POST metodu
-			string endpoint = "https://apidocs.mikro.com.tr/_mock/apis/Api/apiMethods/" + (evrakTipi == "siparis" ? "SiparisKaydetV2" : "FaturaKaydetV2");
+			// Mikro POST metodu: firma ayarlarındaki API testinin adresine (kayıtlı ayar, yoksa localhost:8094)
+			string endpoint = alvatix.Mikro.MikroBaglantiAyari.ApiAdresi().TabanAdres + "/Api/apiMethods/" + (evrakTipi == "siparis" ? "SiparisKaydetV2" : "FaturaKaydetV2");
 			var cleanOptions = new JsonSerializerOptions { WriteIndented = true };
 			var content = new StringContent(JsonSerializer.Serialize(mikroPayloadObj, cleanOptions), Encoding.UTF8, "application/json");
 

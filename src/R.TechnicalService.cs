@@ -41,6 +41,7 @@ public partial class TechnicalService
 
         using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync().ConfigureAwait(false);
+        await new MikroV16Service(_connectionString).EnsureSozlesmeTablolariAsync().ConfigureAwait(false);
 
         int servisTuru = await GetGorebilecegiServisTuruAsync(conn, kullaniciId).ConfigureAwait(false);
         if (servisTuru != 0 && servisTuru != 1) return new { status = "error", @return = "Yetkiniz Yok" };

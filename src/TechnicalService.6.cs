@@ -152,6 +152,7 @@ public partial class TechnicalService
 
         await using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync();
+        await new MikroV16Service(_connectionString).EnsureSozlesmeTablolariAsync();
 
         var gorebilecegiServisTipi = await GetGorebilecegiServisTuruAsync(conn, kullaniciId);
         if (gorebilecegiServisTipi is not 0 and not 1)

@@ -42,4 +42,16 @@ public static class MikroBaglantiAyari
             return null;
         }
     }
+
+    /// <summary>API servisinin adresi: kayıtlı Host/Port/Https, yoksa localhost:8094 (http).</summary>
+    public static MikroApiOptions ApiAdresi()
+    {
+        var a = ApiAyariOku();
+        return new MikroApiOptions
+        {
+            Host = string.IsNullOrWhiteSpace(a?.Host) ? "localhost" : a!.Host,
+            Port = (a?.Port ?? 0) > 0 ? a!.Port : 8094,
+            Https = a?.Https ?? false
+        };
+    }
 }
