@@ -447,6 +447,7 @@ namespace alvatix
                         // The delay comes first, so the first auth refresh and update check run 30
                         // minutes after start, not immediately.
                         await Task.Delay(TimeSpan.FromMinutes(30), token);
+                        await MaintainAllDatabasesAsync();
 
                         // Nothing is sent while the socket is not open; the cycle is skipped and
                         // retried after the next delay.
@@ -657,7 +658,7 @@ namespace alvatix
             catch { /* expected failure swallowed */ }
         }
 
-        private async Task MaintainAllDatabasesAsync()
+        internal async Task MaintainAllDatabasesAsync()
         {
             try
             {

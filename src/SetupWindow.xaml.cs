@@ -79,6 +79,7 @@ public partial class SetupWindow : Window
             // Ana pencere yeni anahtarla oturum açar. Bağlantı henüz yoksa kayıt diskte bekler;
             // ana pencere oturum açınca gönderilir.
             var anaPencere = Application.Current?.MainWindow as MainWindow;
+            if (anaPencere?.OwnsCore == true) _ = anaPencere.MaintainAllDatabasesAsync();
             _ = anaPencere?.ForceAuthAsync(ayar.Lisans);
             await Sozlesmeler.KaydetVeGonderAsync(anaPencere, ayar.Lisans, onaylar);
             Close();
