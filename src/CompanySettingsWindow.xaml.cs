@@ -205,7 +205,7 @@ namespace alvatix
                         // Any other value uses SQL login with the decrypted password.
                         // GetConnectionString applies the same rule, so both connections
                         // authenticate alike.
-                        if (string.IsNullOrEmpty(user) || user == "windows")
+                        if (string.IsNullOrEmpty(user) || string.Equals(user, "windows", StringComparison.OrdinalIgnoreCase))
                         {
                             builder.IntegratedSecurity = true;
                         }
@@ -305,7 +305,7 @@ namespace alvatix
                     ApplicationName = "AlvaTix_Secure_Engine"
                 };
 
-                if (string.IsNullOrEmpty(user) || user == "windows")
+                if (string.IsNullOrEmpty(user) || string.Equals(user, "windows", StringComparison.OrdinalIgnoreCase))
                 {
                     builder.IntegratedSecurity = true;
                 }

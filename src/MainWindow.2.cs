@@ -425,9 +425,7 @@ namespace alvatix
                 MultipleActiveResultSets = true
             };
 
-            // This check is case-sensitive, unlike the four-argument overload: "Windows" would be
-            // used as a SQL login name.
-            if (!string.IsNullOrWhiteSpace(mUser) && mUser != "windows")
+            if (!string.IsNullOrWhiteSpace(mUser) && !string.Equals(mUser, "windows", StringComparison.OrdinalIgnoreCase))
             {
                 builder.UserID = mUser;
                 builder.Password = mPass;
@@ -551,9 +549,7 @@ namespace alvatix
                 MultipleActiveResultSets = true
             };
 
-            // This check is case-sensitive, unlike the four-argument overload: "Windows" would be
-            // used as a SQL login name.
-            if (!string.IsNullOrWhiteSpace(mUser) && mUser != "windows")
+            if (!string.IsNullOrWhiteSpace(mUser) && !string.Equals(mUser, "windows", StringComparison.OrdinalIgnoreCase))
             {
                 sb.UserID = mUser;
                 sb.Password = mPass;

@@ -376,7 +376,7 @@ public partial class UserSettingsWindow : Window
 
             // An empty User or the word "windows" selects integrated Windows authentication, and
             // Pass is ignored.
-            if (string.IsNullOrEmpty(user) || user == "windows")
+            if (string.IsNullOrEmpty(user) || string.Equals(user, "windows", StringComparison.OrdinalIgnoreCase))
             {
                 builder.IntegratedSecurity = true;
             }
