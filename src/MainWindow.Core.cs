@@ -136,6 +136,7 @@ namespace alvatix
             RenderUserCard();
             RenderPackageCard();
             LoadLicenseFromStore();
+            if (!Program.IsServiceMode) _ = ApplyPanelVisibilityAsync();
 
             // Çekirdek ya bu süreçte çalışır ya da (servis varsa) ona bağlanılır.
             if (!TryBecomeCoreOwner() && !Program.IsServiceMode)

@@ -526,6 +526,10 @@ public partial class MainWindow : Window
 
         void Apply()
         {
+            NavUserLogs.Visibility = TabUserLogs.Visibility = hide ? Visibility.Collapsed : Visibility.Visible;
+            if (!hide) return;
+            if (NavUserLogs.IsChecked == true) NavSystemLogs.IsChecked = true;
+            ShowLogView(systemLogs: true);
         }
     }
 
