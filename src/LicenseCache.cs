@@ -33,9 +33,12 @@ public static class LicenseCache
         try
         {
             var raw = Config.ConfigVault.ReadText("lisans_cache.json");
-            return string.IsNullOrEmpty(raw)
+            var info = string.IsNullOrEmpty(raw)
                 ? null
                 : JsonSerializer.Deserialize<LicenseInfo>(raw, Json);
+            // Kalan gün önbelleğe yazıldığı günün sayısıdır; bitiş tarihinden bugüne göre yeniden sayılır.
+            if (info?.EndDate is { } end) info.RemainingDays = (end.Date - DateTime.Today).Days;
+            return info;
         }
         catch (Exception ex) { Serilog.Log.Debug(ex, "[Lisans] Önbellek okunamadı"); return null; }
     }
