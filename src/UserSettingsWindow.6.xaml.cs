@@ -626,9 +626,9 @@ namespace alvatix
                             // back as it is. Any other state becomes "KendisiVersin", so this
                             // third mode survives a save it has no radio button for.
                             string fatSs = Fat_Seri_Oto.IsChecked == true ? "Otomatik" : (_fatSeriRadioLoaded == "Standart" ? "Standart" : "KendisiVersin");
-                            // Likewise, a non-"Hepsi" cari mode loaded earlier is kept. Only when
-                            // nothing was loaded does an unchecked Hepsi become "Filtrele".
-                            string fatCari = Fat_Cari_Hepsi.IsChecked == true ? "Hepsi" : (!string.IsNullOrEmpty(_fatCariRadioLoaded) && _fatCariRadioLoaded != "Hepsi" ? _fatCariRadioLoaded : "Filtrele");
+                            // Likewise, a non-"Hepsi" cari mode loaded earlier is kept while neither
+                            // radio is checked; otherwise an unchecked Hepsi becomes "Filtrele".
+                            string fatCari = Fat_Cari_Hepsi.IsChecked == true ? "Hepsi" : (Fat_Cari_Filtrele.IsChecked != true && !string.IsNullOrEmpty(_fatCariRadioLoaded) && _fatCariRadioLoaded != "Hepsi" ? _fatCariRadioLoaded : "Filtrele");
                             // Radio buttons are mapped to codes: Yok → 2, Kendi → 1, Sorm → 3,
                             // none checked → 0. Yok wins if several are set.
                             int fatSatisGor = Param_Satis_Gor_Yok.IsChecked == true ? 2 : (Param_Satis_Gor_Kendi.IsChecked == true ? 1 : (Param_Satis_Gor_Sorm.IsChecked == true ? 3 : 0));

@@ -123,7 +123,7 @@ namespace alvatix
             ParamBool(p, "mobil_cari_durum", Param_MobilCariDurum);
             ParamBool(p, "mobil_cari_hareket", Param_MobilCariHareket);
             ParamBool(p, "mobil_cari_ekstre", Param_MobilCariEkstre);
-            ParamSecim(p, "cari_f10_tip", ("tamami", Param_CariListe_Tamami));
+            ParamSecim(p, "cari_f10_tip", ("tamami", Param_CariListe_Tamami), ("parcali", Param_CariListe_Parcali));
             ParamMetin(p, "cari_kod_filtre", Param_CariKodBas);
             ParamMetin(p, "cari_grup_yetki", Param_CariGruplar);
             ParamSecim(p, "cari_kisit_tip", ("TemsilcisiOldugu", Param_Cari_Temsilci), ("BaslayanlariGorsun", Param_Cari_Baslayanlar), ("CariGrupGorsun", Param_Cari_Gruplar), ("Hepsi", Param_Cari_Hepsi));
@@ -262,8 +262,8 @@ namespace alvatix
             if (Al(kok, "Teklif", out var teklif))
             {
                 YukleMetin(teklif, "sSeri", Teklif_EvrakSeri);
-                YukleSecim(teklif, "ssSeri", ("Otomatik", Teklif_Seri_Otomatik));
-                YukleSecim(teklif, "sCari", ("Hepsi", Teklif_Cari_Hepsi));
+                YukleSecim(teklif, "ssSeri", ("Otomatik", Teklif_Seri_Otomatik), ("KendisiVersin", Teklif_Seri_KendisiVersin));
+                YukleSecim(teklif, "sCari", ("Hepsi", Teklif_Cari_Hepsi), ("Filtrele", Teklif_Cari_Filtrele));
                 YukleMetin(teklif, "sCarKodBas", Teklif_CariKodBas);
                 YukleListe(teklif, "sCariGruplar", Teklif_CariGruplar);
                 YukleBool(teklif, "sBelgeNoGor", Teklif_BelgeNoGor);
@@ -322,7 +322,7 @@ namespace alvatix
             {
                 YukleMetin(alinanTeklif, "aSeri", Alinan_EvrakSeri);
                 YukleSecim(alinanTeklif, "aSs", ("Otomatik", Alinan_Seri_Oto), ("KendisiVersin", Alinan_Seri_El));
-                YukleSecim(alinanTeklif, "aCari", ("Hepsi", Alinan_Cari_Hepsi));
+                YukleSecim(alinanTeklif, "aCari", ("Hepsi", Alinan_Cari_Hepsi), ("Filtrele", Alinan_Cari_Filtrele));
                 YukleMetin(alinanTeklif, "aCarKod", Alinan_CariKodBas);
                 YukleListe(alinanTeklif, "aCarGruplar", Alinan_CariGruplar);
                 YukleBool(alinanTeklif, "abNo", Alinan_BelgeNoGor);
@@ -385,7 +385,7 @@ namespace alvatix
             if (Al(kok, "Siparis", out var siparis))
             {
                 YukleMetin(siparis, "sipSeri", Sip_EvrakSeri);
-                YukleSecim(siparis, "sipSs", ("Otomatik", Sip_Seri_Oto));
+                YukleSecim(siparis, "sipSs", ("Otomatik", Sip_Seri_Oto), ("KendisiVersin", Sip_Seri_El));
                 YukleBool(siparis, "sipBelgeNoGor", Sip_BelgeNoGor);
                 YukleBool(siparis, "sipBelgeNoDuz", Sip_BelgeNoDuz);
                 YukleMetin(siparis, "sipBelgeNoVar", Sip_BelgeNoVar);
@@ -405,7 +405,7 @@ namespace alvatix
                 YukleEvrakYetki(siparis, "sipGorEvrak", Sip_GorEvrak);
                 YukleIndex(siparis, "sipGuncelYetki", Sip_GuncelYetki);
                 // sipOnayCevir is written from Teklif_SipOnayYetki, which the Teklif section loads.
-                YukleSecim(siparis, "sipCari", ("Hepsi", Sip_Cari_Hepsi));
+                YukleSecim(siparis, "sipCari", ("Hepsi", Sip_Cari_Hepsi), ("Filtrele", Sip_Cari_Filtrele));
                 YukleMetin(siparis, "sipCarKod", Sip_CariKodBas);
                 YukleListe(siparis, "sipCarGruplar", Sip_CariGruplar);
                 YukleBool(siparis, "sipBildirim", Sip_BildirimGonder);
@@ -464,7 +464,7 @@ namespace alvatix
             {
                 YukleMetin(verilenSiparis, "vsSeri", VerSip_EvrakSeri);
                 YukleSecim(verilenSiparis, "vsSs", ("Otomatik", VerSip_Seri_Oto), ("KendisiVersin", VerSip_Seri_El));
-                YukleSecim(verilenSiparis, "vsCari", ("Hepsi", VerSip_Cari_Hepsi));
+                YukleSecim(verilenSiparis, "vsCari", ("Hepsi", VerSip_Cari_Hepsi), ("Filtrele", VerSip_Cari_Filtrele));
                 YukleMetin(verilenSiparis, "vsCarKod", VerSip_CariKodBas);
                 YukleListe(verilenSiparis, "vsCarGruplar", VerSip_CariGruplar);
                 YukleBool(verilenSiparis, "vsBelgeNoGor", VerSip_BelgeNoGor);
@@ -539,7 +539,7 @@ namespace alvatix
                 YukleSecim(fatura, "fatSs", ("Otomatik", Fat_Seri_Oto), ("KendisiVersin", Fat_Seri_El));
                 // "Standart" has no radio button here; BtnSave_Click writes it back from this field.
                 if (Al(fatura, "fatSs", out var fatSsEl)) _fatSeriRadioLoaded = JsonMetin(fatSsEl);
-                YukleSecim(fatura, "fatCari", ("Hepsi", Fat_Cari_Hepsi));
+                YukleSecim(fatura, "fatCari", ("Hepsi", Fat_Cari_Hepsi), ("Filtrele", Fat_Cari_Filtrele));
                 // A non-"Hepsi" mode is kept as loaded when BtnSave_Click writes it back.
                 if (Al(fatura, "fatCari", out var fatCariEl)) _fatCariRadioLoaded = JsonMetin(fatCariEl);
                 YukleSecim(fatura, "fatSatisGor", ("2", Param_Satis_Gor_Yok), ("1", Param_Satis_Gor_Kendi), ("3", Param_Satis_Gor_Sorm), ("0", Param_Satis_Gor_Hepsi));
@@ -615,7 +615,7 @@ namespace alvatix
             {
                 YukleMetin(alisFatura, "afatSeri", AlisFat_EvrakSeri);
                 YukleSecim(alisFatura, "afatSs", ("Otomatik", AlisFat_Seri_Oto), ("KendisiVersin", AlisFat_Seri_El));
-                YukleSecim(alisFatura, "afatCari", ("Hepsi", AlisFat_Cari_Hepsi));
+                YukleSecim(alisFatura, "afatCari", ("Hepsi", AlisFat_Cari_Hepsi), ("Filtrele", AlisFat_Cari_Filtrele));
                 YukleMetin(alisFatura, "afatCarKod", AlisFat_CariKodBas);
                 YukleListe(alisFatura, "afatCarGruplar", AlisFat_CariGruplar);
                 YukleBool(alisFatura, "afatNormalIadeGor", AlisFat_NormalIadeGor);
@@ -688,7 +688,7 @@ namespace alvatix
             {
                 YukleMetin(irsaliye, "isSeri", Irs_EvrakSeri);
                 YukleSecim(irsaliye, "isSs", ("Otomatik", Irs_Seri_Oto), ("KendisiVersin", Irs_Seri_El));
-                YukleSecim(irsaliye, "isCari", ("Hepsi", Irs_Cari_Hepsi));
+                YukleSecim(irsaliye, "isCari", ("Hepsi", Irs_Cari_Hepsi), ("Filtrele", Irs_Cari_Filtrele));
                 YukleMetin(irsaliye, "isCarKod", Irs_CariKodBas);
                 YukleListe(irsaliye, "isCarGruplar", Irs_CariGruplar);
                 YukleBool(irsaliye, "isBelgeNoGor", Irs_BelgeNoGor);
@@ -769,7 +769,7 @@ namespace alvatix
             {
                 YukleMetin(alisIrsaliye, "airsSeri", AlisIrs_EvrakSeri);
                 YukleSecim(alisIrsaliye, "airsSs", ("Otomatik", AlisIrs_Seri_Oto), ("KendisiVersin", AlisIrs_Seri_El));
-                YukleSecim(alisIrsaliye, "airsCari", ("Hepsi", AlisIrs_Cari_Hepsi));
+                YukleSecim(alisIrsaliye, "airsCari", ("Hepsi", AlisIrs_Cari_Hepsi), ("Filtrele", AlisIrs_Cari_Filtrele));
                 YukleMetin(alisIrsaliye, "airsCarKod", AlisIrs_CariKodBas);
                 YukleListe(alisIrsaliye, "airsCarGruplar", AlisIrs_CariGruplar);
                 YukleBool(alisIrsaliye, "airsNormalIadeGor", AlisIrs_NormalIadeGor);
@@ -834,8 +834,8 @@ namespace alvatix
             if (Al(kok, "SatinAlmaTalep", out var satinAlmaTalep))
             {
                 YukleMetin(satinAlmaTalep, "stsEvrakSeri", SAT_EvrakSeri);
-                YukleSecim(satinAlmaTalep, "stsSs", ("Otomatik", SAT_Seri_Oto));
-                YukleSecim(satinAlmaTalep, "stsCari", ("Hepsi", SAT_Cari_Hepsi));
+                YukleSecim(satinAlmaTalep, "stsSs", ("Otomatik", SAT_Seri_Oto), ("KendisiVersin", SAT_Seri_El));
+                YukleSecim(satinAlmaTalep, "stsCari", ("Hepsi", SAT_Cari_Hepsi), ("Filtrele", SAT_Cari_Filtrele));
                 YukleMetin(satinAlmaTalep, "stsCarKod", SAT_CariKodBas);
                 YukleListe(satinAlmaTalep, "stsCarGruplar", SAT_CariGruplar);
                 YukleBool(satinAlmaTalep, "stsIn", SAT_NormalIadeGor);
@@ -901,14 +901,14 @@ namespace alvatix
                 YukleMetin(satinAlmaTalep, "stsMax", SAT_OnayMax);
                 YukleListe(satinAlmaTalep, "stsPro", SAT_OnayProjeler);
                 YukleListe(satinAlmaTalep, "stsSor", SAT_OnaySorm);
-                YukleSecim(satinAlmaTalep, "stsGor", ("TumHepsi", SAT_Gor_Hepsi), ("SadeceKendi", SAT_Gor_Kendi));
+                YukleSecim(satinAlmaTalep, "stsGor", ("TumHepsi", SAT_Gor_Hepsi), ("SadeceKendi", SAT_Gor_Kendi), ("SorumlusuOldugu", SAT_Gor_Sorumlu));
                 YukleBool(satinAlmaTalep, "stsZT", SAT_SonOnaylayan);
             }
             if (Al(kok, "MB", out var mB))
             {
                 YukleMetin(mB, "stpSeri", MB_EvrakSeri);
                 YukleSecim(mB, "stpSs", ("Otomatik", MB_Seri_Oto), ("KendisiVersin", MB_Seri_El));
-                YukleSecim(mB, "stpCari", ("Hepsi", MB_Cari_Hepsi));
+                YukleSecim(mB, "stpCari", ("Hepsi", MB_Cari_Hepsi), ("Kisitli", MB_Cari_Kisitli));
             }
             if (Al(kok, "HesapAcilis", out var hesapAcilis))
             {
@@ -976,7 +976,7 @@ namespace alvatix
                 YukleBool(cari, "mDurum", Param_MobilCariDurum);
                 YukleBool(cari, "mHareket", Param_MobilCariHareket);
                 YukleBool(cari, "mEkstre", Param_MobilCariEkstre);
-                YukleSecim(cari, "MCariTur", ("tamami", Param_CariListe_Tamami));
+                YukleSecim(cari, "MCariTur", ("tamami", Param_CariListe_Tamami), ("parcali", Param_CariListe_Parcali));
                 YukleMetin(cari, "MOzelSorgu", Param_CariOzelSorgu);
             }
             if (Al(kok, "Gorunurluk", out var gorunurluk))
@@ -1051,7 +1051,7 @@ namespace alvatix
             if (Al(kok, "Hizmet", out var hizmet))
             {
                 YukleYetkiler(hizmet, "Yetkiler", ("goruntuleme", Param_Hiz_Gor), ("duzenleme", Param_Hiz_Duz), ("olusturma", Param_Hiz_Ac));
-                YukleSecim(hizmet, "Kapsam", ("Hepsi", Param_Hiz_Hepsi));
+                YukleSecim(hizmet, "Kapsam", ("Hepsi", Param_Hiz_Hepsi), ("Kisitli", Param_Hiz_Kisitli));
                 YukleMetin(hizmet, "KodBas", Param_Hiz_KodBas);
                 YukleListe(hizmet, "Gruplar", Param_Hiz_Gruplar);
             }
@@ -1060,7 +1060,7 @@ namespace alvatix
                 YukleYetkiler(masraf, "Yetkiler", ("goruntuleme", Param_Mas_Gor), ("duzenleme", Param_Mas_Duz), ("olusturma", Param_Mas_Ac));
                 YukleBool(masraf, "Onay", Param_Mas_Onay);
                 YukleListe(masraf, "Yetkililer", Param_Mas_Yetkililer);
-                YukleSecim(masraf, "Kapsam", ("Hepsi", Param_Mas_Hepsi));
+                YukleSecim(masraf, "Kapsam", ("Hepsi", Param_Mas_Hepsi), ("Kisitli", Param_Mas_Kisitli));
                 YukleMetin(masraf, "KodBas", Param_Mas_KodBas);
                 YukleListe(masraf, "Gruplar", Param_Mas_Gruplar);
             }
@@ -1129,7 +1129,7 @@ namespace alvatix
             {
                 YukleMetin(tahsilat, "EvrakSeri", Tah_EvrakSeri);
                 YukleSecim(tahsilat, "Seri", ("Otomatik", Tah_Seri_Oto), ("Standart", Tah_Seri_Std), ("KendisiVersin", Tah_Seri_El));
-                YukleSecim(tahsilat, "Cari", ("Hepsi", Tah_Cari_Hepsi));
+                YukleSecim(tahsilat, "Cari", ("Hepsi", Tah_Cari_Hepsi), ("Kisitli", Tah_Cari_Kisitli));
                 YukleMetin(tahsilat, "CariKodBaslangic", Tah_CariKodBas);
                 YukleListe(tahsilat, "CariGruplar", Tah_CariGruplar);
                 YukleBool(tahsilat, "BelgeNoGorunsun", Tah_BelgeNoGor);
@@ -1186,7 +1186,7 @@ namespace alvatix
             {
                 YukleMetin(tediye, "EvrakSeri", Ted_EvrakSeri);
                 YukleSecim(tediye, "Seri", ("Otomatik", Ted_Seri_Oto), ("Standart", Ted_Seri_Std), ("KendisiVersin", Ted_Seri_El));
-                YukleSecim(tediye, "Cari", ("Hepsi", Ted_Cari_Hepsi));
+                YukleSecim(tediye, "Cari", ("Hepsi", Ted_Cari_Hepsi), ("Kisitli", Ted_Cari_Kisitli));
                 YukleMetin(tediye, "CariKodBaslangic", Ted_CariKodBas);
                 YukleListe(tediye, "CariGruplar", Ted_CariGruplar);
                 YukleBool(tediye, "BelgeNoGorunsun", Ted_BelgeNoGor);
@@ -1274,7 +1274,7 @@ namespace alvatix
             if (Al(kok, "DepoCikis", out var depoCikis))
             {
                 YukleMetin(depoCikis, "EvrakSeri", DepoCikis_EvrakSeri);
-                YukleSecim(depoCikis, "Seri", ("Otomatik", DepoCikis_Seri_Oto));
+                YukleSecim(depoCikis, "Seri", ("Otomatik", DepoCikis_Seri_Oto), ("Standart", DepoCikis_Seri_Std));
                 YukleBool(depoCikis, "BelgeNoGorunsun", DepoCikis_BelgeNoGor);
                 YukleBool(depoCikis, "BelgeNoDuzenleyebilir", DepoCikis_BelgeNoDuz);
                 YukleMetin(depoCikis, "BelgeNoVar", DepoCikis_BelgeNoVar);
