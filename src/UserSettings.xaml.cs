@@ -135,33 +135,39 @@ namespace alvatix
             return null;
         }
 
-        private void ApplyKisitliFilter()
+        /// <summary>
+        /// A root menu a restricted user may have: one named in the licence's package products.
+        /// An empty product set disables hiding entirely, so the restricted option never
+        /// collapses every root when no package names are known.
+        /// </summary>
+        private bool LisansliKokMu(string menuName)
         {
-            var enabled = ChkKisitli?.IsChecked == true;
             var products = new HashSet<string>();
             foreach (var p in PackageProducts)
             {
                 var n = NormalizeMenuName(p);
                 if (n.Length > 0) products.Add(n);
             }
+            return products.Count == 0 || products.Contains(NormalizeMenuName(menuName));
+        }
 
+        private void ApplyKisitliFilter()
+        {
+            var enabled = ChkKisitli?.IsChecked == true;
             foreach (var r in _rootMenuControls)
             {
-                // An empty product set disables hiding entirely, so the restricted option never
-                // collapses every root when no package names are known.
-                var hideRoot = enabled && products.Count > 0
-                               && !products.Contains(NormalizeMenuName(r.MenuName));
+                var hideRoot = enabled && !LisansliKokMu(r.MenuName);
 
                 r.El.Visibility = hideRoot ? Visibility.Collapsed : Visibility.Visible;
 
                 if (hideRoot)
                 {
-                    // Hidden roots are also unchecked so they cannot stay selected while out of
-                    // view. Unchecking an expander header cascades to its children unless a
-                    // cascade is suppressed.
+                    // Hidden roots are also unchecked, with their whole subtree, so nothing
+                    // under them can stay selected while out of view.
                     var rootCb = GetRootCheckBox(r.El);
-                    if (rootCb != null && rootCb.IsChecked == true)
-                        rootCb.IsChecked = false;
+                    if (rootCb != null) rootCb.IsChecked = false;
+                    if (r.El is Expander ex && ex.Content is Panel childPanel)
+                        SetChildrenChecked(childPanel, false);
                 }
             }
         }
@@ -183,6 +189,8 @@ namespace alvatix
             {
                 _suppressMenuCascade = false;
             }
+            // Select-all reaches the roots hidden for a restricted user too; the filter clears them.
+            ApplyKisitliFilter();
         }
 
 

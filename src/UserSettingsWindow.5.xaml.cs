@@ -34,8 +34,10 @@ namespace alvatix
             _currentResimBase64 = "";
             ApplyProfilResmiPreview("");
 
-            // Clear permissions
-            foreach (var chk in FindVisualChildren<CheckBox>(PnlMenuPermissions))
+            // Clear permissions: every tracked box, also those in collapsed groups, and the
+            // restricted flag (its handler shows every root again).
+            ChkKisitli.IsChecked = false;
+            foreach (var chk in _menuCheckBoxes)
             {
                 chk.IsChecked = false;
             }

@@ -99,7 +99,19 @@ namespace alvatix
                         using (var cmd = new SqlCommand(delMenuSql, conn, trans)) { cmd.Parameters.AddWithValue("@uid", targetUserId); await cmd.ExecuteNonQueryAsync(); }
 
                         // Şu anki (seçili) kullanıcının menü yetkilerini hedef kullanıcıya ekle
-                        var checkBoxes = FindVisualChildren<CheckBox>(PnlMenuPermissions).Where(cb => cb.IsChecked == true && cb.Tag != null).Select(cb => cb.Tag.ToString());
+                        // Every tracked box, also those in collapsed groups. _menuCheckBoxes is in
+                        // pre-order, so a root's box comes before its subtree; a restricted target
+                        // gets only the subtrees of licensed roots.
+                        bool hedefKisitli;
+                        using (var cmd = new SqlCommand("SELECT ISNULL(kisitli,0) FROM CALDEVAN_kullanicilar WHERE id = @uid", conn, trans)) { cmd.Parameters.AddWithValue("@uid", targetUserId); hedefKisitli = Convert.ToBoolean(await cmd.ExecuteScalarAsync() ?? false); }
+                        var kokler = _rootMenuControls.Select(r => (Cb: GetRootCheckBox(r.El), r.MenuName)).Where(k => k.Cb != null).ToDictionary(k => k.Cb!, k => k.MenuName);
+                        var checkBoxes = new List<string>();
+                        bool lisansli = true;
+                        foreach (var cb in _menuCheckBoxes)
+                        {
+                            if (kokler.TryGetValue(cb, out var kokAdi)) lisansli = !hedefKisitli || LisansliKokMu(kokAdi);
+                            if (lisansli && cb.IsChecked == true && cb.Tag != null) checkBoxes.Add(cb.Tag.ToString()!);
+                        }
                         foreach (var key in checkBoxes)
                         {
                             string insSql = "INSERT INTO CALDEVAN_menu_yetkileri (kullanici_id, menu_key, aktif) VALUES (@uid, @key, 1)";
