@@ -74,6 +74,17 @@ public partial class UserSettingsWindow : Window
                     aktif BIT DEFAULT 1
                 );
 
+                -- Yetki JSON'u (kolonlar MainWindow.EnsureUsersTableExistsAsync ile aynı)
+                IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='CALDEVAN_yetkiler' AND xtype='U')
+                CREATE TABLE CALDEVAN_yetkiler (
+                    id INT IDENTITY(1,1) PRIMARY KEY,
+                    kullanici_id INT,
+                    yetki_kodu NVARCHAR(255),
+                    veri NVARCHAR(MAX),
+                    durum BIT DEFAULT 1,
+                    updated_at DATETIME DEFAULT GETDATE()
+                );
+
                 -- 4. Şirket Yetkileri (Global)
                 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='CALDEVAN_firma_yetkileri' AND xtype='U')
                 BEGIN
