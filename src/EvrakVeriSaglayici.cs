@@ -182,9 +182,9 @@ ORDER BY sth.sth_satirno ASC";
                 satirlar.Add(kv);
             }
         }
-        // Grand total is subtotal plus VAT, without subtracting discounts. Example: tutar 100,
-        // discounts 10, VAT 18 gives ara_toplam 100, iskonto_toplam 10, genel_toplam 118.
-        var genel = araToplam + kdvToplam;
+        // Grand total is subtotal less discounts plus VAT. Example: tutar 100, discounts 10,
+        // VAT 18 gives ara_toplam 100, iskonto_toplam 10, genel_toplam 108.
+        var genel = araToplam - iskToplam + kdvToplam;
         header["ara_toplam"] = araToplam; header["iskonto_toplam"] = iskToplam; header["kdv_toplam"] = kdvToplam; header["genel_toplam"] = genel;
         // The amount in words is always built with "TL", whatever currency the header shows. If
         // conversion throws, the field is left as "" so the invoice still loads.
