@@ -569,13 +569,12 @@ public static class UblTrInvoiceBuilder
         F("ChargeIndicator", "false");
         F("Amount", Fmt2(totalAllowance), attrs: $"currencyID=\"{currency}\"");
         C("AllowanceCharge");
-        // The exchange rate is written with two decimals, so 32.4567 becomes "32.46".
         if (currency != "TRY")
         {
             H("PricingExchangeRate");
             F("SourceCurrencyCode", currency);
             F("TargetCurrencyCode", "TRY");
-            F("CalculationRate", Fmt2(h.ChaDKur));
+            F("CalculationRate", Num(h.ChaDKur));
             C("PricingExchangeRate");
         }
 

@@ -47,6 +47,16 @@ public class UblBuilderTests
         }
     }
 
+    // A foreign-currency invoice states its exchange rate unrounded in both invoice builders.
+    [Fact]
+    public void Builder_WritesFullExchangeRate()
+    {
+        var input = Invoice();
+        input.Header.ChaDCins = 1; input.Header.ChaDKur = 32.4567;
+        foreach (var xml in new[] { UblTrInvoiceBuilder.BuildMikroDocumentXml(input), UblArsivInvoiceBuilder.BuildMikroDocumentXml(input) })
+            Assert.Equal("32.4567", XDocument.Parse(xml).Descendants().Single(e => e.Name.LocalName == "CalculationRate").Value);
+    }
+
     internal static UblBuildInput Invoice() => new()
     {
         Uuid = "11111111-2222-3333-4444-555555555555",
