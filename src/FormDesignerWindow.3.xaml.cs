@@ -334,8 +334,8 @@ CREATE TABLE dbo.CALDEVAN_form_sablonlari (
             _elements.Clear();
             DesignCanvas.Children.Clear();
             DrawGridLines();
-            // Ids restart at 1 even though the loaded elements keep their stored ids.
-            _idCounter = 1;
+            // New ids continue after the highest loaded "elN", so no added element reuses a loaded id.
+            _idCounter = (schema.Elements ?? new()).Select(x => x.Id?.StartsWith("el") == true && int.TryParse(x.Id[2..], out var n) ? n : 0).DefaultIfEmpty(0).Max() + 1;
 
             TxtTemplateName.Text = schema.Name ?? "";
             if (!string.IsNullOrWhiteSpace(schema.Evrak))
