@@ -206,9 +206,8 @@ namespace alvatix
 
         void RenderElement(FormElement el)
         {
-            // Var olanı kaldır
-            var existing = DesignCanvas.Children.OfType<FrameworkElement>().FirstOrDefault(c => c is Border b && b.Tag as string == el.Id);
-            if (existing != null) DesignCanvas.Children.Remove(existing);
+            // Var olanı (çerçeve ve rozet) kaldır
+            RemoveVisual(el);
 
             // Wrapper border (tıklama/drag için)
             var elBorder = new Border
@@ -281,6 +280,7 @@ namespace alvatix
             elBorder.MouseLeftButtonDown += El_MouseDown;
             elBorder.MouseLeftButtonUp   += El_MouseUp;
             DesignCanvas.Children.Add(elBorder);
+            UpdateSelectionVisuals();
         }
 
         // Köşe tutamacı: Tag "_resizer_<yön>" — El_MouseDown yönü son '_' sonrasından okur,
