@@ -301,13 +301,13 @@ namespace alvatix
 
             /// <summary>
             /// An exact key match is tried first, then a linear case-insensitive scan. Unknown
-            /// names give null.
+            /// names give null; SQL decimal, int and other numbers come out as double.
             /// </summary>
             private object? LookupVar(string name)
             {
-                if (_vars.TryGetValue(name, out var v)) return v;
-                foreach (var kv in _vars) if (string.Equals(kv.Key, name, StringComparison.OrdinalIgnoreCase)) return kv.Value;
-                return null;
+                if (!_vars.TryGetValue(name, out var v))
+                    foreach (var kv in _vars) if (string.Equals(kv.Key, name, StringComparison.OrdinalIgnoreCase)) { v = kv.Value; break; }
+                return v != null && IsOtherNum(v) ? ToNum(v) : v;
             }
 
             /// <summary>

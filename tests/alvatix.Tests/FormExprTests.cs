@@ -25,6 +25,7 @@ public class FormExprTests
     [InlineData("LEN('hello')+ABS(-1)", 6.0)]
     [InlineData("MAX(2,MIN(9,5))", 5.0)]
     [InlineData("dec*2", 21.0)]
+    [InlineData("{dec}", 10.5)]
     [InlineData("adet+1", 4.0)]
     public void Evaluate_Number(string expr, double expected)
         => Assert.Equal(expected, Assert.IsType<double>(FormExpr.Evaluate(expr, Vars)), 9);
