@@ -449,14 +449,13 @@ internal static class FormOutputRenderer
             "number2" => v.ToString("#,##0.00", tr),
             "number0" => v.ToString("#,##0", tr),
             "percent" => "%" + v.ToString("#,##0.##", tr),
-            "date" => "31.12.2026",
-            "datetime" => "31.12.2026 14:30",
             _ => v.ToString(CultureInfo.InvariantCulture),
         };
     }
 
     /// <summary>
-    /// The static samples mirror FormatValue on 1234.56; percent shows 18 instead.
+    /// The static samples mirror FormatValue on 1234.56; percent shows 18 instead, and the date
+    /// formats show a sample date.
     /// </summary>
     public static string FormatSample(string fmt) => fmt switch
     {

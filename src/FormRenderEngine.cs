@@ -628,10 +628,12 @@ namespace alvatix
             if (el.Binding == null) return el.Label;
             object v = Get(vars, el.Binding);
             if (v == null || v == System.DBNull.Value) return "";
-            // Formatting applies only to values that are already numeric. Raw mode keeps barcode
-            // and QR contents unformatted.
+            // Number formats apply only to numeric values, and "date"/"datetime" to DateTime values.
+            // Raw mode keeps barcode and QR contents unformatted.
             if (!raw && !string.IsNullOrEmpty(el.Format) && IsNum(v))
                 return FormOutputRenderer.FormatValue(Num(v), el.Format);
+            if (!raw && v is System.DateTime dt && el.Format is "date" or "datetime")
+                return dt.ToString(el.Format == "date" ? "dd.MM.yyyy" : "dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
             return v.ToString() ?? "";
         }
 
