@@ -21,18 +21,18 @@ internal static class BarcodeRender
         _ => ZXing.BarcodeFormat.CODE_128
     };
 
-    /// <summary>1D barkod; değer seçilen tipe uymazsa (ör. EAN-13'e harf) kutu içinde hata metni gösterilir.</summary>
+    /// <summary>1D barkod; boş değer hiçbir şey çizmez, değer seçilen tipe uymazsa (ör. EAN-13'e harf) kutu içinde hata metni gösterilir.</summary>
     public static UIElement Render(string? barcodeType, string value, double width, double height, bool showText)
     {
         width = Math.Max(10, width);
         height = Math.Max(10, height);
         var panel = new StackPanel { Width = width, Height = height };
+        if (string.IsNullOrEmpty(value)) return panel;
         double textH = showText ? 14 : 0;
         bool[] bars;
         try
         {
-            var hints = new Dictionary<ZXing.EncodeHintType, object> { [ZXing.EncodeHintType.MARGIN] = 0 };
-            var m = new ZXing.MultiFormatWriter().encode(value ?? "", Format(barcodeType), 0, 1, hints);
+            var m = new ZXing.MultiFormatWriter().encode(value, Format(barcodeType), 0, 1);
             bars = new bool[m.Width];
             for (int x = 0; x < m.Width; x++) bars[x] = m[x, 0];
         }
