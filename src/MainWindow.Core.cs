@@ -195,6 +195,9 @@ namespace alvatix
                 AddLog("[Auth] Arayüzden lisans doğrulama isteği alındı.");
                 _ = SendAuthToSocketAsync(_appCts.Token);
             }
+            // Yanındaki pencerede kurulum bağlantıyı yazdı: tablolar bu çekirdekte hemen kurulur.
+            if (string.Equals(command, "cfgwrite:" + alvatix.Config.ConfigVault.DbConfig, StringComparison.OrdinalIgnoreCase))
+                _ = MaintainAllDatabasesAsync();
         }
 
         /// <summary>IPC sunucusunun her saniye yayınladığı çekirdek durumu.</summary>

@@ -18,7 +18,8 @@ namespace alvatix.Ipc;
 /// </summary>
 public sealed class CoreIpcServer : IDisposable
 {
-    /// <summary>Arayüzden gelen durum/log istekleri ("getstatus", "getlog"), "veriEsitle:&lt;firma&gt;" ve "lisansDogrula" komutları.</summary>
+    /// <summary>Arayüzden gelen durum/log istekleri ("getstatus", "getlog"), "veriEsitle:&lt;firma&gt;" ve "lisansDogrula" komutları;
+    /// arayüz bir ayar dosyası yazınca "cfgwrite:&lt;ad&gt;".</summary>
     public event Action<string>? CommandReceived;
 
     /// <summary>Periyodik durum bildirimi için çağrılan fonksiyon (1 sn).</summary>
@@ -272,7 +273,7 @@ public sealed class CoreIpcServer : IDisposable
     /// Arayüzün yaptığı ayar işlemleri (yazma/silme/yönetici şifresi). Her yol
     /// denetim kaydına işlenir; yanıt istemcinin giden kanalına yazılır.
     /// </summary>
-    private static void HandleConfigRequest(
+    private void HandleConfigRequest(
         NamedPipeServerStream pipe, ChannelWriter<string> writer, IpcMessage request)
     {
         string who;
@@ -288,6 +289,7 @@ public sealed class CoreIpcServer : IDisposable
                 case "cfgwrite":
                     response.ConfigOk = WriteConfig(request, who, out var wError);
                     response.ConfigError = wError;
+                    if (response.ConfigOk) CommandReceived?.Invoke("cfgwrite:" + request.ConfigName);
                     break;
                 case "cfgdel":
                     response.ConfigOk = DeleteConfig(request, who, out var dError);
