@@ -57,6 +57,11 @@ internal static class AuditCli
 
         var pubPath = Path.Combine(targetDir, "denetim-acik.pem");
         var privPath = Path.Combine(targetDir, "denetim-ozel.pem");
+        if (File.Exists(privPath))
+        {
+            Console.Error.WriteLine("Anahtar dosyası zaten var, üzerine yazılmadı: " + privPath);
+            return 1;
+        }
         File.WriteAllText(pubPath, publicPem);
         // The private key is written as plain PEM with no passphrase.
         File.WriteAllText(privPath, privatePem);

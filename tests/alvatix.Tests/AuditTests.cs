@@ -44,6 +44,7 @@ public class AuditTests
     {
         var dir = TempDir();
         Assert.Equal(0, AuditCli.Run(new[] { AuditCli.GenerateKeyArg, dir }));
+        Assert.Equal(1, AuditCli.Run(new[] { AuditCli.GenerateKeyArg, dir }));   // keeps the existing private key
         var priv = Path.Combine(dir, "denetim-ozel.pem");
         var file = WriteAuditFile(dir, File.ReadAllText(Path.Combine(dir, "denetim-acik.pem")), "giriş yaptı", "fatura kesti");
         var output = Path.Combine(dir, "cikti.txt");
