@@ -143,7 +143,7 @@ internal static class AuditFile
     /// Sonraki kaydı okur ve şifresini çözer.
     ///
     /// <c>EndOfFile</c>: uzunluk alanı bile okunamadı, gerçek dosya sonu.
-    /// <c>Incomplete</c>: kayıt gövdesi ortada kesilmiş.
+    /// <c>Incomplete</c>: kaydın uzunluk alanı ya da gövdesi ortada kesilmiş.
     /// <c>Tampered</c>: uzunluk geçersiz ya da doğrulama etiketi tutmuyor.
     /// </summary>
     /// <param name="newChain">Ok ise, bir sonraki kaydın zincir değeri.</param>
@@ -154,9 +154,14 @@ internal static class AuditFile
         newChain = chain;
         problem = null;
 
-        var lengthBytes = ReadExactly(s, 4);
-        if (lengthBytes is null)
+        var first = s.ReadByte();
+        if (first < 0)
             return ReadStatus.EndOfFile;
+
+        var rest = ReadExactly(s, 3);
+        if (rest is null)
+            return ReadStatus.Incomplete;
+        var lengthBytes = new byte[] { (byte)first, rest[0], rest[1], rest[2] };
 
         var len = BinaryPrimitives.ReadInt32LittleEndian(lengthBytes);
         // The lower bound 28 allows an empty plaintext; anything shorter cannot hold a nonce and
