@@ -125,9 +125,9 @@ public static class AuditLog
             // After this, TryAdd throws InvalidOperationException. The write paths catch it, so
             // late callers simply lose their record.
             try { _queue.CompleteAdding(); } catch { }
-            // Waits at most 5 s. If the worker is still draining then, the writer is disposed
-            // under it.
-            try { _worker?.Join(TimeSpan.FromSeconds(5)); } catch { }
+            // Waits until the worker has drained the queue, so the writer is disposed only after
+            // its last append and flush.
+            try { _worker?.Join(); } catch { }
             _writer?.Dispose();
             _writer = null;
             Status = "Denetim kaydı kapalı";
