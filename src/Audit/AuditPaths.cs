@@ -56,10 +56,20 @@ internal static class AuditPaths
         list.Sort((a, b) =>
         {
             int c = a.Day.CompareTo(b.Day);
-            // The ordinal tie-break puts "denetim-20240305-2" before "denetim-20240305.ibd",
-            // because '-' sorts before '.'.
+            // Same day: the main file comes first, then extra files by their numeric index.
+            if (c != 0) return c;
+            c = ExtraIndexOf(a.Path).CompareTo(ExtraIndexOf(b.Path));
             return c != 0 ? c : string.CompareOrdinal(a.Path, b.Path);   // aynı gün: ad sırası
         });
         foreach (var f in list) yield return f;
+    }
+
+    /// <summary>Main file is 0, "-n" extra file is n, any other suffix sorts last.</summary>
+    private static int ExtraIndexOf(string path)
+    {
+        string id = Path.GetFileNameWithoutExtension(path)[FilePrefix.Length..];
+        if (id.Length == 8) return 0;
+        if (id.Length > 9 && id[8] == '-' && int.TryParse(id[9..], out int n)) return n;
+        return int.MaxValue;
     }
 }

@@ -64,6 +64,19 @@ public class AuditTests
     }
 
     [Fact]
+    public void AllFiles_SameDay_MainFileFirstThenExtrasByNumber()
+    {
+        var names = new[] { "denetim-20000101.ibd", "denetim-20000101-2.ibd", "denetim-20000101-10.ibd" };
+        Directory.CreateDirectory(AuditPaths.Dir);
+        foreach (var n in names) File.WriteAllBytes(Path.Combine(AuditPaths.Dir, n), []);
+        try
+        {
+            Assert.Equal(names, AuditPaths.AllFiles().Where(f => f.Day == new DateOnly(2000, 1, 1)).Select(f => Path.GetFileName(f.Path)));
+        }
+        finally { foreach (var n in names) File.Delete(Path.Combine(AuditPaths.Dir, n)); }
+    }
+
+    [Fact]
     public void Decrypt_BadUsageAndMissingFiles_Exit2()
     {
         var dir = TempDir();
