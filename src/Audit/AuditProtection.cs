@@ -3,6 +3,7 @@ namespace alvatix.Audit;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using Microsoft.Win32;
 using Serilog;
 
@@ -28,7 +29,10 @@ internal static class AuditProtection
     /// <summary>
     /// Built once per process. A change to the salt file afterwards has no effect until restart.
     /// </summary>
-    private static readonly Lazy<byte[]> _entropy = new(BuildEntropy);
+    private static readonly Lazy<byte[]> _entropy = new(BuildEntropy, LazyThreadSafetyMode.PublicationOnly);
+
+    /// <summary>Tuzu tek iş parçacığı üretsin; yoksa iki ayrı tuz yarışır.</summary>
+    private static readonly object _saltGate = new();
 
     /// <summary>DPAPI sarımında kullanılan ortak entropi.</summary>
     public static byte[] Entropy => _entropy.Value;
@@ -109,7 +113,7 @@ internal static class AuditProtection
         var sb = new StringBuilder();
         // The "|" separator keeps salt and fingerprint from running together into the same string
         // in two different ways.
-        sb.Append(LoadOrCreateSalt());
+        lock (_saltGate) sb.Append(LoadOrCreateSalt());
         sb.Append('|');
         sb.Append(MachineFingerprint());
         // The output is 32 bytes. Any change to the secret, salt or fingerprint makes every
@@ -126,7 +130,7 @@ internal static class AuditProtection
         return h.ComputeHash(Encoding.UTF8.GetBytes(purpose + "|" + MachineFingerprint()));
     }
 
-    /// <summary>Kuruluşa özel tuzu okur; yoksa üretip kilitli dosyaya yazar. Okunamazsa sabite düşer.</summary>
+    /// <summary>Kuruluşa özel tuzu okur; yoksa üretip kilitli dosyaya yazar. Üretilip yazılamazsa sabite düşer.</summary>
     private static string LoadOrCreateSalt()
     {
         var path = Path.Combine(AuditPaths.Dir, SaltFileName);
@@ -143,6 +147,11 @@ internal static class AuditProtection
         }
         catch (Exception ex)
         {
+            if (File.Exists(path))
+            {
+                Log.Warning(ex, "[Denetim] Tuz dosyası var ama okunamadı");
+                throw;
+            }
             Log.Debug(ex, "[Denetim] Tuz dosyası okunamadı, sabit entropiye düşülüyor");
             // The fallback is the same on every install, so wraps made in this state stop opening
             // once a real salt file exists.
