@@ -36,6 +36,8 @@ internal sealed class AuditWriter : IDisposable
             {
                 // Files are split by local calendar day, while record times stay in UTC.
                 var day = DateOnly.FromDateTime(record.TimeUtc.ToLocalTime());
+                // A late record stamped on an earlier day goes into the current day's file.
+                if (day < _day) day = _day;
                 EnsureOpen(day);
                 // EnsureOpen can leave no stream when resume fails and no new file could be
                 // created; the record is then reported as not written.
