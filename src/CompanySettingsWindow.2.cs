@@ -347,8 +347,8 @@ namespace alvatix
                         VergiGuid uniqueidentifier NOT NULL, VNo int NULL,
                         VergiCreateUser smallint NULL, VergiCreateDate datetime NULL,
                         VergiLastupUser smallint NULL, VergiLastupDate datetime NULL,
-                        VergiAdi nvarchar(50) NULL, VergiStopajYuzdesi decimal(18, 0) NULL,
-                        VergiFonYuzdesi decimal(18, 0) NULL, VergiMuhKodu nvarchar(50) NULL,
+                        VergiAdi nvarchar(50) NULL, VergiStopajYuzdesi decimal(18, 4) NULL,
+                        VergiFonYuzdesi decimal(18, 4) NULL, VergiMuhKodu nvarchar(50) NULL,
                         FonMuhKodu nvarchar(50) NULL, MuhtasarOdemeTuru nvarchar(50) NULL,
                         FaturaVergiKodu nvarchar(50) NULL);", conn);
             await cmd.ExecuteNonQueryAsync();
