@@ -343,7 +343,8 @@ public partial class CompanySettingsWindow
     /// </summary>
     private static CrmRenkSecim CrmRenkSeciciOlustur(string baslangicRenk)
     {
-        var secim = new CrmRenkSecim { Renk = RenkNormalize(baslangicRenk) };
+        var secim = new CrmRenkSecim { Renk = baslangicRenk };
+        try { secim.Renk = RenkNormalize(baslangicRenk); } catch (FormatException) { }
         var kutu = new Border
         {
             Width = 46, Height = 32, CornerRadius = new CornerRadius(6),

@@ -35,11 +35,13 @@ namespace alvatix
         /// <summary>Renk metnini hex'e çevirir: boşsa nötr gri, '#' yoksa eklenir.</summary>
         private static string RenkNormalize(string renk)
         {
-            // Only '#' is added. Whatever else the user typed is stored unchanged. For example,
-            // "abc" is returned as "#abc", and an empty or blank value becomes "#6c757d".
+            // Only '#' is added. A value that does not parse as a colour throws a FormatException.
+            // For example, "abc" is returned as "#abc", and an empty or blank value becomes "#6c757d".
             string r = (renk ?? "").Trim();
             if (r == "") return "#6c757d";
             if (!r.StartsWith("#")) r = "#" + r;
+            try { ColorConverter.ConvertFromString(r); }
+            catch (FormatException) { throw new FormatException("Geçersiz renk: " + r); }
             return r;
         }
 
@@ -92,9 +94,11 @@ namespace alvatix
             string connStr = GetConnectionString();
             if (string.IsNullOrEmpty(connStr)) return;
 
-            // Colour falls back first to color, then to bgBadge, then to neutral grey. Order is by
+            // Badge colour falls back from bgBadge to neutral grey; text colour falls back from
+            // textColor to color, then white. Order is by
             // sira, with id breaking ties, so rows with equal sira keep insertion order.
-            const string sql = @"SELECT id, ISNULL(durum_adi,N''), ISNULL(color, ISNULL(bgBadge,'#6c757d')), ISNULL(sira,0), varsayilan
+            const string sql = @"SELECT id, ISNULL(durum_adi,N''), ISNULL(bgBadge,'#6c757d'), ISNULL(sira,0), varsayilan,
+                                 ISNULL(textColor, ISNULL(color,'#fff'))
                                  FROM CALDEVAN_gorev_durumlari ORDER BY sira, id";
             try
             {
@@ -197,7 +201,7 @@ namespace alvatix
                     tbRenk.TextChanged += (_, _) => { try { badgeBorder.Background = Hex(tbRenk.Text); } catch { } };
                     Grid.SetColumn(tbRenk, 3);
                     grid.Children.Add(tbRenk);
-                    var cmbYazi = YaziRenkComboOlustur(darkCombo, string.IsNullOrWhiteSpace(renk) ? "#fff" : renk);
+                    var cmbYazi = YaziRenkComboOlustur(darkCombo, rdr.IsDBNull(5) ? "#fff" : rdr.GetString(5));
                     Grid.SetColumn(cmbYazi, 4);
                     grid.Children.Add(cmbYazi);
                     var tbSiraDisplay = new TextBlock { Text = "#" + id, FontSize = 11, Foreground = new SolidColorBrush(muted), VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
