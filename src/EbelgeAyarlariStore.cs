@@ -89,7 +89,7 @@ public static class EbelgeAyarlariStore
             {
                 await EnsureTableCoreAsync(conn, ddlCts.Token).ConfigureAwait(false);
             }
-            catch (OperationCanceledException) when (ddlCts.IsCancellationRequested && !ct.IsCancellationRequested)
+            catch (Exception ex) when ((ex is OperationCanceledException || ex is SqlException) && ddlCts.IsCancellationRequested && !ct.IsCancellationRequested)
             {
                 Serilog.Log.Warning("EnsureTableAsync: DDL 15s içinde tamamlanamadı — bu turda atlanıyor, tablo zaten var sayılıyor. [{Kaynak}]", "EbelgeAyarlariStore");
                 return;

@@ -85,13 +85,13 @@ public static class EbelgeDurumStore
             using var ddlCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             ddlCts.CancelAfter(TimeSpan.FromSeconds(15));
             // The when filter swallows only the 15 s budget running out. If the caller's own token
-            // is cancelled, the OperationCanceledException still reaches the caller. SQL errors
+            // is cancelled, the OperationCanceledException still reaches the caller. Other SQL errors
             // from the DDL also propagate, and the flag stays unset in both cases.
             try
             {
                 await EnsureTableCoreAsync(conn, ddlCts.Token).ConfigureAwait(false);
             }
-            catch (OperationCanceledException) when (ddlCts.IsCancellationRequested && !ct.IsCancellationRequested)
+            catch (Exception ex) when ((ex is OperationCanceledException || ex is SqlException) && ddlCts.IsCancellationRequested && !ct.IsCancellationRequested)
             {
                 // DDL timed out: leave without setting the flag.
                 Log.Warning("EbelgeDurumStore.EnsureTableAsync: DDL 15s içinde tamamlanamadı (kilit çakışması olabili) — bu turda atlanıyor, tablo zaten var sayılıyor.");

@@ -42,7 +42,7 @@ public static class EirsaliyeEttnStore
             {
                 await EnsureTableCoreAsync(conn, ddlCts.Token).ConfigureAwait(false);
             }
-            catch (OperationCanceledException) when (ddlCts.IsCancellationRequested && !ct.IsCancellationRequested)
+            catch (Exception ex) when ((ex is OperationCanceledException || ex is SqlException) && ddlCts.IsCancellationRequested && !ct.IsCancellationRequested)
             {
                 // DDL 15 sn tavanına takıldı — tablo var sayılıyor, `_ensured` false kalır
                 Log.Warning("EnsureTableAsync: DDL 15s içinde tamamlanamadı — bu turda atlanıyor, tablo zaten var sayılıyor. [{Kaynak}]", SrcKaynak);

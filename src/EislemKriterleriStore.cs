@@ -44,7 +44,7 @@ public static class EislemKriterleriStore
             {
                 await EnsureTableCoreAsync(conn, ddlCts.Token).ConfigureAwait(false);
             }
-            catch (OperationCanceledException) when (ddlCts.IsCancellationRequested && !ct.IsCancellationRequested)
+            catch (Exception ex) when ((ex is OperationCanceledException || ex is SqlException) && ddlCts.IsCancellationRequested && !ct.IsCancellationRequested)
             {
                 Log.Warning("EnsureTableAsync: DDL 15s içinde tamamlanamadı — bu turda atlanıyor, tablo zaten var sayılıyor. [{Kaynak}]", SrcKaynak);
                 return;
