@@ -111,7 +111,7 @@ SELECT TOP 1
   LTRIM(RTRIM(ISNULL(adr.adr_cadde,'') + ' ' + ISNULL(adr.adr_sokak,'') + ' ' + ISNULL(adr.adr_ilce,'') + ' ' + ISNULL(adr.adr_il,'') + ' ' + ISNULL(adr.adr_ulke,''))) AS cari_adres
 FROM CARI_HESAP_HAREKETLERI vt
 LEFT OUTER JOIN CARI_PERSONEL_TANIMLARI personel ON vt.cha_satici_kodu = personel.cari_per_kod
-LEFT OUTER JOIN CARI_HESAPLAR cariler ON vt.cha_ciro_cari_kodu = cariler.cari_kod
+LEFT OUTER JOIN CARI_HESAPLAR cariler ON vt.cha_kod = cariler.cari_kod
 LEFT OUTER JOIN PROJELER proje ON vt.cha_projekodu = proje.pro_kodu
 LEFT OUTER JOIN SORUMLULUK_MERKEZLERI sorm ON vt.cha_srmrkkodu = sorm.som_kod
 LEFT OUTER JOIN ODEME_PLANLARI odeme ON vt.cha_vade = odeme.odp_no
