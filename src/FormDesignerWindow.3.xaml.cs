@@ -147,8 +147,8 @@ namespace alvatix
             string alias = TxtSQLAlias.Text.Trim();
             SQLResultPanel.Children.Clear();
 
-            // Only the leading keyword is checked. The text after SELECT runs as typed on the
-            // connection.
+            // Only the leading keyword is checked here. The text is then only described by the
+            // server, never run.
             if (!sql.StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
             { ShowSQLResult("❌ Sadece SELECT sorguları çalıştırılabilir.", true); return; }
 
@@ -156,16 +156,18 @@ namespace alvatix
             {
                 await using var conn = new SqlConnection(_connectionString);
                 await conn.OpenAsync();
-                await using var cmd    = new SqlCommand(sql, conn);
+                await using var cmd    = new SqlCommand("sys.sp_describe_first_result_set", conn)
+                    { CommandType = System.Data.CommandType.StoredProcedure };
+                cmd.Parameters.AddWithValue("@tsql", sql);
                 // The 10-second timeout keeps a slow test query from holding up the designer for
                 // the default 30 seconds.
                 cmd.CommandTimeout     = 10;
-                // Only column names are read, and no rows are fetched, so any result size is
-                // cheap.
+                // Only column names are read from the server's description of the first result
+                // set, and no query rows are fetched, so any result size is cheap.
                 await using var reader = await cmd.ExecuteReaderAsync();
 
                 var cols = new List<string>();
-                for (int i = 0; i < reader.FieldCount; i++) cols.Add(reader.GetName(i));
+                while (await reader.ReadAsync()) cols.Add(reader["name"] as string ?? "");
 
                 ShowSQLResult($"✅ {cols.Count} kolon bulundu:", false);
                 foreach (var col in cols)
