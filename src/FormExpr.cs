@@ -39,8 +39,9 @@ namespace alvatix
 
         /// <summary>
         /// Tries invariant parsing first and then a comma-decimal form: "1.234,5" fails the first
-        /// pass, becomes "1234.5" and gives 1234.5. Other numeric types (SQL decimal, int, ...)
-        /// convert directly; anything unparseable, and other objects, become 0.
+        /// pass, becomes "1234.5" and gives 1234.5. A comma with no dot and not three digits after
+        /// it, as in "12,50", goes straight to the comma-decimal form. Other numeric types (SQL
+        /// decimal, int, ...) convert directly; anything unparseable, and other objects, become 0.
         /// </summary>
         public static double ToNum(object? v)
         {
@@ -50,9 +51,11 @@ namespace alvatix
             if (IsOtherNum(v)) return Convert.ToDouble(v, CultureInfo.InvariantCulture);
             if (v is not string str) return 0;
             string s = str.Trim();
-            if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double r)) return r;
+            int lc = s.LastIndexOf(',');
+            bool commaDecimal = lc >= 0 && s.IndexOf('.') < 0 && s.Length - lc - 1 != 3;
+            if (!commaDecimal && double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double r)) return r;
             s = s.Replace(".", "").Replace(',', '.');
-            return double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out r) ? r : 0;
+            return double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double r2) ? r2 : 0;
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ public class FormExprTests
     {
         ["tutar"] = 1234.56, ["oran"] = 0.2, ["Ad"] = "Ali", ["Field Name"] = 7.0,
         // SQL columns arrive as decimal / int
-        ["dec"] = 10.50m, ["adet"] = 3, ["sifir"] = 0
+        ["dec"] = 10.50m, ["adet"] = 3, ["sifir"] = 0, ["fiyat"] = "12,50"
     };
 
     [Theory]
@@ -27,6 +27,7 @@ public class FormExprTests
     [InlineData("dec*2", 21.0)]
     [InlineData("{dec}", 10.5)]
     [InlineData("adet+1", 4.0)]
+    [InlineData("fiyat*2", 25.0)]
     public void Evaluate_Number(string expr, double expected)
         => Assert.Equal(expected, Assert.IsType<double>(FormExpr.Evaluate(expr, Vars)), 9);
 
