@@ -181,6 +181,14 @@ namespace alvatix
                     pageRows.Add(item);
                     used += item.Height;
                 }
+                // The block authored below the table needs room on the last page; when it does not
+                // fit under the rows, it moves to a page of its own.
+                double belowH = below.Count > 0 ? below.Max(e => e.Y + e.H) - detailBottomAuthored : 0;
+                if (used + belowH > capacity && pageRows.Count > 0)
+                {
+                    detailRows.Add(pageRows);
+                    pageRows = new List<(FrameworkElement, double)>();
+                }
                 // The last page is added even when it is empty. With no detail rows there is still
                 // one page that carries the header row and the total row.
                 detailRows.Add(pageRows);
