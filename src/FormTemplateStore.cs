@@ -120,7 +120,7 @@ ELSE
         // The default row names a name and version pair. If that version is missing from the
         // template table, the join is empty and the result is null.
         const string q = @"SELECT TOP 1 s.json FROM CALDEVAN_form_varsayilan v
-                           JOIN CALDEVAN_form_sablonlari s ON s.ad=v.ad AND s.versiyon=v.versiyon WHERE v.evrak=@e";
+                           JOIN CALDEVAN_form_sablonlari s ON s.ad=v.ad AND s.versiyon=v.versiyon AND s.evrak=v.evrak WHERE v.evrak=@e";
         string? json;
         using (var cmd = new SqlCommand(q, conn))
         {
