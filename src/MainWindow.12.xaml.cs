@@ -70,9 +70,9 @@ namespace alvatix
                                 }
 
                                 int sıra = 0;
-                                if (it.TryGetProperty("sira", out var pSira)) sıra = pSira.GetInt32();
-                                else if (it.TryGetProperty("order", out var pOrder)) sıra = pOrder.ValueKind == JsonValueKind.Number ? pOrder.GetInt32() : 0;
-                                else if (it.TryGetProperty("order_no", out var pOrderNo)) sıra = pOrderNo.GetInt32();
+                                if (it.TryGetProperty("sira", out var pSira)) sıra = GetIntFlexible(pSira);
+                                else if (it.TryGetProperty("order", out var pOrder)) sıra = GetIntFlexible(pOrder);
+                                else if (it.TryGetProperty("order_no", out var pOrderNo)) sıra = GetIntFlexible(pOrderNo);
 
                                 string icon = it.TryGetProperty("icon", out var pIcon) ? pIcon.GetString() ?? "" : "";
                                 
