@@ -344,11 +344,11 @@ namespace alvatix
                 bool serverActive = true;
                 if (u.TryGetProperty("durum", out JsonElement dd))
                 {
-                    // The durum field may arrive as a number or as a string. Any other kind, such
-                    // as a bool, makes GetString throw, and that aborts the whole list.
+                    // The durum field may arrive as a number, a string or a bool. Other kinds
+                    // read as inactive.
                     serverActive = dd.ValueKind == JsonValueKind.Number
                         ? dd.GetInt32() == 1
-                        : dd.GetString() == "1";
+                        : dd.ValueKind == JsonValueKind.True || GetStringFlexible(dd) == "1";
                 }
                 parsed.Add(new SyncUser
                 {
