@@ -25,7 +25,7 @@ namespace alvatix
             string type = (root.TryGetProperty("type", out JsonElement typeProp) ? typeProp.GetString() : "") ?? "";
             AddLog($"[Mob] Giriş isteği alındı: {email} (Platform: {platform}, Tip: {type})");
             bool success = false;
-            string message = "Kullanıcı bulunamadı.";
+            string message = "E-posta veya şifre hatalı.";
             string userName = "";
             string userResim = "";
             string token = "";
@@ -108,14 +108,14 @@ namespace alvatix
                                 fromMd5 = true;
                             }
                             diagnostics.Add($"{currentDb}: bulundu sifreLen={dbPass?.Length ?? 0} hashed={SecurityHelper.IsUserPasswordHashed(dbPass)} md5={SecurityHelper.IsMd5Hash(dbPass)} md5Kolon={md5Val.Length > 0} durum={dbDurum} verify={passOk}" + (fromMd5 ? " (md5 kolonundan)" : ""));
-                            if (!dbDurum)
+                            if (!dbDurum && passOk)
                             {
                                 message = "Hesabınız pasif durumdadır.";
                                 continue;
                             }
                             if (!passOk)
                             {
-                                message = "Şifre hatalı.";
+                                message = "E-posta veya şifre hatalı.";
                                 continue;
                             }
                             // Eski format (plain/md5 hex) ise PBKDF2'ye otomatik yükselt (lazy upgrade).
@@ -365,7 +365,7 @@ namespace alvatix
                 AppSession_Yetkiler = YetkiListesi,
                 Favorite_Menus = Favorite_Menus,
                 List_Favorite_Menus = List_Favorite_Menus,
-                diag_foundDbs = diagnostics
+                diag_foundDbs = new List<string>()
             });
 
             AddLog("[Mob] Cevap: " + (success ? "OK" : "HATA") + " - " + message);
