@@ -195,7 +195,7 @@ namespace alvatix
                 UpdateWebSocketStatus($"Eşitleme tamam: {durum.ToplamSatir} yeni satır", true);
                 _veriEsitleDurumlari.TryRemove(esitlemeAnahtari, out _);
                 if (!string.IsNullOrWhiteSpace(parcaEsitlemeId)) _veriEsitleHedefleri.TryRemove(parcaEsitlemeId, out _);
-                _veriEsitleTamamlananlar[esitlemeAnahtari] = DateTime.UtcNow;
+                if (!string.IsNullOrWhiteSpace(parcaEsitlemeId)) _veriEsitleTamamlananlar[esitlemeAnahtari] = DateTime.UtcNow;
                 foreach (var biten in _veriEsitleTamamlananlar)
                     if ((DateTime.UtcNow - biten.Value).TotalHours > 1) _veriEsitleTamamlananlar.TryRemove(biten.Key, out _);
             }
