@@ -125,6 +125,8 @@ public partial class MainWindow : Window
                     else if (root.TryGetProperty("Db", out var d) && d.GetString() is { Length: > 0 } single) companies.Add(single);
                 }
             }
+            if (companies.Count == 0 && root.TryGetProperty("Db", out var dbEl) && dbEl.GetString() is { Length: > 0 } singleDb)
+                companies.Add(singleDb);
         }
         catch (Exception ex) { AddLog("[Lisans] Oto-kullanıcı: config okunamadı: " + ex.Message); return; }
         if (companies.Count == 0) return;
