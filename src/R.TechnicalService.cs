@@ -300,7 +300,6 @@ public partial class TechnicalService
                 else
                 {
                     rowMap["fatura_no"] = "";
-                    rowMap["ucret"] = 0.0;
                 }
             }
         }
