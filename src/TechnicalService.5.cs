@@ -76,7 +76,7 @@ namespace alvatix
             string query = @"SELECT vt.sip_Guid, vt.sip_adresno, vt.sip_belge_tarih, vt.sip_evrakno_seri, vt.sip_evrakno_sira,
                     vt.sip_belgeno, vt.sip_tarih, vt.sip_gecerlilik_tarihi, vt.sip_doviz_cinsi, vt.sip_doviz_kuru, vt.sip_teslimturu,
                     vt.sip_harekettipi, vt.sip_stok_kod, vt.sip_miktar, vt.sip_b_fiyat, vt.sip_tutar, vt.sip_vergi_pntr, vt.sip_vergi,
-                    vt.sip_masvergi, vt.sip_kar_orani,
+                    vt.sip_masvergi, vt.sip_kar_orani, vt.sip_birim_pntr,
                     vt.sip_iskonto_1, vt.sip_iskonto_2, vt.sip_iskonto_3, vt.sip_iskonto_4, vt.sip_iskonto_5, vt.sip_iskonto_6,
                     vt.sip_iskonto1, vt.sip_iskonto2, vt.sip_iskonto3, vt.sip_iskonto4, vt.sip_iskonto5, vt.sip_iskonto6,
                     vt.sip_masraf_1, vt.sip_masraf_2, vt.sip_masraf_3, vt.sip_masraf_4,
