@@ -213,7 +213,7 @@ public partial class TechnicalService
             string siparisNo = (evrakSeri + "/" + evrakSira).Trim('/');
             DateTime? termin = row["termin_tarihi"] as DateTime?;
             string durumAdi = row["durum_adi"]?.ToString();
-            object terminDurumVal = data.Count > 0 ? data[^1].GetValueOrDefault("terminDurum") : null;
+            object terminDurumVal = null;
             if (termin.HasValue)
             {
                 if (termin.Value < DateTime.Now && durumAdi == "Beklemede")

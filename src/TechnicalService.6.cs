@@ -88,7 +88,7 @@ public partial class TechnicalService
 
             int id = Convert.ToInt32(Deger("id"));
             string evrakSeri = Metin("evrak_seri"), evrakSira = Metin("evrak_sira");
-            object? terminDurumVal = data.Count > 0 ? data[^1].GetValueOrDefault("terminDurum") : null;
+            object? terminDurumVal = null;
             var terminT = Deger("termin_tarihi") as DateTime?;
             string durumAdi = Metin("durum_adi");
             if (terminT.HasValue)
