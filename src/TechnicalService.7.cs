@@ -336,8 +336,8 @@ public partial class TechnicalService
 
                 -- getDefaultDurum: hiç varsayilan=1 satırı yoksa 'Tamamlandı' adlı durumu varsayılan yap
                 -- (PHP: is_durumlari where varsayilan=1, yoksa sabit fallback 1 kullanır — bkz GetDefaultDurumAsync).
-                IF NOT EXISTS (SELECT 1 FROM CALDEVAN_is_durumlari WHERE varsayilan = 1)
-                    UPDATE TOP (1) CALDEVAN_is_durumlari SET varsayilan = 1 WHERE durum_adi = N'Tamamlandı';
+                EXEC sp_executesql N'IF NOT EXISTS (SELECT 1 FROM CALDEVAN_is_durumlari WHERE varsayilan = 1)
+                    UPDATE TOP (1) CALDEVAN_is_durumlari SET varsayilan = 1 WHERE durum_adi = N''Tamamlandı'';';
 
                 -- FAZ B: CALDEVAN_kullanicilar.resim — PHP con_main.user.resim (yorum/log avatar'ı). EXE'de
                 -- kullanıcı fotoğrafı henüz yönetilmiyor (NULL kalabilir, GetServisByIdAsync varsayılan
