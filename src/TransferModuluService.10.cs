@@ -175,17 +175,20 @@ public partial class TransferModuluService
         var transferKullaniciData = new List<(int isId, int kullaniciId, string personelKodu)>();
         if (ids.Count > 0)
         {
-            var idParams = new List<SqlParameter>();
-            var idIn = BuildInClause("lid", ids.Cast<object>(), idParams);
-            using var cmd = new SqlCommand($@"SELECT is_id, kullanici_id, personel_kodu FROM CALDEVAN_transfer_kullanici WHERE is_id IN ({idIn})", conn);
-            cmd.Parameters.AddRange(idParams.ToArray());
-            using var rdr = await cmd.ExecuteReaderAsync().ConfigureAwait(false);
-            while (await rdr.ReadAsync().ConfigureAwait(false))
+            foreach (var idChunk in ids.Chunk(2000))
             {
-                int isId = Convert.ToInt32(rdr["is_id"]);
-                int kId = rdr["kullanici_id"] == DBNull.Value ? 0 : Convert.ToInt32(rdr["kullanici_id"]);
-                string pk = rdr["personel_kodu"] != DBNull.Value ? rdr["personel_kodu"]?.ToString() ?? "" : "";
-                transferKullaniciData.Add((isId, kId, pk));
+                var idParams = new List<SqlParameter>();
+                var idIn = BuildInClause("lid", idChunk.Cast<object>(), idParams);
+                using var cmd = new SqlCommand($@"SELECT is_id, kullanici_id, personel_kodu FROM CALDEVAN_transfer_kullanici WHERE is_id IN ({idIn})", conn);
+                cmd.Parameters.AddRange(idParams.ToArray());
+                using var rdr = await cmd.ExecuteReaderAsync().ConfigureAwait(false);
+                while (await rdr.ReadAsync().ConfigureAwait(false))
+                {
+                    int isId = Convert.ToInt32(rdr["is_id"]);
+                    int kId = rdr["kullanici_id"] == DBNull.Value ? 0 : Convert.ToInt32(rdr["kullanici_id"]);
+                    string pk = rdr["personel_kodu"] != DBNull.Value ? rdr["personel_kodu"]?.ToString() ?? "" : "";
+                    transferKullaniciData.Add((isId, kId, pk));
+                }
             }
         }
 

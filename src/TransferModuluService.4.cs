@@ -272,8 +272,14 @@ namespace alvatix
         {
             var map = new Dictionary<int, List<object>>();
             // Ids are not deduplicated or filtered here, unlike the other lookups; every id passed
-            // becomes its own parameter.
+            // becomes its own parameter, so long lists are read in chunks under the server's limit.
             if (ids.Count == 0) return map;
+            if (ids.Count > 2000)
+            {
+                foreach (var idChunk in ids.Chunk(2000))
+                    foreach (var kv in await GetAtananByIsAsync(conn, idChunk.ToList()).ConfigureAwait(false)) map[kv.Key] = kv.Value;
+                return map;
+            }
             var p = new List<SqlParameter>();
             string inClause = BuildInClause("aid", ids.ConvertAll(i => (object)i), p);
             string sql = "SELECT is_id, kullanici_id, personel_kodu FROM CALDEVAN_transfer_kullanici WHERE is_id IN (" + inClause + ")";

@@ -282,6 +282,12 @@ public partial class TransferModuluService
         // is bound as one IN parameter; with nothing left, no query runs and the result is empty.
         var distinctIds = ids.Where(i => i > 0).Distinct().ToList();
         if (distinctIds.Count == 0) return result;
+        if (distinctIds.Count > 2000)
+        {
+            foreach (var idChunk in distinctIds.Chunk(2000))
+                foreach (var kv in await GetAtananAdlariByIsAsync(conn, idChunk.ToList()).ConfigureAwait(false)) result[kv.Key] = kv.Value;
+            return result;
+        }
 
         var ph = new List<SqlParameter>();
         var inSql = BuildInClause("aaid", distinctIds.Cast<object>(), ph);
