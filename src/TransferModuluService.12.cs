@@ -133,7 +133,7 @@ public partial class TransferModuluService
                     // Same status fallback as the job list, so both reports show the same status
                     // for the same job.
                     if (string.IsNullOrEmpty(dn) || durumId == 0) { dn = "Tamamlandı"; if (string.IsNullOrEmpty(dr)) dr = "#00875a"; }
-                    fat.Add(new { id = DInt(r, "id"), kayitTarih = r.TryGetValue("kayit_tarih", out var kt) ? kt : null, musteri = cariUnvanlari.TryGetValue(DStr(r, "musteri"), out var mUnvan) ? mUnvan : "", verilenHizmetAdi = r.TryGetValue("verilen_hizmet_adi", out var vzet) ? vzet : null, faturaDurumuAdi = r.TryGetValue("fatura_durumu_adi", out var fdet) ? fdet : null, durumRenk = dr, faturaSeri = DStr(r, "evrak_seri"), faturaSira = DStr(r, "evrak_sira"), genelToplam = TransferGenelToplamTs(r) });
+                    fat.Add(new { id = DInt(r, "id"), kayitTarih = r.TryGetValue("kayit_tarih", out var kt) ? kt : null, musteri = cariUnvanlari.TryGetValue(DStr(r, "musteri"), out var mUnvan) ? mUnvan : "", verilenHizmetAdi = r.TryGetValue("verilen_hizmet_adi", out var vzet) ? vzet : null, faturaDurumuAdi = r.TryGetValue("fatura_durumu_adi", out var fdet) ? fdet : null, durumAdi = dn, durumRenk = dr, faturaSeri = DStr(r, "evrak_seri"), faturaSira = DStr(r, "evrak_sira"), genelToplam = TransferGenelToplamTs(r) });
                 }
                 return fat;
             default:
