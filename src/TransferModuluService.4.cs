@@ -140,9 +140,8 @@ namespace alvatix
                 case JsonValueKind.True:
                     return true;
                 case JsonValueKind.String:
-                    // A string "0" is reported as true here, because only an empty string is
-                    // treated as false.
-                    return !string.IsNullOrEmpty(el.GetString());
+                    // An empty string and the string "0" are treated as false.
+                    { var sv = el.GetString(); return !string.IsNullOrEmpty(sv) && sv != "0"; }
                 case JsonValueKind.Number:
                     // The check compares raw JSON text, so only the literal 0 is false; 0.0 or -0
                     // count as true.

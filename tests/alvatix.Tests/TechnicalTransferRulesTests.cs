@@ -69,10 +69,10 @@ public class TechnicalTransferRulesTests
     public void GelismisFormBayragi_OnlyTrueOrOne(string value, bool expected)
         => Assert.Equal(expected, TechnicalService.JsonBoolFlexible(J(value)));
 
-    // The three truthiness rules of the transfer code differ on "0", "false" and 0.0; each caller
+    // The three truthiness rules of the transfer code differ on "false" and 0.0; each caller
     // depends on its own.
     [Theory]
-    [InlineData("\"0\"", true, false, false)]
+    [InlineData("\"0\"", false, false, false)]
     [InlineData("\"false\"", true, false, false)]
     [InlineData("0.0", true, false, false)]
     [InlineData("-0", true, true, false)]
