@@ -200,7 +200,7 @@ public static class UblDespatchAdviceBuilder
         // Passing null writes an empty element.
         X("ID", null);
         O("GoodsItem");
-        X("ValueAmount", Num(total), "currencyID=\"TRY\"");
+        X("ValueAmount", Num(total), "currencyID=\"" + h.ParaBirimi + "\"");
         C("GoodsItem");
         O("ShipmentStage");
 

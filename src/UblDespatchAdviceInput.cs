@@ -39,7 +39,7 @@ public sealed class UblDespatchAdviceHeader
     public string PostaKodu = "";
     public string CariIsim = "";
     /// <summary>
-    /// Used for the line amounts and prices only. The shipment total is always written in TRY.
+    /// Used for the line amounts, the prices and the shipment total.
     /// </summary>
     public string ParaBirimi = "TRY";
     public string CariKod = "";

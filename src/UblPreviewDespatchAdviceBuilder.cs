@@ -220,7 +220,7 @@ namespace alvatix
             Parent(A("Shipment"));
             Elt(C("ID"), null);
             Parent(A("GoodsItem"));
-            Elt(C("ValueAmount"), Num(goodsTotal), "currencyID=\"TRY\"");
+            Elt(C("ValueAmount"), Num(goodsTotal), "currencyID=\"" + h.ParaBirimi + "\"");
             CloseName(A("GoodsItem"));
 
             Parent(A("ShipmentStage"));
@@ -387,7 +387,7 @@ namespace alvatix
                 Elt(C("ID"), null);
                 Elt(C("InvoicedQuantity"), "0");
                 // Line amount is unit price times quantity, e.g. 12.5 × 4 gives "50", tagged with
-                // the header currency; the header GoodsItem total above always uses TRY.
+                // the header currency, as is the header GoodsItem total above.
                 Elt(C("LineExtensionAmount"), Num(l.BirimFiyat * l.Miktar), "currencyID=\"" + h.ParaBirimi + "\"");
                 Parent(A("Item"));
                 Elt(C("Name"), null);

@@ -38,6 +38,7 @@ public class UblBuilderTests
         Assert.Equal(invoice ? 1 : 2, lines.Count);
         Assert.Equal(invoice ? "a<b" : "x<y", lines[0].Elements().First(e => e.Name.LocalName == "Note").Value);
         Assert.Equal(total, All(totalEl).First().Value);
+        Assert.Equal(invoice ? "TRY" : "EUR", All(totalEl).First().Attribute("currencyID")?.Value);
         Assert.Contains(All("Note"), n => n.Value == (invoice ? "teslim < 3 gün" : "kapı < 2"));
         if (invoice)
         {
@@ -84,7 +85,7 @@ public class UblBuilderTests
         {
             EvrakSeri = "IRS", EvrakSira = 7, Tarih = new DateTime(2026, 2, 1), Saat = new DateTime(2026, 2, 1, 9, 0, 0),
             VergiNo = "1234567890", VergiDairesi = "Kadıköy", CariIsim = "Alıcı Ltd", CariKod = "120.01", Il = "İstanbul", Ilce = "Kadıköy",
-            Aciklama1 = "kapı < 2"
+            Aciklama1 = "kapı < 2", ParaBirimi = "EUR"
         },
         GonderenFirma = new UblGonderenFirma { Unvan = "Satıcı AŞ", VergiNo = "9876543210", Il = "Ankara", Ilce = "Çankaya", Ulke = "Türkiye" },
         Lines =
