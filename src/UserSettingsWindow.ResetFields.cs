@@ -288,13 +288,13 @@ namespace alvatix
             Param_GorebilecegiSorMerk.Text = "";
 
             // EVRAK AYARLARI
-            Teklif_EvrakSeri.Text = "CALDEVAN-VTKLF";
+            Teklif_EvrakSeri.Text = "";
             Teklif_Seri_Otomatik.IsChecked = true;
             Teklif_Cari_Hepsi.IsChecked = true;
             Teklif_CariKodBas.Text = ""; Teklif_CariGruplar.Text = "";
 
             Teklif_BelgeNoGor.IsChecked = false; Teklif_BelgeNoDuz.IsChecked = false;
-            Teklif_BelgeNoVar.Text = "5543543";
+            Teklif_BelgeNoVar.Text = "";
 
             Teklif_BelgeTarGor.IsChecked = false; Teklif_BelgeTarDuz.IsChecked = false;
             Teklif_EvrakTarGor.IsChecked = false; Teklif_EvrakTarDuz.IsChecked = false;
