@@ -16,13 +16,13 @@ namespace alvatix
     {
         // =====================================================================
         // PROPERTIES PANEL — null: sayfa ayarları; aksi halde seçili öğenin özellikleri.
-        // Düzenleyiciler bga ve *Scope sınıflarındadır. X/Y satırı ilk eklenir (UpdateXYProps).
+        // Düzenleyiciler ElementScope ve *Scope sınıflarındadır. X/Y satırı ilk eklenir (UpdateXYProps).
         // =====================================================================
         private void BuildPropertiesPanel(FormElement? el)
         {
             PropertiesPanel.Children.Clear();
             TxtNoSelection.Visibility = el == null ? Visibility.Visible : Visibility.Collapsed;
-            var scope = new bga { snj = this, el = el };
+            var scope = new ElementScope { designer = this, el = el };
             var gray = new SolidColorBrush(Color.FromRgb(136, 146, 164));
 
             void Section(string t) => PropertiesPanel.Children.Add(new TextBlock
@@ -269,9 +269,9 @@ namespace alvatix
             PropertiesPanel.Children.Add(del);
         }
 
-        private sealed partial class bga
+        private sealed partial class ElementScope
         {
-            internal FormDesignerWindow snj;
+            internal FormDesignerWindow designer;
             internal FormElement el;
             internal ComboBox cmbBand;
 
@@ -307,7 +307,7 @@ namespace alvatix
                     Foreground = new SolidColorBrush(Color.FromRgb(136, 146, 164))
                 });
                 box.Child = stack;
-                snj.PropertiesPanel.Children.Add(box);
+                designer.PropertiesPanel.Children.Add(box);
             }
 
             internal void SetX(string v)
@@ -317,8 +317,8 @@ namespace alvatix
                     // Snaps the typed value before moving, so an X entered off the grid lands on
                     // the nearest grid position the designer uses. An unparsable entry leaves the
                     // element where it is.
-                    el.X = snj.Snap(x);
-                    snj.MoveElement(el);
+                    el.X = designer.Snap(x);
+                    designer.MoveElement(el);
                 }
             }
 
@@ -326,8 +326,8 @@ namespace alvatix
             {
                 if (double.TryParse(v, out var y))
                 {
-                    el.Y = snj.Snap(y);
-                    snj.MoveElement(el);
+                    el.Y = designer.Snap(y);
+                    designer.MoveElement(el);
                 }
             }
 
@@ -338,7 +338,7 @@ namespace alvatix
                     // Width is never set below 40, whatever is typed. Zero, negative or tiny
                     // values become 40, so the element stays visible and selectable.
                     el.W = Math.Max(40, w);
-                    snj.RenderElement(el);
+                    designer.RenderElement(el);
                 }
             }
 
@@ -349,7 +349,7 @@ namespace alvatix
                     // Height is never set below 16, whatever is typed. For example, an entry of 5
                     // is stored as 16.
                     el.H = Math.Max(16, h);
-                    snj.RenderElement(el);
+                    designer.RenderElement(el);
                 }
             }
 
@@ -362,9 +362,9 @@ namespace alvatix
                     Height = 26,
                     Margin = new Thickness(0, 0, 4, 4),
                     ToolTip = tip,
-                    Style = (Style)snj.FindResource("TbBtn")
+                    Style = (Style)designer.FindResource("TbBtn")
                 };
-                btn.Click += (_, _) => snj.AlignSelected(mode);
+                btn.Click += (_, _) => designer.AlignSelected(mode);
                 return btn;
             }
 
@@ -386,7 +386,7 @@ namespace alvatix
             internal void SetLabel(string v)
             {
                 el.Label = v;
-                snj.RenderElement(el);
+                designer.RenderElement(el);
             }
 
             internal void SetFontSize(string v)
@@ -394,14 +394,14 @@ namespace alvatix
                 if (double.TryParse(v, out var size))
                 {
                     el.FontSize = size;
-                    snj.RenderElement(el);
+                    designer.RenderElement(el);
                 }
             }
 
             internal void SetTableColumns(string v)
             {
                 el.TableColumns = v;
-                snj.RenderElement(el);
+                designer.RenderElement(el);
             }
 
             internal ToggleButton CreateStyleToggle(string content, bool val, Action<bool> set, FontStyle fs)
@@ -423,15 +423,15 @@ namespace alvatix
                 // the toggle. Checked and Unchecked each push their own entry.
                 toggle.Checked += (_, _) =>
                 {
-                    snj.PushUndo();
+                    designer.PushUndo();
                     set(true);
-                    snj.RenderElement(el);
+                    designer.RenderElement(el);
                 };
                 toggle.Unchecked += (_, _) =>
                 {
-                    snj.PushUndo();
+                    designer.PushUndo();
                     set(false);
-                    snj.RenderElement(el);
+                    designer.RenderElement(el);
                 };
                 return toggle;
             }
@@ -460,15 +460,15 @@ namespace alvatix
                     Height = 26,
                     Margin = new Thickness(0, 0, 4, 4),
                     ToolTip = tip,
-                    Style = (Style)snj.FindResource("TbBtn")
+                    Style = (Style)designer.FindResource("TbBtn")
                 };
                 btn.Click += (_, _) =>
                 {
                     // The snapshot is taken before the alignment changes, so undo restores the
                     // previous alignment.
-                    snj.PushUndo();
+                    designer.PushUndo();
                     el.TextAlign = mode;
-                    snj.RenderElement(el);
+                    designer.RenderElement(el);
                 };
                 return btn;
             }
@@ -478,7 +478,7 @@ namespace alvatix
                 if (TryParseColor(v, out var color))
                 {
                     el.ForeColor = color;
-                    snj.RenderElement(el);
+                    designer.RenderElement(el);
                 }
             }
 
@@ -515,20 +515,20 @@ namespace alvatix
                     // The row count is clamped to the range 1 to 200. For example, 0 becomes 1 and
                     // 500 becomes 200. Non-numeric input is ignored and the old count is kept.
                     el.RowCount = Math.Max(1, Math.Min(200, rows));
-                    snj.RenderElement(el);
+                    designer.RenderElement(el);
                 }
             }
 
             internal void SetGroupBy(string v)
             {
                 el.GroupBy = string.IsNullOrWhiteSpace(v) ? null : v;
-                snj.RenderElement(el);
+                designer.RenderElement(el);
             }
 
             internal void SetSubReport(string v)
             {
                 el.SubReport = string.IsNullOrWhiteSpace(v) ? null : v;
-                snj.RenderElement(el);
+                designer.RenderElement(el);
             }
 
             internal void OnPickImage(object sender, RoutedEventArgs e)
@@ -543,15 +543,15 @@ namespace alvatix
                     {
                         // The undo snapshot is taken only after the user confirms the dialog, so
                         // cancelling adds nothing to the undo history.
-                        snj.PushUndo();
+                        designer.PushUndo();
                         // The whole file is stored inline as Base64 in the element. It grows to
                         // about 4/3 of the file size, so a 300 KB image becomes about 400 KB of
                         // text.
                         el.ImageData = Convert.ToBase64String(File.ReadAllBytes(dlg.FileName));
-                        snj.RenderElement(el);
+                        designer.RenderElement(el);
                         // The properties panel is rebuilt because the image controls shown depend
                         // on whether ImageData is set.
-                        snj.BuildPropertiesPanel(el);
+                        designer.BuildPropertiesPanel(el);
                     }
                     catch (Exception ex)
                     {
@@ -562,11 +562,11 @@ namespace alvatix
 
             internal void OnClearImage(object sender, RoutedEventArgs e)
             {
-                snj.PushUndo();
+                designer.PushUndo();
                 el.ImageData = null;
-                snj.RenderElement(el);
+                designer.RenderElement(el);
                 // The panel is rebuilt so that it reflects that no image is set.
-                snj.BuildPropertiesPanel(el);
+                designer.BuildPropertiesPanel(el);
             }
 
             internal bool IsCurrentBarcodeType((string, string) barcode)
@@ -581,7 +581,7 @@ namespace alvatix
                 // This writes the same Binding property as SetBinding, but also redraws so the
                 // barcode preview follows the new value.
                 el.Binding = string.IsNullOrWhiteSpace(v) ? null : v;
-                snj.RenderElement(el);
+                designer.RenderElement(el);
             }
 
             internal void SetVisibleWhen(string v)
@@ -598,7 +598,7 @@ namespace alvatix
             internal void SetCondValue(string v)
             {
                 el.CondValue = v;
-                snj.RenderElement(el);
+                designer.RenderElement(el);
             }
 
             internal void SetCondColor(string v)
@@ -606,20 +606,20 @@ namespace alvatix
                 if (TryParseColor(v, out var color))
                 {
                     el.CondColor = color;
-                    snj.RenderElement(el);
+                    designer.RenderElement(el);
                 }
             }
 
             internal void OnRequiredChecked(object sender, RoutedEventArgs e)
             {
                 el.Required = true;
-                snj.RenderElement(el);
+                designer.RenderElement(el);
             }
 
             internal void OnRequiredUnchecked(object sender, RoutedEventArgs e)
             {
                 el.Required = false;
-                snj.RenderElement(el);
+                designer.RenderElement(el);
             }
 
             internal void OnUnbind(object sender, RoutedEventArgs e)
@@ -628,8 +628,8 @@ namespace alvatix
                 el.BindTable = null;
                 // The panel is rebuilt before rendering, so the binding controls disappear as soon
                 // as both Binding and BindTable are cleared.
-                snj.BuildPropertiesPanel(el);
-                snj.RenderElement(el);
+                designer.BuildPropertiesPanel(el);
+                designer.RenderElement(el);
             }
 
             internal Button CreateActionButton(string content, string tip, Action action, double width)
@@ -638,7 +638,7 @@ namespace alvatix
                 {
                     Content = content,
                     ToolTip = tip,
-                    Style = (Style)snj.FindResource("TbBtn"),
+                    Style = (Style)designer.FindResource("TbBtn"),
                     Margin = new Thickness(0, 0, 4, 4),
                     Width = width,
                     Height = 26,
@@ -650,19 +650,19 @@ namespace alvatix
 
             internal void ToggleLock()
             {
-                snj.PushUndo();
+                designer.PushUndo();
                 // The lock is flipped after the undo snapshot, so undo restores the previous lock
                 // state.
                 el.Locked = !el.Locked;
                 // The selection visuals are refreshed because the lock state changes how the
                 // selected element is drawn.
-                snj.UpdateSelectionVisuals();
-                snj.BuildPropertiesPanel(el);
+                designer.UpdateSelectionVisuals();
+                designer.BuildPropertiesPanel(el);
             }
 
             internal void OnDelete(object sender, RoutedEventArgs e)
             {
-                snj.DeleteElement(el);
+                designer.DeleteElement(el);
             }
         }
 
@@ -673,14 +673,14 @@ namespace alvatix
             public TextBox tbWm;
             public Slider sliWm;
             public TextBox tbCp;
-            public bga scope;
+            public ElementScope scope;
 
             internal void AddPresetButton(string name, double w, double h)
             {
                 var btn = new Button
                 {
                     Content = name,
-                    Style = (Style)scope.snj.FindResource("TbBtn"),
+                    Style = (Style)scope.designer.FindResource("TbBtn"),
                     Margin = new Thickness(0, 0, 4, 4),
                     Padding = new Thickness(8, 4, 8, 4)
                 };
@@ -688,11 +688,11 @@ namespace alvatix
                 {
                     // Width and height are both set before UpdatePageSize, so the page is resized
                     // once with the new pair.
-                    scope.snj._pageWidth = w;
-                    scope.snj._pageHeight = h;
-                    scope.snj.UpdatePageSize();
+                    scope.designer._pageWidth = w;
+                    scope.designer._pageHeight = h;
+                    scope.designer.UpdatePageSize();
                     // Passing null rebuilds the page-level panel, with no element selected.
-                    scope.snj.BuildPropertiesPanel(null);
+                    scope.designer.BuildPropertiesPanel(null);
                 };
                 wpPreset.Children.Add(btn);
             }
@@ -701,25 +701,25 @@ namespace alvatix
             {
                 // The background is reapplied on every slider tick so the opacity shows at once.
                 // Watermark changes below only store the value.
-                scope.snj._bgOpacity = sliO.Value;
-                scope.snj.ApplyBackground();
+                scope.designer._bgOpacity = sliO.Value;
+                scope.designer.ApplyBackground();
             }
 
             internal void OnWatermarkChanged(object sender, TextChangedEventArgs e)
             {
                 // Blank text is stored as null, meaning no watermark.
-                scope.snj._watermark = string.IsNullOrWhiteSpace(tbWm.Text) ? null : tbWm.Text;
+                scope.designer._watermark = string.IsNullOrWhiteSpace(tbWm.Text) ? null : tbWm.Text;
             }
 
             internal void OnWatermarkOpacityChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
             {
-                scope.snj._watermarkOpacity = sliWm.Value;
+                scope.designer._watermarkOpacity = sliWm.Value;
             }
 
             internal void OnCopyLabelsChanged(object sender, TextChangedEventArgs e)
             {
                 // Blank text is stored as null, meaning no copy labels.
-                scope.snj._copyLabels = string.IsNullOrWhiteSpace(tbCp.Text) ? null : tbCp.Text;
+                scope.designer._copyLabels = string.IsNullOrWhiteSpace(tbCp.Text) ? null : tbCp.Text;
             }
         }
 
@@ -727,7 +727,7 @@ namespace alvatix
         {
             public TextBlock fmtPreview;
             public ComboBox cmbFmt;
-            public bga scope;
+            public ElementScope scope;
 
             internal void UpdatePreview()
             {
@@ -741,12 +741,12 @@ namespace alvatix
             {
                 if (cmbFmt.SelectedItem is ComboBoxItem item)
                 {
-                    scope.snj.PushUndo();
+                    scope.designer.PushUndo();
                     // Undo is pushed before the format is written, and the preview is refreshed
                     // before the element is redrawn.
                     scope.el.Format = item.Tag?.ToString() ?? "";
                     UpdatePreview();
-                    scope.snj.RenderElement(scope.el);
+                    scope.designer.RenderElement(scope.el);
                 }
             }
         }
@@ -754,16 +754,16 @@ namespace alvatix
         private sealed class CurrencyScope
         {
             public ComboBox cmbCur;
-            public bga scope;
+            public ElementScope scope;
 
             internal void OnCurrencyChanged(object sender, SelectionChangedEventArgs e)
             {
                 if (cmbCur.SelectedItem is ComboBoxItem item)
                 {
-                    scope.snj.PushUndo();
+                    scope.designer.PushUndo();
                     // An item without a tag falls back to "TL".
                     scope.el.Currency = item.Tag?.ToString() ?? "TL";
-                    scope.snj.RenderElement(scope.el);
+                    scope.designer.RenderElement(scope.el);
                 }
             }
         }
@@ -771,15 +771,15 @@ namespace alvatix
         private sealed class AggregateScope
         {
             public ComboBox cmbAgg;
-            public bga scope;
+            public ElementScope scope;
 
             internal void OnAggregateChanged(object sender, SelectionChangedEventArgs e)
             {
                 if (cmbAgg.SelectedItem is ComboBoxItem item)
                 {
-                    scope.snj.PushUndo();
+                    scope.designer.PushUndo();
                     scope.el.Aggregate = item.Tag?.ToString() ?? "sum";
-                    scope.snj.RenderElement(scope.el);
+                    scope.designer.RenderElement(scope.el);
                 }
             }
         }
@@ -788,7 +788,7 @@ namespace alvatix
         {
             public TextBlock exPrev;
             public TextBox tbEx;
-            public bga scope;
+            public ElementScope scope;
 
             internal void UpdatePreview()
             {
@@ -803,7 +803,7 @@ namespace alvatix
                 // Expression edits push no undo entry, unlike the combo-box handlers, and redraw
                 // on every keystroke.
                 scope.el.Expression = tbEx.Text;
-                scope.snj.RenderElement(scope.el);
+                scope.designer.RenderElement(scope.el);
                 UpdatePreview();
             }
         }
@@ -811,15 +811,15 @@ namespace alvatix
         private sealed class BarcodeScope
         {
             public ComboBox cmbBt;
-            public bga scope;
+            public ElementScope scope;
 
             internal void OnBarcodeTypeChanged(object sender, SelectionChangedEventArgs e)
             {
                 if (cmbBt.SelectedItem is ComboBoxItem item)
                 {
-                    scope.snj.PushUndo();
+                    scope.designer.PushUndo();
                     scope.el.BarcodeType = item.Tag?.ToString() ?? "code128";
-                    scope.snj.RenderElement(scope.el);
+                    scope.designer.RenderElement(scope.el);
                 }
             }
         }
@@ -827,15 +827,15 @@ namespace alvatix
         private sealed class ConditionScope
         {
             public ComboBox cmbOp;
-            public bga scope;
+            public ElementScope scope;
 
             internal void OnCondOpChanged(object sender, SelectionChangedEventArgs e)
             {
                 if (cmbOp.SelectedItem is ComboBoxItem item)
                 {
-                    scope.snj.PushUndo();
+                    scope.designer.PushUndo();
                     scope.el.CondOp = item.Tag?.ToString() ?? "";
-                    scope.snj.RenderElement(scope.el);
+                    scope.designer.RenderElement(scope.el);
                 }
             }
         }
@@ -848,7 +848,7 @@ namespace alvatix
             internal void OnHeaderQueryChanged(object sender, TextChangedEventArgs e)
             {
                 // Blank text is stored as null, meaning no header query.
-                page.scope.snj._headerQuery = string.IsNullOrWhiteSpace(tbHq.Text) ? null : tbHq.Text;
+                page.scope.designer._headerQuery = string.IsNullOrWhiteSpace(tbHq.Text) ? null : tbHq.Text;
             }
         }
 
@@ -861,8 +861,8 @@ namespace alvatix
             {
                 // The parameter is removed from the list itself, and the page panel is rebuilt so
                 // its row disappears.
-                page.scope.snj._parameters.Remove(prm);
-                page.scope.snj.BuildPropertiesPanel(null);
+                page.scope.designer._parameters.Remove(prm);
+                page.scope.designer.BuildPropertiesPanel(null);
             }
         }
 
@@ -906,16 +906,16 @@ namespace alvatix
         private sealed class FontScope
         {
             public ComboBox cmbFont;
-            public bga scope;
+            public ElementScope scope;
 
             internal void OnFontChanged(object sender, SelectionChangedEventArgs e)
             {
                 if (cmbFont.SelectedItem is ComboBoxItem item)
                 {
-                    scope.snj.PushUndo();
+                    scope.designer.PushUndo();
                     // An item without a tag leaves FontFamily null, with no fallback name.
                     scope.el.FontFamily = item.Tag?.ToString();
-                    scope.snj.RenderElement(scope.el);
+                    scope.designer.RenderElement(scope.el);
                 }
             }
         }
