@@ -254,7 +254,7 @@ namespace alvatix
                         case "open_designer":
                         {
                             if (Program.IsServiceMode) return new { type = "error", message = "Form tasarımcısı servisten açılamaz; masaüstündeki programda açılır." };
-                            var scope = new FormDesignerScope { conn = connStr, scope = new biq { payload = p, tew = this } };
+                            var scope = new FormDesignerScope { conn = connStr, scope = new TableQueryScope { payload = p, window = this } };
                             scope.OpenDesigner();
                             return new { type = "success", message = "Form tasarımcısı açıldı." };
                         }
@@ -439,7 +439,7 @@ namespace alvatix
         /// (adlar köşeli parantezle, değerler parametreyle) ve satırları döndürür.</summary>
         private async Task<object> TabloSorgusuAsync(string connStr, JsonElement payload, CancellationToken token)
         {
-            var q = new biq { payload = payload, tew = this };
+            var q = new TableQueryScope { payload = payload, window = this };
             string tablo = Metin(payload, "table");
             if (string.IsNullOrWhiteSpace(tablo)) return new { type = "error", message = "Tablo adı boş." };
             string ana = Metin(payload, "alias");

@@ -365,10 +365,10 @@ namespace alvatix
         }
 
         /// <summary>Tablo görünümü sorgu kurucusunun isteğe ve pencereye bağlanan yarısı.</summary>
-        private sealed partial class biq
+        private sealed partial class TableQueryScope
         {
             internal JsonElement payload;
-            internal MainWindow tew = null!;
+            internal MainWindow window = null!;
         }
     }
 }

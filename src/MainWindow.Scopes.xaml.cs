@@ -22,7 +22,7 @@ namespace alvatix
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class biq
+        private sealed partial class TableQueryScope
         {
             /// <summary>
             /// Reads the "joins" array from the request payload. A missing or non-array "joins"
@@ -113,13 +113,13 @@ namespace alvatix
         private sealed class FormDesignerScope
         {
             public string conn;
-            public biq scope;
+            public TableQueryScope scope;
 
             internal void OpenDesigner()
             {
                 // Both fields must be set before this call. Neither field is assigned anywhere in
                 // this class.
-                scope.tew.OpenFormDesigner(conn);
+                scope.window.OpenFormDesigner(conn);
             }
         }
 
