@@ -41,11 +41,11 @@ namespace alvatix
             g.Children.Add(_list);
 
             var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
-            row.Children.Add(sui("🔄 Yenile", (_, _) => LoadList()));
-            row.Children.Add(sui("🗑 Sil", (_, _) => DeleteSelected(), true));
-            row.Children.Add(sui("★ Varsayılan", (_, _) => SetDefault()));
-            row.Children.Add(sui("✔ Yükle", (_, _) => Load()));
-            row.Children.Add(sui("Kapat", (_, _) => Close()));
+            row.Children.Add(MakeButton("🔄 Yenile", (_, _) => LoadList()));
+            row.Children.Add(MakeButton("🗑 Sil", (_, _) => DeleteSelected(), true));
+            row.Children.Add(MakeButton("★ Varsayılan", (_, _) => SetDefault()));
+            row.Children.Add(MakeButton("✔ Yükle", (_, _) => Load()));
+            row.Children.Add(MakeButton("Kapat", (_, _) => Close()));
             ((Button)row.Children[^1]).Background = new SolidColorBrush(Color.FromRgb(58, 61, 78));
             Grid.SetRow(row, 2);
             g.Children.Add(row);
@@ -170,7 +170,7 @@ CREATE TABLE dbo.CALDEVAN_form_sablonlari (
         /// Shared button factory. danger switches to the red background used for destructive
         /// actions.
         /// </summary>
-        internal static Button sui(string txt, RoutedEventHandler h, bool danger = false)
+        internal static Button MakeButton(string txt, RoutedEventHandler h, bool danger = false)
         {
             var b = new Button { Content = txt, Padding = new Thickness(14, 7, 14, 7), Margin = new Thickness(6,0,0,0), Cursor = System.Windows.Input.Cursors.Hand,
                 Foreground = Brushes.White, BorderThickness = new Thickness(0), FontSize = 12 };
