@@ -185,13 +185,12 @@ public partial class TransferModuluService
         // MAX + 1 gives 1 for a series with no rows; for example, existing numbers 3 and 7 give 8.
         // Two callers reading at the same time can get the same number unless the same transaction
         // also covers the insert.
-        var whereSql = $"SELECT ISNULL(MAX({siraCol}), 0) + 1 FROM {table} WHERE {seriCol} = @seri";
+        var sql = $"SELECT ISNULL(MAX({siraCol}), 0) + 1 FROM {table} WHERE {seriCol} = @seri";
         if (!string.IsNullOrEmpty(extraWhereSql))
-            whereSql += " AND " + extraWhereSql;
-        await using var cmd = new SqlCommand(whereSql, conn, tx);
+            sql += " AND " + extraWhereSql;
+        await using var cmd = new SqlCommand(sql, conn, tx);
         cmd.Parameters.AddWithValue("@seri", seri);
-        var sira = Convert.ToInt32(await cmd.ExecuteScalarAsync().ConfigureAwait(false));
-        return sira;
+        return Convert.ToInt32(await cmd.ExecuteScalarAsync().ConfigureAwait(false));
     }
 
     /// <summary>fn_KurBul ile güncel döviz kuru; boş veya hata durumunda 1.</summary>
