@@ -11,8 +11,6 @@ using System.Windows.Shapes;
 using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
 using File = System.IO.File;
-using CaldevanPath = System.IO.Path;
-using CaldevanApp = System.Windows.Application;
 using WpfMessageBox = System.Windows.MessageBox;
 
 namespace alvatix
