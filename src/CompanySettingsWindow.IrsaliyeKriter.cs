@@ -127,7 +127,7 @@ public partial class CompanySettingsWindow : Window
         if (!string.IsNullOrWhiteSpace(txtKriterSorgu.Text) && MessageBox.Show("Sorgu alanı dolu — şablonla ÜZERİNE yazılsın mı?", "Sorgu Şablonu", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         // Type 3 gets the stock-movement template keyed by @SGuid, every other type the
         // account-movement one keyed by @CGuid.
-        txtKriterSorgu.Text = KriterTipId() == 3
+        txtKriterSorgu.Text = KriterTipId() == KriterTipEIrsaliye
             ? "%%SQL.SELECT S.sth_evrakno_sira\r\nFROM STOK_HAREKETLERI AS S\r\n WHERE S.sth_Guid = @SGuid%%"
             : "%%SQL.SELECT C.cha_evrakno_sira\r\nFROM CARI_HESAP_HAREKETLERI AS C\r\n WHERE C.cha_Guid = @CGuid%%";
     }

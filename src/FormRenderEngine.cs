@@ -710,7 +710,7 @@ namespace alvatix
             // only the header is drawn.
             int rows = groups.Count + 1;
             for (int r = 0; r < rows; r++)
-                grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(r == 0 ? 22 : 20) });
+                grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(r == 0 ? HeaderRowH : DataRowH) });
             var headers = new[] { "KDV %", "Matrah", "KDV Tutarı" };
             for (int c = 0; c < 3; c++) Cell(c, 0, headers[c], true, c > 0);
 

@@ -95,7 +95,7 @@ internal static class AuditFile
         if (!magic.AsSpan().SequenceEqual(Magic))
             throw new InvalidDataException("Denetim dosyası tanınmıyor — sihirli sayı uyuşmuyor.");
 
-        var lengthBytes = ReadExactly(s, 4)
+        var lengthBytes = ReadExactly(s, LengthPrefixSize)
             ?? throw new InvalidDataException("Denetim dosyası kesik (başlık uzunluğu yok).");
         var len = BinaryPrimitives.ReadInt32LittleEndian(lengthBytes);
         // The header length uses the same 1 MiB cap as records, so a corrupt length cannot cause a
@@ -158,7 +158,7 @@ internal static class AuditFile
         if (first < 0)
             return ReadStatus.EndOfFile;
 
-        var rest = ReadExactly(s, 3);
+        var rest = ReadExactly(s, LengthPrefixSize - 1);
         if (rest is null)
             return ReadStatus.Incomplete;
         var lengthBytes = new byte[] { (byte)first, rest[0], rest[1], rest[2] };

@@ -73,7 +73,7 @@ internal static class AuditReader
     private static void Decrypt(Stream stream, byte[] key, byte[] seed, AuditFileContents result, int max)
     {
         // AesGcm keeps its own key copy, so the caller's array can be cleared right after.
-        using var gcm = new AesGcm(key, 16);
+        using var gcm = new AesGcm(key, AuditFile.TagSize);
         CryptographicOperations.ZeroMemory(key);   // anahtarın kopyası bellekte kalmasın
         byte[] irin = seed;
         long expected = 0;

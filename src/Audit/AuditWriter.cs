@@ -125,7 +125,7 @@ internal sealed class AuditWriter : IDisposable
         _stream = new FileStream(path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read);
         _chain = AuditFile.WriteHeader(_stream, header);
         _seq = 0;
-        _gcm = new AesGcm(contentKey, 16);
+        _gcm = new AesGcm(contentKey, AuditFile.TagSize);
         // The raw key is wiped once AesGcm holds it; only the wrapped copies in the header remain.
         CryptographicOperations.ZeroMemory(contentKey);
         SecureAcl.HardenFile(path);
@@ -177,7 +177,7 @@ internal sealed class AuditWriter : IDisposable
                 return false;
             }
             // The tag size of 16 bytes must match the size used when the file was created.
-            gcm = new AesGcm(key, 16);
+            gcm = new AesGcm(key, AuditFile.TagSize);
             CryptographicOperations.ZeroMemory(key);
 
             long seq = 0;

@@ -114,7 +114,7 @@ internal static class ConfigEnvelope
             }
 
             int payloadLen = blob.Length - headerStart; // nonce + şifreli + etiket
-            if (payloadLen < NonceSize + 16) // en az nonce + etiket
+            if (payloadLen < NonceSize + TagSize) // en az nonce + etiket
             {
                 problem = "Dosya kesik.";
                 return null;
