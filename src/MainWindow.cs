@@ -552,7 +552,7 @@ public partial class MainWindow : Window, IComponentConnector
 			else
 			{
 				// Eğer zaten doğrudan Array/evraklar gelmişse
-				evraklar = payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty("evraklar", out var evArr) ? (object)evArr : (object)payload;
+				evraklar = payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty("evraklar", out var evArr) ? evArr : payload;
 			}
 
 			var mikroPayloadObj = new

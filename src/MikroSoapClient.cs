@@ -389,8 +389,7 @@ public sealed class MikroSoapClient
         // getAccountStatus: sessionId + contentType.
         string body = $"<tem:sessionId>{Esc(sessionId)}</tem:sessionId><tem:contentType>{Esc(contentType)}</tem:contentType>";
         JsonElement p = await CallAsync("getAccountStatus", body, 30, ct).ConfigureAwait(false);
-        JsonElement bodyEl = At(P(Body0(p), "getAccountStatusResult"), 0);
-        return bodyEl;
+        return At(P(Body0(p), "getAccountStatusResult"), 0);
     }
 
     /// <summary>
@@ -405,8 +404,7 @@ public sealed class MikroSoapClient
             $"<tem:issueYear>{Esc(issueYear)}</tem:issueYear>" +
             $"<tem:documentSerial>{Esc(documentSerial)}</tem:documentSerial>";
         JsonElement p = await CallAsync("getLastDocumentData", body, 60, ct).ConfigureAwait(false);
-        JsonElement bodyEl = At(P(Body0(p), "getLastDocumentDataResult"), 0);
-        return bodyEl;
+        return At(P(Body0(p), "getLastDocumentDataResult"), 0);
     }
 
     /// <summary>Vergi numarasına göre kullanıcı sorgulama.</summary>
@@ -428,8 +426,7 @@ public sealed class MikroSoapClient
             $"<tem:itemPosition>{Esc(itemPosition)}</tem:itemPosition>" +
             $"<tem:id>{Esc(id)}</tem:id>";
         JsonElement p = await CallAsync("getDespatchReceiptAdviceData", body, 60, ct).ConfigureAwait(false);
-        JsonElement bodyEl = At(P(Body0(p), "getDespatchReceiptAdviceDataResult"), 0);
-        return bodyEl;
+        return At(P(Body0(p), "getDespatchReceiptAdviceDataResult"), 0);
     }
 
     /// <summary>Belgeyi gönderir (id + binaryData + hash).</summary>
@@ -440,8 +437,7 @@ public sealed class MikroSoapClient
             $"<tem:sendData><tem:id>{Esc(id)}</tem:id><tem:binaryData>{Esc(binaryData)}</tem:binaryData><tem:hash>{Esc(hash)}</tem:hash></tem:sendData>";
         // The longest limit of any operation, since this call carries the document content.
         JsonElement p = await CallAsync("sendDocument", body, 120, ct).ConfigureAwait(false);
-        JsonElement bodyEl = At(P(Body0(p), "sendDocumentResult"), 0);
-        return bodyEl;
+        return At(P(Body0(p), "sendDocumentResult"), 0);
     }
 
     /// <summary>Belgeyi doğrulatır; gövde sendDocument ile aynıdır.</summary>
@@ -482,8 +478,7 @@ public sealed class MikroSoapClient
             $"<tem:viewStyle>{Esc(viewStyle)}</tem:viewStyle>" +
             $"<tem:sendData><tem:id>{Esc(id)}</tem:id><tem:binaryData>{Esc(binaryData)}</tem:binaryData><tem:hash>{Esc(hash)}</tem:hash></tem:sendData>";
         JsonElement p = await CallAsync("getDocumentView", body, 60, ct).ConfigureAwait(false);
-        JsonElement bodyEl = At(P(Body0(p), "getDocumentViewResult"), 0);
-        return bodyEl;
+        return At(P(Body0(p), "getDocumentViewResult"), 0);
     }
 
     /// <summary>İrsaliye yanıtı üzerinde işlem yapar (despatchReceiptAdviceOperation, OperationType ile).</summary>
@@ -508,8 +503,7 @@ public sealed class MikroSoapClient
             $"<tem:itemPosition>{Esc(itemPosition)}</tem:itemPosition>" +
             $"<tem:documentContent>{Esc(documentContent)}</tem:documentContent>";
         JsonElement p = await CallAsync("getDocumentHtmlFromId", body, 60, ct).ConfigureAwait(false);
-        JsonElement bodyEl = P(Body0(p), "getDocumentHtmlFromIdResult");
-        return bodyEl;
+        return P(Body0(p), "getDocumentHtmlFromIdResult");
     }
 
     /// <summary>UBL-TR belgesini indirir (dwDataInfo, DownloadWithEnvelope=false).</summary>
@@ -535,8 +529,7 @@ public sealed class MikroSoapClient
             $"<tem:itemPosition>{Esc(itemPosition)}</tem:itemPosition>" +
             $"<tem:id>{Esc(id)}</tem:id>";
         JsonElement p = await CallAsync("getReceiptAdvices", body, 60, ct).ConfigureAwait(false);
-        JsonElement bodyEl = P(Body0(p), "getReceiptAdvicesResult");
-        return bodyEl;
+        return P(Body0(p), "getReceiptAdvicesResult");
     }
 
     /// <summary>İrsaliye numarası ve vergi numarasıyla belge getirme.</summary>

@@ -43,7 +43,7 @@ public partial class TransferModuluService
             // the same entry and the caller's row is not changed.
             var item = new Dictionary<string, object?>(row, StringComparer.OrdinalIgnoreCase);
             // sira_no → int index (d.sira_no || index)
-            item["sira_no"] = item.TryGetValue("sira_no", out var snv) && snv != null ? snv : (object)i;
+            item["sira_no"] = item.TryGetValue("sira_no", out var snv) && snv != null ? snv : i;
             // guid → korunur; yoksa ""
             item["guid"] = DStr(item, "guid");
             // cinsi alias

@@ -167,19 +167,19 @@ namespace alvatix
                         customerId = id,
                         aciklama = SubstrTs(aciklama, 100),
                         notifyAt = "",
-                        durum = r.TryGetValue("durum", out var d) ? d : (object)null,
+                        durum = r.TryGetValue("durum", out var d) ? d : null,
                         duyuru = "",
                         tags = new[] { !string.IsNullOrEmpty(tags) ? tags : isTipiAdi, !string.IsNullOrEmpty(aracPlaka) ? aracPlaka : cagriTuruAdi },
                         musteriAdi = SubstrTs(cariUnvan, 40),
                         atanan = assigneesMap.TryGetValue(id, out var at) ? at : new List<object>(),
-                        kullanici_id = r.TryGetValue("sorumlusu", out var kid) ? kid : (object)null,
+                        kullanici_id = r.TryGetValue("sorumlusu", out var kid) ? kid : null,
                         extra = "",
                         plaka = "",
                         sorumlu = userNames.TryGetValue(userIdVal, out var un) ? un : "",
-                        tarih = r.TryGetValue("tarih", out var ta) ? ta : (object)null,
-                        son_tarih = r.TryGetValue("son_tarih", out var ts) ? ts : (object)null,
-                        kayit_tarih = r.TryGetValue("kayit_tarih", out var kt) ? kt : (object)null,
-                        islem_tarih = r.TryGetValue("islem_tarih", out var it) ? it : (object)null
+                        tarih = r.TryGetValue("tarih", out var ta) ? ta : null,
+                        son_tarih = r.TryGetValue("son_tarih", out var ts) ? ts : null,
+                        kayit_tarih = r.TryGetValue("kayit_tarih", out var kt) ? kt : null,
+                        islem_tarih = r.TryGetValue("islem_tarih", out var it) ? it : null
                     });
                 }
                 return result;

@@ -122,7 +122,7 @@ namespace alvatix
             // A missing field, JSON null and a non-object input all produce a null object, which
             // callers can bind as a database NULL.
             if (obj.ValueKind != JsonValueKind.Object || !obj.TryGetProperty(field, out var v) || v.ValueKind == JsonValueKind.Null || v.ValueKind == JsonValueKind.Undefined)
-                return (object)null;
+                return null;
             return JsonValToStrTs(v);
         }
 
