@@ -9,7 +9,7 @@ namespace alvatix;
 /// </summary>
 public partial class TransferModuluService
 {
-    // ── ADIM 1: Parametreler ─────────────────────────────────────────────────
+    // ── Parametreler ─────────────────────────────────────────────────
 
     /// <summary>id > 0 ise güncelle, değilse ekle.</summary>
     public async Task<object> ParametreKaydetAsync(JsonElement payload)
@@ -143,7 +143,7 @@ public partial class TransferModuluService
         return rows > 0 ? new { message = "success", success = "Silindi." } : new { message = "error", success = "Bulunamadı." };
     }
 
-    // ── ADIM 2: Seriler ──────────────────────────────────────────────────────
+    // ── Seriler ──────────────────────────────────────────────────────
 
     public async Task<object> TransferSerileriGetirAsync()
     {
@@ -242,7 +242,7 @@ public partial class TransferModuluService
         return new { message = "success", success = "Transfer belge serileri kaydedildi." };
     }
 
-    // ── ADIM 4: Kanban drag & drop ───────────────────────────────────────────
+    // ── Kanban drag & drop ───────────────────────────────────────────
 
     public async Task<object> DragDropAsync(JsonElement payload)
     {
@@ -273,7 +273,7 @@ public partial class TransferModuluService
             : new { message = "error", success = "Servis durumu güncellenemedi." };
     }
 
-    // ── ADIM 6: Detay ────────────────────────────────────────────────────────
+    // ── Detay ────────────────────────────────────────────────────────
 
     /// <summary>CALDEVAN_transfer_kayitlari kaydı + kullanıcılar/yorumlar/log.</summary>
     public async Task<object> GetServisByIdAsync(JsonElement payload)
