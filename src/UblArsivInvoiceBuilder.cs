@@ -211,7 +211,7 @@ public static class UblArsivInvoiceBuilder
                 kdvBolum[oranId] = kdvSatirlari;
                 kdvOrani.Add(oranId);
             }
-            kdvSatirlari.Add((kdvMatrahi, l.VergiFiyati, l.Vergi, l.IhracKayitIstisnaKodu, l.IhracKayitIstisnaAdi));
+            kdvSatirlari.Add((kdvMatrahi, l.VergiFiyati + (l.Vergi == 20 ? l.OtvVergi : 0), l.Vergi, l.IhracKayitIstisnaKodu, l.IhracKayitIstisnaAdi));
         }
 
         // tevkifat dahil toplamlar

@@ -214,8 +214,9 @@ public static class UblTrInvoiceBuilder
                 generalOrder.Add(key);
             }
             // Exemption code and name are stored per line, but only the first line's values are
-            // used for each rate group when the group is written.
-            gl.Add((taxableForGeneral, l.VergiFiyati, l.Vergi, l.IhracKayitIstisnaKodu, l.IhracKayitIstisnaAdi));
+            // used for each rate group when the group is written. ÖTV-on-VAT joins the KDV amount
+            // at the 20% rate, as in the line's own KDV subtotal.
+            gl.Add((taxableForGeneral, l.VergiFiyati + (l.Vergi == 20 ? l.OtvVergi : 0), l.Vergi, l.IhracKayitIstisnaKodu, l.IhracKayitIstisnaAdi));
         }
 
         // Despite its name, totalKdv is the sum of all taxes (KDV, ÖTV, ÖTV-on-VAT and ÖİV). It is

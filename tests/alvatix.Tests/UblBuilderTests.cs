@@ -58,6 +58,24 @@ public class UblBuilderTests
             Assert.Equal("32.4567", XDocument.Parse(xml).Descendants().Single(e => e.Name.LocalName == "CalculationRate").Value);
     }
 
+    // A 20% line with ÖTV-on-VAT: the invoice's KDV subtotal carries the same amount as the line's.
+    [Fact]
+    public void Builder_InvoiceKdvSubtotalMatchesLine()
+    {
+        var input = Invoice();
+        var l = input.Lines[0];
+        l.OtvTutar = 5; l.OtvVergi = 1; l.OtvListe = 1;
+        foreach (var xml in new[] { UblTrInvoiceBuilder.BuildMikroDocumentXml(input), UblArsivInvoiceBuilder.BuildMikroDocumentXml(input) })
+        {
+            var kdv = XDocument.Parse(xml).Descendants().Where(e => e.Name.LocalName == "TaxSubtotal"
+                    && e.Descendants().Any(t => t.Name.LocalName == "TaxTypeCode" && t.Value == "0015"))
+                .Select(e => e.Elements().First(t => t.Name.LocalName == "TaxAmount").Value).ToList();
+            Assert.Equal(2, kdv.Count);
+            Assert.Equal("19.00", kdv[0]);
+            Assert.Equal(kdv[0], kdv[1]);
+        }
+    }
+
     internal static UblBuildInput Invoice() => new()
     {
         Uuid = "11111111-2222-3333-4444-555555555555",
