@@ -271,9 +271,10 @@ public partial class TechnicalService
         var mpList = new System.Collections.Generic.List<SqlParameter>();
         string inS = BuildInClause("fs", seriler.Cast<object>(), mpList);
         string inR = BuildInClause("fi", siralar.Cast<object>(), mpList);
-        // Grouping by series and sequence sums all order lines into one amount, and MAX picks a
-        // single invoice number when the lines link to different ones.
-        var sql = $@"SELECT s.sip_evrakno_seri, s.sip_evrakno_sira, SUM(s.sip_tutar) as sip_tutar,
+        // The amount sums the document's order lines once each, apart from the joined movements,
+        // and MAX picks a single invoice number when the lines link to different ones.
+        var sql = $@"SELECT s.sip_evrakno_seri, s.sip_evrakno_sira,
+                    (SELECT SUM(s2.sip_tutar) FROM SIPARISLER s2 WHERE s2.sip_evrakno_seri = s.sip_evrakno_seri AND s2.sip_evrakno_sira = s.sip_evrakno_sira) as sip_tutar,
                     MAX(COALESCE(ch1.cha_evrakno_seri, ch2.cha_evrakno_seri)) AS evrakno_seri,
                     MAX(COALESCE(ch1.cha_evrakno_sira, ch2.cha_evrakno_sira)) AS evrakno_sira
                 FROM SIPARISLER s
