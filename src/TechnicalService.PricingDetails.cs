@@ -295,8 +295,8 @@ namespace alvatix
                 teslimTuruOut = GetStr(rd, "sip_teslimturu");
                 cariKoduOut = GetStr(rd, "cari_kodu");
                 cariIsmiOut = GetStr(rd, "cari_ismi");
-                dovizOut = GetInt(rd, "sip_cari_grupno");
-                // The rate shown for the header is forced to 1.0 when sip_cari_grupno is 0,
+                dovizOut = GetInt(rd, "sip_doviz_cinsi");
+                // The rate shown for the header is forced to 1.0 when sip_doviz_cinsi is 0,
                 // otherwise the raw rate of the last line, which may itself be 0.
                 dovizKuruOut = dovizOut == 0 ? 1.0 : p;
                 gecerlilikOut = GetStr(rd, "sip_gecerlilik_tarihi");

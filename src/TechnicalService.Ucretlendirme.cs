@@ -92,7 +92,7 @@ namespace alvatix
                     gridInc = 0
                 });
 
-                doviz = (int)GetDbl(rd, "sip_cari_grupno");
+                doviz = (int)GetDbl(rd, "sip_doviz_cinsi");
                 depo = (int)GetDbl(rd, "sip_depono");
                 sorumlulukMerkezi = (int)GetDbl(rd, "sip_cari_sormerk");
                 dovizKuru = doviz == 0 ? 1 : GetDbl(rd, "sip_doviz_kuru");
