@@ -82,8 +82,11 @@ namespace alvatix
             if (!isUpdate)
             {
                 string seri = await GetServisSiparisSerisiAsync(conn).ConfigureAwait(false);
+                // The number is read under a range lock held until the rows are in, so two saves
+                // in one series can't take the same number.
+                using var tx = conn.BeginTransaction();
                 using var cmdChk = new SqlCommand(
-                    "SELECT ISNULL(MAX(sip_evrakno_sira), 0) + 1 FROM SIPARISLER WHERE sip_evrakno_seri=@seri AND sip_cins=0", conn);
+                    "SELECT ISNULL(MAX(sip_evrakno_sira), 0) + 1 FROM SIPARISLER WITH (UPDLOCK, HOLDLOCK) WHERE sip_evrakno_seri=@seri AND sip_cins=0", conn, tx);
                 cmdChk.Parameters.AddWithValue("@seri", seri);
                 int sira = Convert.ToInt32(await cmdChk.ExecuteScalarAsync().ConfigureAwait(false));
 
@@ -95,9 +98,10 @@ namespace alvatix
                     satirNo++;
                 }
 
-                var resInsert = await mikroSvc.GenericInsertAsync("SIPARISLER", "SIPARISLER", mappedRows, new List<string> { "sip_Guid" }, programId).ConfigureAwait(false);
+                var resInsert = await mikroSvc.GenericInsertAsync(conn, tx, "SIPARISLER", "SIPARISLER", mappedRows, new List<string> { "sip_Guid" }, programId).ConfigureAwait(false);
                 if (GetResultStatusTs(resInsert) != "success")
                     return new { status = "error", message = "Sipariş kaydedilirken bir hata oluştu. Lütfen tekrar deneyiniz.", raw = resInsert };
+                tx.Commit();
 
                 using var cmdUpd = new SqlCommand("UPDATE CALDEVAN_istak SET evrak_seri=@seri, evrak_sira=@sira WHERE id=@id", conn);
                 cmdUpd.Parameters.AddWithValue("@seri", seri);
