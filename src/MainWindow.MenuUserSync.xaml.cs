@@ -150,6 +150,10 @@ namespace alvatix
                         {
                             int durum = serverUser.EffectiveActive ? 1 : 0;
                             string serverMd5 = SecurityHelper.IsMd5Hash(serverUser.Sifre) ? serverUser.Sifre : "";
+                            // A plain password is stored salted (PBKDF2), hashed once for all databases; the
+                            // server's MD5 stays as it came until the user's first sign-in upgrades it.
+                            if (serverMd5 == "" && !SecurityHelper.IsUserPasswordHashed(serverUser.Sifre))
+                                serverUser.Sifre = await Task.Run(() => SecurityHelper.HashUserPassword(serverUser.Sifre));
                             
                             string upsertQuery = @"
                                 IF EXISTS (SELECT 1 FROM CALDEVAN_kullanicilar WHERE eposta = @eposta)
