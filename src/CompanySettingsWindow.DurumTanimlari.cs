@@ -109,8 +109,8 @@ namespace alvatix
                 using var rdr = await cmd.ExecuteReaderAsync();
                 // The reader is already open at this point. Returning here disposes it, along with
                 // the connection, without reading any rows.
-                if (_servisDurumListPanel == null) return;
-                var pnl = _servisDurumListPanel;
+                if (_gorevDurumListPanel == null) return;
+                var pnl = _gorevDurumListPanel;
                 // The panel is cleared and rebuilt on every load. Every add, save and delete
                 // reloads the list instead of patching rows in place.
                 pnl.Children.Clear();
