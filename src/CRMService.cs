@@ -629,7 +629,7 @@ namespace alvatix
             string urunGrubu  = HedefIcKod(gen, "anaGrupKodu");
             int    yil        = HedefInt(gen, "hedefYili");
             int    donem      = HedefInt(gen, "hedef_donem");
-            string adi        = HedefStr(gen, "hedefAdi");
+            string adi        = HedefStr(gen, "grupIsmi");
             double hedef      = HedefNum(gen, "hedefTutar");
 
             // Aynı dönem + plasiyer + ürün grubu zaten varsa engelle
@@ -679,7 +679,7 @@ namespace alvatix
                                hedefyili=@y, hedefdonemi=@d, urun_grubu=@u
                            WHERE id=@id";
             using var cmd = new SqlCommand(sql, conn);
-            cmd.Parameters.AddWithValue("@adi",   HedefStr(gen, "hedefAdi"));
+            cmd.Parameters.AddWithValue("@adi",   HedefStr(gen, "grupIsmi"));
             cmd.Parameters.AddWithValue("@hedef", HedefNum(gen, "hedefTutar"));
             cmd.Parameters.AddWithValue("@p",     plasiyer);
             cmd.Parameters.AddWithValue("@y",     yil);
@@ -745,10 +745,11 @@ namespace alvatix
             using var conn = new SqlConnection(_connectionString);
             await conn.OpenAsync();
             string where = "WHERE (cari_kod LIKE @s OR cari_unvan1 LIKE @s OR cari_unvan2 LIKE @s)";
-            string sql = $"SELECT TOP 20 cari_kod, cari_unvan1, cari_unvan2 FROM CARI_HESAPLAR {where} ORDER BY cari_kod";
+            string sql = $"SELECT cari_kod, cari_unvan1, cari_unvan2 FROM CARI_HESAPLAR {where} ORDER BY cari_kod OFFSET @o ROWS FETCH NEXT 20 ROWS ONLY";
             var list = new List<object>();
             using var cmd = new SqlCommand(sql, conn);
             cmd.Parameters.AddWithValue("@s", $"%{search}%");
+            cmd.Parameters.AddWithValue("@o", offset);
             using var reader = await cmd.ExecuteReaderAsync();
             while (await reader.ReadAsync())
             {
@@ -796,7 +797,7 @@ namespace alvatix
             var gorev = payload.GetProperty("gorev");
             string sql = @"
                 INSERT INTO CALDEVAN_gorevler (gorev_adi, notlar, ilerleme_durumu, oncelik, olusturan, ilk_tarih, son_tarih, olusturulma_tarihi, musteri) 
-                VALUES (@title, @desc, @durum, @oncelik, @user, @start, @end, GETDATE(), @musteri);
+                VALUES (@title, @desc, ISNULL((SELECT TOP 1 id FROM CALDEVAN_gorev_durumlari ORDER BY sira), @durum), @oncelik, @user, @start, @end, GETDATE(), @musteri);
                 SELECT SCOPE_IDENTITY();";
             using var cmd = new SqlCommand(sql, conn);
             cmd.Parameters.AddWithValue("@title", gorev.TryGetProperty("title", out var t) ? t.GetString() ?? "" : "");
@@ -1070,7 +1071,7 @@ namespace alvatix
         {
             using var conn = new SqlConnection(_connectionString);
             await conn.OpenAsync();
-            string sql = "UPDATE CALDEVAN_firsatlar SET update_date=GETDATE(), aktivite_turu=@col WHERE id=@id";
+            string sql = "UPDATE CALDEVAN_firsatlar SET update_date=GETDATE(), aktivite_durum=@col WHERE id=@id";
             using var cmd = new SqlCommand(sql, conn);
             cmd.Parameters.AddWithValue("@id", id);
             cmd.Parameters.AddWithValue("@col", columnId);
