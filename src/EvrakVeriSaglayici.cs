@@ -153,7 +153,8 @@ SELECT
   ISNULL(sth.sth_iskonto3,0) AS iskonto3,
   (ISNULL(sth.sth_iskonto1,0)+ISNULL(sth.sth_iskonto2,0)+ISNULL(sth.sth_iskonto3,0)) AS iskonto,
   ISNULL(sth.sth_vergi,0) AS kdv_tutar,
-  CASE WHEN sth.sth_tutar <> 0 THEN ROUND(sth.sth_vergi / sth.sth_tutar * 100, 2) ELSE 0 END AS kdv_orani,
+  CASE WHEN ISNULL(sth.sth_tutar,0) - (ISNULL(sth.sth_iskonto1,0)+ISNULL(sth.sth_iskonto2,0)+ISNULL(sth.sth_iskonto3,0)) <> 0
+    THEN ROUND(sth.sth_vergi / (ISNULL(sth.sth_tutar,0) - (ISNULL(sth.sth_iskonto1,0)+ISNULL(sth.sth_iskonto2,0)+ISNULL(sth.sth_iskonto3,0))) * 100, 2) ELSE 0 END AS kdv_orani,
   (ISNULL(sth.sth_tutar,0) - (ISNULL(sth.sth_iskonto1,0)+ISNULL(sth.sth_iskonto2,0)+ISNULL(sth.sth_iskonto3,0))) AS net_tutar,
   sth.sth_aciklama AS satir_aciklama,
   dep.dep_adi AS depo,
