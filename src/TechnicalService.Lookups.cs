@@ -308,14 +308,16 @@ public partial class TechnicalService
         var mpList = new System.Collections.Generic.List<SqlParameter>();
         string inS = BuildInClause("fs", seriler.Cast<object>(), mpList);
         string inR = BuildInClause("fi", siralar.Cast<object>(), mpList);
+        // One row per order: MAX keeps an invoiced line's number when another line has none yet.
         var sql = $@"SELECT s.sip_evrakno_seri, s.sip_evrakno_sira,
-                    COALESCE(ch1.cha_evrakno_seri, ch2.cha_evrakno_seri) AS evrakno_seri,
-                    COALESCE(ch1.cha_evrakno_sira, ch2.cha_evrakno_sira) AS evrakno_sira
+                    MAX(COALESCE(ch1.cha_evrakno_seri, ch2.cha_evrakno_seri)) AS evrakno_seri,
+                    MAX(COALESCE(ch1.cha_evrakno_sira, ch2.cha_evrakno_sira)) AS evrakno_sira
                 FROM SIPARISLER s
                 LEFT JOIN STOK_HAREKETLERI sh ON s.sip_Guid = sh.sth_sip_uid AND s.sip_harekettipi = 0
                 LEFT JOIN CARI_HESAP_HAREKETLERI ch1 ON sh.sth_fat_uid = ch1.cha_Guid AND s.sip_harekettipi = 0
                 LEFT JOIN CARI_HESAP_HAREKETLERI ch2 ON s.sip_Guid = ch2.cha_sip_uid AND s.sip_harekettipi != 0
-                WHERE s.sip_evrakno_seri IN ({inS}) AND s.sip_evrakno_sira IN ({inR})";
+                WHERE s.sip_evrakno_seri IN ({inS}) AND s.sip_evrakno_sira IN ({inR})
+                GROUP BY s.sip_evrakno_seri, s.sip_evrakno_sira";
         using var cmd = new SqlCommand(sql, conn);
         cmd.Parameters.AddRange(mpList.ToArray());
         using var rd = await cmd.ExecuteReaderAsync().ConfigureAwait(false);
