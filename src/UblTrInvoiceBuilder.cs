@@ -515,10 +515,10 @@ public static class UblTrInvoiceBuilder
             F("Name", h.Ulke);
             C("Country");
             C("PostalAddress");
-            H("PartyLegalEntityType");
+            H("PartyLegalEntity");
             F("RegistrationName", Esc(h.CariIsim));
             F("CompanyID", h.VergiNo);
-            C("PartyLegalEntityType");
+            C("PartyLegalEntity");
             C("Party");
             C("BuyerCustomerParty");
             H("Delivery");

@@ -76,6 +76,16 @@ public class UblBuilderTests
         }
     }
 
+    // An export invoice names its buyer's legal entity in UBL's PartyLegalEntity element.
+    [Fact]
+    public void Builder_ExportBuyerHasLegalEntity()
+    {
+        var input = Invoice();
+        input.Header.ChaEbelgeTuru = 3;
+        var buyer = XDocument.Parse(UblTrInvoiceBuilder.BuildMikroDocumentXml(input)).Descendants().Single(e => e.Name.LocalName == "BuyerCustomerParty");
+        Assert.Equal("1234567890", buyer.Descendants().Single(e => e.Name.LocalName == "PartyLegalEntity").Elements().Single(e => e.Name.LocalName == "CompanyID").Value);
+    }
+
     internal static UblBuildInput Invoice() => new()
     {
         Uuid = "11111111-2222-3333-4444-555555555555",
